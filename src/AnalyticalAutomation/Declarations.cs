@@ -1,0 +1,10 @@
+namespace AnalyticalAutomation
+{
+    [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+    internal enum AnalyticalPanelMatchingTypeEnum
+    {
+        Wall,
+        Floor,
+        None
+    }
+}
