@@ -1,6 +1,5 @@
 using Autodesk.DesignScript.Runtime;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using DynamoRevitExtensionsBTsut.DynHelpers;
 using RevitServices.Persistence;
 using System;

@@ -13,6 +13,8 @@ using XYZ = Autodesk.Revit.DB.XYZ;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Extensions = RevitExtensionsBTsut.Extensions;
+
     /// <summary>
     /// This class provides the KMeans Clustering nodes.
     /// </summary>

@@ -1018,5 +1018,77 @@ namespace AnalyticalAutomation.Properties {
                 return ResourceManager.GetString("SurfacesContainingEllipseArcsNotSupported", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Column is an in-place model..
+        /// </summary>
+        internal static string ColumnIsInPlaceModel {
+            get {
+                return ResourceManager.GetString("ColumnIsInPlaceModel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The Revit element parameter is empty..
+        /// </summary>
+        internal static string ParameterRevitElementEmpty {
+            get {
+                return ResourceManager.GetString("ParameterRevitElementEmpty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The element category is not valid for an analytical member..
+        /// </summary>
+        internal static string ElementValidForAnalyticalMemberStatus_CategotyNotValid {
+            get {
+                return ResourceManager.GetString("ElementValidForAnalyticalMemberStatus_CategotyNotValid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The element has no actual location for an analytical member..
+        /// </summary>
+        internal static string ElementValidForAnalyticalMemberStatus_HasNoActualLocation {
+            get {
+                return ResourceManager.GetString("ElementValidForAnalyticalMemberStatus_HasNoActualLocation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The element actual location is not valid for an analytical member..
+        /// </summary>
+        internal static string ElementValidForAnalyticalMemberStatus_ActualLocationNotValid {
+            get {
+                return ResourceManager.GetString("ElementValidForAnalyticalMemberStatus_ActualLocationNotValid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The element category is not valid for an analytical panel..
+        /// </summary>
+        internal static string ElementValidForAnalyticalPanelStatus_CategotyNotValid {
+            get {
+                return ResourceManager.GetString("ElementValidForAnalyticalPanelStatus_CategotyNotValid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The element has no actual location for an analytical panel..
+        /// </summary>
+        internal static string ElementValidForAnalyticalPanelStatus_HasNoActualLocation {
+            get {
+                return ResourceManager.GetString("ElementValidForAnalyticalPanelStatus_HasNoActualLocation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The element actual location is not valid for an analytical panel..
+        /// </summary>
+        internal static string ElementValidForAnalyticalPanelStatus_ActualLocationNotValid {
+            get {
+                return ResourceManager.GetString("ElementValidForAnalyticalPanelStatus_ActualLocationNotValid", resourceCulture);
+            }
+        }
     }
 }

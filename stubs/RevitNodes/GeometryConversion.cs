@@ -1,0 +1,53 @@
+// Stand-in for Dynamo for Revit's RevitNodes library (Revit.GeometryConversion): conversions between
+// Revit geometry in internal feet and Dynamo geometry in the document's display length unit.
+using Autodesk.Revit.DB;
+using RevitServices.Persistence;
+using DS = Autodesk.DesignScript.Geometry;
+
+namespace Revit.GeometryConversion
+{
+    public static class UnitConverter
+    {
+        private static ForgeTypeId LengthUnit =>
+            DocumentManager.Instance.CurrentDBDocument?.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId() ?? UnitTypeId.Feet;
+
+        /// <summary>Feet per Dynamo length unit.</summary>
+        public static double DynamoToHostFactor(ForgeTypeId specTypeId) => UnitUtils.ConvertToInternalUnits(1, ConvertRevitInternalUnitTypeIdToSupportedUnitTypeId(LengthUnit));
+
+        /// <summary>Dynamo length units per foot.</summary>
+        public static double HostToDynamoFactor(ForgeTypeId specTypeId) => 1 / DynamoToHostFactor(specTypeId);
+
+        /// <summary>The unit Dynamo works in for a Revit display unit: the unit itself when Dynamo supports it, else feet.</summary>
+        public static ForgeTypeId ConvertRevitInternalUnitTypeIdToSupportedUnitTypeId(ForgeTypeId unitTypeId) =>
+            UnitUtils.IsUnit(unitTypeId) ? unitTypeId : UnitTypeId.Feet;
+
+        internal static double ToHost(double value, bool convertUnits) => convertUnits ? value * DynamoToHostFactor(SpecTypeId.Length) : value;
+
+        internal static double ToDynamo(double value, bool convertUnits) => convertUnits ? value * HostToDynamoFactor(SpecTypeId.Length) : value;
+    }
+
+    public static class GeometryPrimitiveConverter
+    {
+        public static XYZ ToRevitType(this DS.Point point, bool convertUnits = true) =>
+            new XYZ(UnitConverter.ToHost(point.X, convertUnits), UnitConverter.ToHost(point.Y, convertUnits), UnitConverter.ToHost(point.Z, convertUnits));
+
+        public static XYZ ToRevitType(this DS.Vector vector, bool convertUnits = false) =>
+            new XYZ(UnitConverter.ToHost(vector.X, convertUnits), UnitConverter.ToHost(vector.Y, convertUnits), UnitConverter.ToHost(vector.Z, convertUnits));
+
+        public static XYZ ToXyz(this DS.Point point, bool convertUnits = true) => point.ToRevitType(convertUnits);
+
+        public static XYZ ToXyz(this DS.Vector vector, bool convertUnits = false) => vector.ToRevitType(convertUnits);
+
+        public static BoundingBoxXYZ ToRevitType(this DS.BoundingBox boundingBox, bool convertUnits = true) =>
+            new BoundingBoxXYZ { Min = boundingBox.MinPoint.ToRevitType(convertUnits), Max = boundingBox.MaxPoint.ToRevitType(convertUnits) };
+
+        public static DS.Point ToPoint(this XYZ xyz, bool convertUnits = true) =>
+            DS.Point.ByCoordinates(UnitConverter.ToDynamo(xyz.X, convertUnits), UnitConverter.ToDynamo(xyz.Y, convertUnits), UnitConverter.ToDynamo(xyz.Z, convertUnits));
+
+        public static DS.Vector ToVector(this XYZ xyz, bool convertUnits = false) =>
+            DS.Vector.ByCoordinates(UnitConverter.ToDynamo(xyz.X, convertUnits), UnitConverter.ToDynamo(xyz.Y, convertUnits), UnitConverter.ToDynamo(xyz.Z, convertUnits));
+
+        public static DS.BoundingBox ToProtoType(this BoundingBoxXYZ boundingBox, bool convertUnits = true) =>
+            DS.BoundingBox.ByCorners(boundingBox.Min.ToPoint(convertUnits), boundingBox.Max.ToPoint(convertUnits));
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AnalyticalAutomation.AnalyticalAdjustment;
+using AnalyticalAutomation.InPlanAlignment;
+using AnalyticalAutomation.Utilities;
+using Autodesk.Revit.DB;
+using Xunit;
+using DS = Autodesk.DesignScript.Geometry;
+
+namespace AnalyticalAutomation.Tests
+{
+    public class ClusteringAndUnitsTests
+    {
+        // Axes along X (a horizontal line y = c) and along Y (x = c), in metres.
+        private static void AddAxis(List<DataPoint> points, List<DirDataPoint> dirs, long id, bool alongY, double offset, double from, double to)
+        {
+            var point = new DataPoint { Id = id, StartPoint = alongY ? DS.Point.ByCoordinates(offset, from) : DS.Point.ByCoordinates(from, offset) };
+            point.Lines.Add(alongY ? Tuple.Create(1.0, 0.0, -offset) : Tuple.Create(0.0, 1.0, -offset));
+            points.Add(point);
+            dirs.Add(new DirDataPoint { Angle = alongY ? 90 : 0, prLength = Tuple.Create(to - from, 1) });
+        }
+
+        [Fact]
+        public void NearbyParallelAxesShareAPlaneAndFarOnesDoNot()
+        {
+            TestDocument.Create(UnitTypeId.Meters);
+            var points = new List<DataPoint>();
+            var dirs = new List<DirDataPoint>();
+            AddAxis(points, dirs, 1, false, 0.02, 0, 6);
+            AddAxis(points, dirs, 2, false, -0.01, 6, 12);
+            AddAxis(points, dirs, 3, false, 5.0, 0, 12);
+            AddAxis(points, dirs, 4, true, 0.0, 0, 5);
+            AddAxis(points, dirs, 5, true, 0.03, 5, 10);
+            AddAxis(points, dirs, 6, true, 6.0, 0, 10);
+
+            var result = KMeansClustering.ComputeClustersLocations(points, dirs, 1, 1);
+            var planes = ((IEnumerable<DS.Plane>)result["Reference Planes"]).ToList();
+            var ids = ((IEnumerable<List<long>>)result["Ids"]).ToList();
+
+            Assert.Equal(4, planes.Count);
+            int Plane(long id) => ids.FindIndex(list => list.Contains(id));
+            Assert.Equal(Plane(1), Plane(2));
+            Assert.NotEqual(Plane(1), Plane(3));
+            Assert.Equal(Plane(4), Plane(5));
+            Assert.NotEqual(Plane(4), Plane(6));
+            Assert.Equal(0.005, planes[Plane(1)].Origin.Y, 6);
+            Assert.Equal(1, Math.Abs(planes[Plane(1)].Normal.Y), 6);
+            Assert.Equal(6.0, planes[Plane(6)].Origin.X, 6);
+
+            var lines = KMeansClustering.ComputeLinesInElementsBoundaries(
+                new List<DS.Geometry> { DS.Line.ByStartPointEndPoint(DS.Point.ByCoordinates(0, 0), DS.Point.ByCoordinates(12, 10)) }, planes);
+            Assert.Equal(4, lines.Count);
+            var line = lines[Plane(6)];
+            Assert.Equal(6.0, line.StartPoint.X, 6);
+            Assert.Equal(6.0, line.EndPoint.X, 6);
+            Assert.True(Math.Min(line.StartPoint.Y, line.EndPoint.Y) < 0 && Math.Max(line.StartPoint.Y, line.EndPoint.Y) > 10);
+        }
+
+        [Fact]
+        public void EmptyInputGivesEmptyOutputs()
+        {
+            TestDocument.Create(UnitTypeId.Meters);
+
+            var result = KMeansClustering.ComputeClustersLocations(new List<DataPoint>(), null, 1, 1);
+
+            Assert.Empty((IEnumerable<DS.Plane>)result["Reference Planes"]);
+            Assert.Empty((IEnumerable<List<long>>)result["Ids"]);
+            Assert.Empty(KMeansClustering.ComputeLinesInElementsBoundaries(new List<DS.Geometry>(), new List<DS.Plane>()));
+        }
+
+        [Fact]
+        public void LengthsConvertToTheProjectUnit()
+        {
+            TestDocument.Create(UnitTypeId.Millimeters);
+
+            Assert.Equal(UnitTypeId.Millimeters.TypeId, UnitsUtilities.GetCurrentProjectLengthUnit());
+            Assert.Equal(1500, UnitsUtilities.ConvertToCurrentProjectLengthUnit(1.5), 9);
+            Assert.Equal(304.8, UnitsUtilities.ConvertToCurrentProjectLengthUnit(1, UnitTypeId.Feet.TypeId), 9);
+        }
+    }
+}
