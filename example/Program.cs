@@ -6,11 +6,15 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using AnalyticalAutomation.AnalyticalAdjustment;
+using AnalyticalAutomation.AnalyticalElements;
+using AnalyticalElement = AnalyticalAutomation.AnalyticalElements.AnalyticalElement;
+using AnalyticalOpening = AnalyticalAutomation.AnalyticalElements.AnalyticalOpening;
 using AnalyticalAutomation.InPlanAlignment;
 using AnalyticalAutomation.Utilities;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using RevitServices.Persistence;
+using Revit.Elements;
+using RevitElement = AnalyticalAutomation.RevitElements.Element;
 using DS = Autodesk.DesignScript.Geometry;
 
 namespace Example
@@ -21,15 +25,12 @@ namespace Example
         {
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 
-            var doc = new Document();
-            var units = new Units();
-            units.SetFormatOptions(SpecTypeId.Length, new FormatOptions(UnitTypeId.Meters));
-            doc.SetUnits(units);
-            DocumentManager.Instance.CurrentDBDocument = doc;
+            var model = new Model();
 
             RulesAndPriorities();
             Clustering();
             ProjectUnits();
+            var analyticalElements = AnalyticalElements(model);
         }
 
         private static void Title(string text) => Console.WriteLine($"\n== {text} ==");
@@ -107,6 +108,67 @@ namespace Example
             Title("Project length units");
             Console.WriteLine($"project length unit {UnitsUtilities.GetCurrentProjectLengthUnit()}");
             Console.WriteLine($"250 mm in the project unit: {UnitsUtilities.ConvertToCurrentProjectLengthUnit(250, UnitTypeId.Millimeters.TypeId)}");
+        }
+
+        private static string Describe(AnalyticalElement element)
+        {
+            string geometry = element is AnalyticalAutomation.AnalyticalElements.AnalyticalMember member
+                ? $"curve {member.Curve} role {member.StructuralRole}"
+                : element is AnalyticalAutomation.AnalyticalElements.AnalyticalPanel panel
+                    ? $"surface of {panel.Surface.PerimeterCurves().Length} edges, area {panel.Surface.Area:0.###} m2, openings {panel.Openings.Length}, role {panel.StructuralRole}"
+                    : string.Empty;
+            var associated = Autodesk.Revit.DB.Structure.AnalyticalToPhysicalAssociationManager
+                .GetAnalyticalToPhysicalAssociationManager(element.InternalElement.Document).GetAssociatedElementId(element.InternalElement.Id);
+            return $"analytical {element.Id} {geometry} associated with {associated}";
+        }
+
+        private static List<AnalyticalElement> AnalyticalElements(Model model)
+        {
+            Title("Analytical elements from the Revit model");
+            var physical = model.Columns.Values.Concat<Autodesk.Revit.DB.Element>(model.Beams.Values)
+                .Concat(new Autodesk.Revit.DB.Element[] { model.Wall, model.Floor })
+                .Select(e => e.ToDSType(true)).ToList();
+            foreach (var element in physical)
+            {
+                var linear = RevitElement.IsValidForAnalyticalMember(element);
+                var planar = RevitElement.IsValidForAnalyticalPanel(element);
+                var location = RevitElement.HasActualLocation(element);
+                Console.WriteLine($"{element.InternalElement.Category.Name} {element.Id}: member {linear["bool"]}, panel {planar["bool"]}, actual location {location["bool"]}");
+            }
+
+            var geometry = physical.Select(e => RevitElement.GetActualLocation(e, out _, out _)).ToList();
+            var analytical = AnalyticalElement.CreateAnalyticalElements(physical, geometry);
+            foreach (var element in analytical)
+            {
+                Console.WriteLine(Describe(element));
+            }
+
+            var beam = physical.First(e => e.InternalElement == model.Beams["2"]);
+            var again = AnalyticalAutomation.AnalyticalElements.AnalyticalMember.ByElement(beam);
+            Console.WriteLine($"ByElement again on beam {beam.Id}: member {again.Id}, members in the document {new Autodesk.Revit.DB.FilteredElementCollector(model.Document).OfClass(typeof(Autodesk.Revit.DB.Structure.AnalyticalMember)).GetElementCount()}");
+            again.SetStructuralRole(Autodesk.Revit.DB.Structure.AnalyticalStructuralRole.StructuralRoleColumn);
+            Console.WriteLine($"role set: {again.StructuralRole}");
+
+            var floorPanel = analytical.OfType<AnalyticalAutomation.AnalyticalElements.AnalyticalPanel>().First(p => p.Surface.Area > 20);
+            floorPanel.AddOpeningsBySurfaces(new List<DS.Surface>
+            {
+                DS.Surface.ByPerimeterPoints(new[] { DS.Point.ByCoordinates(4, 1, 3), DS.Point.ByCoordinates(5, 1, 3), DS.Point.ByCoordinates(5, 1.5, 3), DS.Point.ByCoordinates(4, 1.5, 3) }),
+            });
+            foreach (var opening in floorPanel.Openings)
+            {
+                Console.WriteLine($"opening {opening.Id}: area {opening.Surface.Area:0.###} m2");
+            }
+            floorPanel.RemoveOpenings(new List<AnalyticalOpening> { floorPanel.Openings.Last() });
+            Console.WriteLine($"openings after removing one: {floorPanel.Openings.Length}");
+
+            var circle = DS.PolyCurve.ByJoinedCurves(new DS.Curve[]
+            {
+                DS.Arc.ByThreePoints(DS.Point.ByCoordinates(0, 0), DS.Point.ByCoordinates(1, 1), DS.Point.ByCoordinates(2, 0)),
+                DS.Line.ByStartPointEndPoint(DS.Point.ByCoordinates(2, 0), DS.Point.ByCoordinates(0, 0)),
+            });
+            var valid = AnalyticalAutomation.Geometry.Curve.IsValidForAnalyticalMember(circle);
+            Console.WriteLine($"closed curve valid for an analytical member: {valid["bool"]} ({valid["exceptionMessage"]})");
+            return analytical;
         }
     }
 }

@@ -253,7 +253,7 @@ namespace AnalyticalAutomation
         }
 
         internal static Autodesk.Revit.DB.Curve GetLocationCurve(this Autodesk.Revit.DB.Element element,
-            List<Geometry> geometry, Dictionary<long, int> structuralElementsIndex)
+            List<Autodesk.DesignScript.Geometry.Geometry> geometry, Dictionary<long, int> structuralElementsIndex)
         {
             if (element == null || element.Location == null) return null;
             LocationCurve locCurve = element.Location as LocationCurve;
@@ -272,7 +272,7 @@ namespace AnalyticalAutomation
                     {
                         string error;
                         ActualLocationHelpers.LocationError locationError = ActualLocationHelpers.LocationError.None;
-                        Geometry currentGeom = null;
+                        Autodesk.DesignScript.Geometry.Geometry currentGeom = null;
                         int index = -1;
                         if (structuralElementsIndex.TryGetValue(element.Id.Value, out index))
                         {

@@ -22,7 +22,7 @@ namespace DynamoCoreExtensionsBTsut
         /// <summary>
         /// A length in Revit's internal feet given in the project's length unit.
         /// </summary>
-        public static double FromRevit(double value)
+        public static double FromRevit(this double value)
         {
             return UnitUtils.ConvertFromInternalUnits(value, LengthUnitTypeId);
         }
@@ -30,7 +30,7 @@ namespace DynamoCoreExtensionsBTsut
         /// <summary>
         /// A length in the project's length unit given in Revit's internal feet.
         /// </summary>
-        public static double ToRevit(double value)
+        public static double ToRevit(this double value)
         {
             return UnitUtils.ConvertToInternalUnits(value, LengthUnitTypeId);
         }

@@ -5,14 +5,45 @@ using System.Linq;
 
 namespace Autodesk.DesignScript.Geometry
 {
-    /// <summary>Base of every geometry: disposable, with a bounding box.</summary>
+    /// <summary>Base of every geometry: disposable, with a bounding box, distances, intersections and rigid moves.
+    /// Geometry is immutable; operations return new objects.</summary>
     public abstract class Geometry : IDisposable
     {
         internal const double Eps = 1e-6;
 
         public BoundingBox BoundingBox => BoundingBox.ByPoints(SamplePoints());
 
+        /// <summary>Points whose bounding box is the geometry's (ends, corners, and the axis extremes of arcs).</summary>
         internal abstract IEnumerable<Point> SamplePoints();
+
+        /// <summary>The point of this geometry closest to a point.</summary>
+        internal abstract Point ClosestTo(Point point);
+
+        /// <summary>The image of this geometry under an affine map (a rigid move or a projection onto a plane).</summary>
+        internal abstract Geometry Map(Affine map);
+
+        /// <summary>The shortest distance between the two geometries (0 when they touch, overlap or one holds the other).</summary>
+        public double DistanceTo(Geometry other) => Kernel.Nearest(this, other).Distance;
+
+        /// <summary>The point of this geometry closest to the other geometry.</summary>
+        public Point ClosestPointTo(Geometry other) => Kernel.Nearest(this, other).OnFirst;
+
+        /// <summary>The common part: points, curves or surfaces.</summary>
+        public Geometry[] Intersect(Geometry other) => Kernel.Intersect(this, other);
+
+        public bool DoesIntersect(Geometry other) => Kernel.Nearest(this, other).Distance <= Eps;
+
+        /// <summary>Same kind of geometry, in the same place within 1e-6.</summary>
+        public bool IsAlmostEqualTo(Geometry other) => Kernel.AlmostEqual(this, other);
+
+        /// <summary>Moves the geometry by a distance along a direction.</summary>
+        public Geometry Translate(Vector direction, double distance) => Map(Affine.Translation(direction.Normalized().Scale(distance)));
+
+        /// <summary>Rotates the geometry about an axis through a point, by an angle in degrees (right-hand rule).</summary>
+        public Geometry Rotate(Point origin, Vector axis, double degrees) => Map(Affine.Rotation(origin, axis, degrees));
+
+        /// <summary>The parts of the geometry: curves of a poly-curve, faces of a poly-surface or solid, else the geometry itself.</summary>
+        public virtual Geometry[] Explode() => new[] { this };
 
         public virtual void Dispose() { }
     }
@@ -65,6 +96,17 @@ namespace Autodesk.DesignScript.Geometry
             MinPoint.Y <= other.MaxPoint.Y + Geometry.Eps && other.MinPoint.Y <= MaxPoint.Y + Geometry.Eps &&
             MinPoint.Z <= other.MaxPoint.Z + Geometry.Eps && other.MinPoint.Z <= MaxPoint.Z + Geometry.Eps;
 
+        /// <summary>The box as a solid (a flat box keeps only its non-degenerate faces).</summary>
+        public Cuboid ToCuboid() => new Cuboid(MinPoint, MaxPoint);
+
         public override string ToString() => $"BoundingBox(Min = {MinPoint}, Max = {MaxPoint})";
+    }
+
+    /// <summary>A corner of a surface's boundary.</summary>
+    public class Vertex
+    {
+        internal Vertex(Point point) { PointGeometry = point; }
+
+        public Point PointGeometry { get; }
     }
 }

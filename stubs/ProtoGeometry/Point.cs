@@ -29,6 +29,10 @@ namespace Autodesk.DesignScript.Geometry
 
         internal override IEnumerable<Point> SamplePoints() { yield return this; }
 
+        internal override Point ClosestTo(Point point) => this;
+
+        internal override Geometry Map(Affine map) => map.Apply(this);
+
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Point(X = {0:0.000}, Y = {1:0.000}, Z = {2:0.000})", X, Y, Z);
     }
 
@@ -67,6 +71,9 @@ namespace Autodesk.DesignScript.Geometry
             double c = Dot(v) / (Length * v.Length);
             return Math.Acos(Math.Max(-1, Math.Min(1, c))) * 180 / Math.PI;
         }
+
+        /// <summary>The vector rotated about an axis by an angle in degrees (right-hand rule).</summary>
+        public Vector Rotate(Vector axis, double degrees) => Affine.Rotation(Point.Origin(), axis, degrees).Apply(this);
 
         public bool IsParallel(Vector v) => Cross(v).Length <= Geometry.Eps * Length * v.Length;
 

@@ -1,4 +1,5 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB): an in-memory project document that holds elements by id.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -10,20 +11,51 @@ namespace Autodesk.Revit.ApplicationServices
 
         /// <summary>Frees released API wrapper objects; in memory there is nothing to free.</summary>
         public void PurgeReleasedAPIObjects() { PurgeCount++; }
+
+        /// <summary>The shortest curve the model accepts, in feet.</summary>
+        public double ShortCurveTolerance => Autodesk.Revit.DB.Tolerances.ShortCurve;
+
+        /// <summary>Points closer than this (feet) are one point.</summary>
+        public double VertexTolerance => Autodesk.Revit.DB.Tolerances.Vertex;
     }
 }
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>
+    /// The project: elements by id. Everything read from an element (parameters, location, geometry, bounding box,
+    /// analytical openings and associations) is computed from the elements' state when it is read, so there is
+    /// nothing to regenerate. Transactions are not enforced.
+    /// </summary>
     public class Document
     {
         private readonly Dictionary<ElementId, Element> elements = new Dictionary<ElementId, Element>();
+        private readonly List<Element> ordered = new List<Element>();
+        private readonly Dictionary<BuiltInCategory, Category> categories = new Dictionary<BuiltInCategory, Category>();
         private Units units = new Units();
         private long nextId = 1000;
+
+        public Document()
+        {
+            Settings = new Settings(this);
+            Create = new Autodesk.Revit.Creation.Document(this);
+            ActiveView = AddElement(new View { Name = "{3D}" });
+        }
 
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = new Autodesk.Revit.ApplicationServices.Application();
 
         public string Title { get; set; } = "Project";
+
+        /// <summary>False for a project; a caller may set it to play a family document.</summary>
+        public bool IsFamilyDocument { get; set; }
+
+        /// <summary>The view the user works in; the document starts with a 3D view that shows every element.</summary>
+        public View ActiveView { get; set; }
+
+        public Settings Settings { get; }
+
+        /// <summary>Creates openings (see Autodesk.Revit.Creation.Document).</summary>
+        public Autodesk.Revit.Creation.Document Create { get; }
 
         public Units GetUnits() => units;
 
@@ -31,61 +63,93 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id, out var element) ? element : null;
 
-        internal IEnumerable<Element> Elements => elements.Values;
+        public Element GetElement(string uniqueId) => uniqueId == null ? null : ordered.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+        /// <summary>The elements in the order of their ids.</summary>
+        internal IEnumerable<Element> Elements => ordered.ToList();
+
+        internal IEnumerable<Level> Levels => Elements.OfType<Level>();
 
         /// <summary>Adds an element created by a caller and gives it its id.</summary>
         public T AddElement<T>(T element) where T : Element
         {
+            if (element == null) throw new ArgumentNullException(nameof(element));
+            if (element.Document != null) throw new InvalidOperationException("The element is already in a document.");
             element.Id = new ElementId(nextId++);
             element.Document = this;
             elements[element.Id] = element;
+            ordered.Add(element);
             return element;
         }
 
-        public ICollection<ElementId> Delete(ElementId id)
+        /// <summary>
+        /// Deletes an element and those that depend on it (a panel's analytical openings, a host's openings and sketch,
+        /// a type's instances), removes them from their analytical associations, and returns all the deleted ids.
+        /// </summary>
+        public ICollection<ElementId> Delete(ElementId id) => Delete(new List<ElementId> { id });
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids)
         {
             var deleted = new List<ElementId>();
-            if (elements.Remove(id)) deleted.Add(id);
+            var pending = new Stack<ElementId>(ids.Reverse());
+            while (pending.Count > 0)
+            {
+                var id = pending.Pop();
+                if (deleted.Contains(id) || !elements.TryGetValue(id, out var element)) continue;
+                deleted.Add(id);
+                foreach (var dependent in element.DependentIds().Reverse()) pending.Push(dependent);
+            }
+            foreach (var id in deleted)
+            {
+                ordered.Remove(elements[id]);
+                elements.Remove(id);
+            }
+            associationManager?.Forget(deleted);
+            if (ActiveView != null && deleted.Contains(ActiveView.Id)) ActiveView = null;
             return deleted;
         }
+
+        /// <summary>Updates the model; here everything is computed when read, so there is nothing to do.</summary>
+        public void Regenerate() { }
+
+        private Structure.AnalyticalToPhysicalAssociationManager associationManager;
+
+        internal Structure.AnalyticalToPhysicalAssociationManager AssociationManager =>
+            associationManager ?? (associationManager = new Structure.AnalyticalToPhysicalAssociationManager(this));
+
+        internal Category GetCategory(BuiltInCategory builtInCategory)
+        {
+            if (builtInCategory == BuiltInCategory.INVALID) return null;
+            if (!categories.TryGetValue(builtInCategory, out var category))
+            {
+                category = new Category(builtInCategory);
+                categories.Add(builtInCategory, category);
+            }
+            return category;
+        }
+
+        /// <summary>The elevation (feet) of a level of this document, or 0 for no level.</summary>
+        internal double ElevationOf(ElementId levelId) => GetElement(levelId) is Level level ? level.Elevation : 0;
+
+        /// <summary>The level whose elevation is closest to a height (the lower one on a tie), or the invalid id when there is none.</summary>
+        internal ElementId LevelClosestTo(double z) =>
+            Levels.OrderBy(l => Math.Abs(l.Elevation - z)).ThenBy(l => l.Elevation).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
     }
 
-    public class ElementId : System.IEquatable<ElementId>
+    /// <summary>The document's settings: its categories.</summary>
+    public class Settings
     {
-        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+        internal Settings(Document document) { Categories = new Categories(document); }
 
-        public long Value { get; }
-
-        public ElementId(long id) { Value = id; }
-
-        public ElementId(int id) { Value = id; }
-
-        public bool Equals(ElementId other) => other is object && Value == other.Value;
-        public override bool Equals(object obj) => Equals(obj as ElementId);
-        public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public override string ToString() => Value.ToString();
+        public Categories Categories { get; }
     }
 
-    public class Element
+    public class Categories
     {
-        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
-        public Document Document { get; internal set; }
-        public string Name { get; set; } = string.Empty;
-        public string UniqueId => "aa-" + Id.Value.ToString("x8");
-        public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
-    }
+        private readonly Document document;
 
-    public class Level : Element
-    {
-        /// <summary>Elevation in feet.</summary>
-        public double Elevation { get; set; }
-        public double ProjectElevation => Elevation;
-    }
+        internal Categories(Document document) { this.document = document; }
 
-    public class Grid : Element
-    {
-        public Curve Curve { get; set; }
+        public Category this[BuiltInCategory builtInCategory] => document.GetCategory(builtInCategory);
     }
 }

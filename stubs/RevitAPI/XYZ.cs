@@ -1,5 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB): points, vectors and bounding boxes in internal feet.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace Autodesk.Revit.DB
@@ -32,6 +33,26 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ p) => Subtract(p).GetLength();
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
+        public XYZ Divide(double f) => Multiply(1 / f);
+        public bool IsZeroLength() => GetLength() < 1e-12;
+        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
+
+        /// <summary>The angle to another vector, between 0 and pi.</summary>
+        public double AngleTo(XYZ right)
+        {
+            double cos = Normalize().DotProduct(right.Normalize());
+            return Math.Acos(Math.Max(-1, Math.Min(1, cos)));
+        }
+
+        /// <summary>The angle from this vector to another, both projected on the plane of the normal, counterclockwise around the normal, between 0 and 2 pi.</summary>
+        public double AngleOnPlaneTo(XYZ right, XYZ normal)
+        {
+            var n = normal.Normalize();
+            var a = this - n * DotProduct(n);
+            var b = right - n * right.DotProduct(n);
+            double angle = Math.Atan2(a.CrossProduct(b).DotProduct(n), a.DotProduct(b));
+            return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
@@ -57,5 +78,23 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
+        public bool Enabled { get; set; } = true;
+
+        /// <summary>Maps the box's coordinates to model coordinates; the document's boxes are in model coordinates.</summary>
+        public Transform Transform { get; set; } = Transform.Identity;
+
+        internal static BoundingBoxXYZ Of(IEnumerable<XYZ> points)
+        {
+            double minX = double.MaxValue, minY = double.MaxValue, minZ = double.MaxValue;
+            double maxX = double.MinValue, maxY = double.MinValue, maxZ = double.MinValue;
+            bool any = false;
+            foreach (var p in points)
+            {
+                any = true;
+                minX = Math.Min(minX, p.X); minY = Math.Min(minY, p.Y); minZ = Math.Min(minZ, p.Z);
+                maxX = Math.Max(maxX, p.X); maxY = Math.Max(maxY, p.Y); maxZ = Math.Max(maxZ, p.Z);
+            }
+            return any ? new BoundingBoxXYZ { Min = new XYZ(minX, minY, minZ), Max = new XYZ(maxX, maxY, maxZ) } : null;
+        }
     }
 }

@@ -66,6 +66,74 @@ namespace Revit.Elements
         public override string ToString() => $"Grid(Name = {Name})";
     }
 
+    /// <summary>A beam or a column (Dynamo wraps both as structural framing).</summary>
+    public class StructuralFraming : Element
+    {
+        internal StructuralFraming(DB.FamilyInstance instance) { InternalFamilyInstance = instance; InternalElementId = instance.Id; InternalUniqueId = instance.UniqueId; }
+
+        internal DB.FamilyInstance InternalFamilyInstance { get; }
+
+        public override DB.Element InternalElement => InternalFamilyInstance;
+
+        public override string ToString() => $"StructuralFraming(Name = {Name})";
+    }
+
+    public class Wall : Element
+    {
+        internal Wall(DB.Wall wall) { InternalWall = wall; InternalElementId = wall.Id; InternalUniqueId = wall.UniqueId; }
+
+        internal DB.Wall InternalWall { get; }
+
+        public override DB.Element InternalElement => InternalWall;
+
+        public override string ToString() => $"Wall(Name = {Name})";
+    }
+
+    public class Floor : Element
+    {
+        internal Floor(DB.Floor floor) { InternalFloor = floor; InternalElementId = floor.Id; InternalUniqueId = floor.UniqueId; }
+
+        internal DB.Floor InternalFloor { get; }
+
+        public override DB.Element InternalElement => InternalFloor;
+
+        public override string ToString() => $"Floor(Name = {Name})";
+    }
+
+    /// <summary>A family type, such as a beam or column section.</summary>
+    public class FamilyType : Element
+    {
+        internal FamilyType(DB.FamilySymbol symbol) { InternalFamilySymbol = symbol; InternalElementId = symbol.Id; InternalUniqueId = symbol.UniqueId; }
+
+        internal DB.FamilySymbol InternalFamilySymbol { get; }
+
+        public override DB.Element InternalElement => InternalFamilySymbol;
+
+        public override string ToString() => $"FamilyType(Name = {Name})";
+    }
+
+    public class WallType : Element
+    {
+        internal WallType(DB.WallType wallType) { InternalWallType = wallType; InternalElementId = wallType.Id; InternalUniqueId = wallType.UniqueId; }
+
+        internal DB.WallType InternalWallType { get; }
+
+        public override DB.Element InternalElement => InternalWallType;
+
+        public override string ToString() => $"WallType(Name = {Name})";
+    }
+
+    public class FloorType : Element
+    {
+        internal FloorType(DB.FloorType floorType) { InternalFloorType = floorType; InternalElementId = floorType.Id; InternalUniqueId = floorType.UniqueId; }
+
+        internal DB.FloorType InternalFloorType { get; }
+
+        public override DB.Element InternalElement => InternalFloorType;
+
+        public override string ToString() => $"FloorType(Name = {Name})";
+    }
+
     public static class ElementWrapper
     {
         /// <summary>Wraps a Revit element in the matching Dynamo wrapper.</summary>
@@ -76,6 +144,12 @@ namespace Revit.Elements
                 case null: return null;
                 case DB.Level level: return new Level(level);
                 case DB.Grid grid: return new Grid(grid);
+                case DB.FamilyInstance instance: return new StructuralFraming(instance);
+                case DB.Wall wall: return new Wall(wall);
+                case DB.Floor floor: return new Floor(floor);
+                case DB.FamilySymbol symbol: return new FamilyType(symbol);
+                case DB.WallType wallType: return new WallType(wallType);
+                case DB.FloorType floorType: return new FloorType(floorType);
                 default: return new UnknownElement(element);
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for Dynamo for Revit's RevitNodes library (Revit.GeometryConversion): conversions between
 // Revit geometry in internal feet and Dynamo geometry in the document's display length unit.
+using System.Linq;
 using Autodesk.Revit.DB;
 using RevitServices.Persistence;
 using DS = Autodesk.DesignScript.Geometry;
@@ -47,7 +48,59 @@ namespace Revit.GeometryConversion
         public static DS.Vector ToVector(this XYZ xyz, bool convertUnits = false) =>
             DS.Vector.ByCoordinates(UnitConverter.ToDynamo(xyz.X, convertUnits), UnitConverter.ToDynamo(xyz.Y, convertUnits), UnitConverter.ToDynamo(xyz.Z, convertUnits));
 
+        /// <summary>A Dynamo plane as a Revit plane.</summary>
+        public static Plane ToPlane(this DS.Plane plane, bool convertUnits = true) =>
+            Plane.CreateByNormalAndOrigin(plane.Normal.ToRevitType(false), plane.Origin.ToRevitType(convertUnits));
+
         public static DS.BoundingBox ToProtoType(this BoundingBoxXYZ boundingBox, bool convertUnits = true) =>
             DS.BoundingBox.ByCorners(boundingBox.Min.ToPoint(convertUnits), boundingBox.Max.ToPoint(convertUnits));
+    }
+}
+
+namespace Revit.GeometryConversion
+{
+    public static class RevitToProtoCurve
+    {
+        /// <summary>A Revit line or arc as a Dynamo curve.</summary>
+        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion = true)
+        {
+            switch (curve)
+            {
+                case Line line:
+                    return DS.Line.ByStartPointEndPoint(line.GetEndPoint(0).ToPoint(performHostUnitConversion), line.GetEndPoint(1).ToPoint(performHostUnitConversion));
+                case Arc arc:
+                    return DS.Arc.ByThreePoints(arc.GetEndPoint(0).ToPoint(performHostUnitConversion), arc.Evaluate(0.5, true).ToPoint(performHostUnitConversion), arc.GetEndPoint(1).ToPoint(performHostUnitConversion));
+                default:
+                    throw new System.NotSupportedException("Only lines and arcs are converted.");
+            }
+        }
+    }
+
+    public static class ProtoToRevitCurve
+    {
+        /// <summary>A Dynamo line or arc as a Revit curve.</summary>
+        public static Curve ToRevitType(this DS.Curve curve, bool performHostUnitConversion = true)
+        {
+            switch (curve)
+            {
+                case DS.Line line:
+                    return Line.CreateBound(line.StartPoint.ToRevitType(performHostUnitConversion), line.EndPoint.ToRevitType(performHostUnitConversion));
+                case DS.Arc arc:
+                    return Arc.Create(arc.StartPoint.ToRevitType(performHostUnitConversion), arc.EndPoint.ToRevitType(performHostUnitConversion), arc.PointAtParameter(0.5).ToRevitType(performHostUnitConversion));
+                default:
+                    throw new System.NotSupportedException("Only lines and arcs are converted.");
+            }
+        }
+    }
+}
+
+namespace Revit.GeometryConversion
+{
+    public static class RevitToProtoSolid
+    {
+        /// <summary>A Revit solid as a Dynamo solid with the same planar faces.</summary>
+        public static DS.Solid ToProtoType(this Solid solid, bool performHostUnitConversion = true) =>
+            DS.Solid.ByPolygonFaces(solid.Faces.OfType<PlanarFace>().Select(face =>
+                face.Polygons.Select(loop => loop.Select(p => p.ToPoint(performHostUnitConversion)))));
     }
 }

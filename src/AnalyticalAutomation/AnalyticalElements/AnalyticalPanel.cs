@@ -398,7 +398,7 @@ namespace AnalyticalAutomation.AnalyticalElements
 
         public override void CalculateAdjustmentData()
         {
-
+            CalculateAdjustmentDataFromAssociatedElement();
         }
 
         private void cleanGeometricalParameters()
@@ -458,7 +458,7 @@ namespace AnalyticalAutomation.AnalyticalElements
                     break;
             }
 
-            if (!Autodesk.Revit.DB.MathComparisonUtils.IsAlmostEqual(width, 0))
+            if (!MathComparisonUtils.IsAlmostEqual(width, 0))
             {
                 InternalAnalyticalPanel.Thickness = width;
             }

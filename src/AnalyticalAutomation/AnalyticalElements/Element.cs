@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Structure;
 
 using Revit.Elements;
 
-using RevitShared = DynamoRevitExtensionsBTsut.Application;
 
 namespace AnalyticalAutomation.AnalyticalElements
 {
@@ -33,6 +32,33 @@ namespace AnalyticalAutomation.AnalyticalElements
     /// Calculates the adjustment data.
     /// </summary>
     public abstract void CalculateAdjustmentData();
+
+    /// <summary>
+    /// Calculates the adjustment data from the associated physical element: its surrounding tolerance and the elements joined to it.
+    /// </summary>
+    protected void CalculateAdjustmentDataFromAssociatedElement()
+    {
+      Revit.Elements.Element element = Extensions.GetAssociatedElementIfExists(this);
+      if (element == default)
+      {
+        return;
+      }
+
+      SurroundingTolerance = Utilities.AdjustmentUtilities.GetSurroundingTolerance(element.InternalElement, Utilities.AdjustmentUtilities.ComputeThickness(element.InternalElement).Item1);
+      var bbMap = Utilities.AdjustmentUtilities.GetElementsBoundingBoxMap(new List<BuiltInCategory>
+      {
+        BuiltInCategory.OST_StructuralFraming,
+        BuiltInCategory.OST_StructuralColumns,
+        BuiltInCategory.OST_Walls,
+        BuiltInCategory.OST_Floors
+      }, default);
+      var joinedElementIds = Utilities.AdjustmentUtilities.FindJoinedElements(element.InternalElement, bbMap, new Utilities.InflateOptions(Utilities.InflateType.AllSides) );
+
+      foreach (var elementId in joinedElementIds)
+      {
+        NearbyPhysicalElements.Add(elementId);
+      }
+    }
 
     /// <summary>
     ///   Tolerance value for surrounding elements.
@@ -206,11 +232,11 @@ namespace AnalyticalAutomation.AnalyticalElements
         catch (Exception e)
         {
           isError = true;
-          _ = RevitShared.WriteError(e.Message);
+          RevitShared.WriteError(e.Message);
         }
         if ((analyticalElement == null || analyticalElement.Count == 0) && !isError)
         {
-          _ = RevitShared.WriteError("Element not supported.");
+          RevitShared.WriteError("Element not supported.");
         }
 
         if (analyticalElement != null && analyticalElement.Count > 0)

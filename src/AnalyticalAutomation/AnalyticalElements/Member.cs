@@ -10,11 +10,8 @@ using DynamoRevitExtensionsBTsut.DynHelpers;
 
 using Revit.Elements;
 using Revit.GeometryConversion;
-using Revit.Elements.InternalUtilities;
-using Revit.GeometryReferences;
 
 
-using RevitShared = DynamoRevitExtensionsBTsut.Application;
 
 namespace AnalyticalAutomation.AnalyticalElements
 {
@@ -114,7 +111,7 @@ namespace AnalyticalAutomation.AnalyticalElements
     {
       if (!structuralRole.HasValue)
       {
-        structuralRole = AnalyticalStructuralRole.NotDefined;
+        structuralRole = AnalyticalStructuralRole.StructuralRoleUnset;
       }
 
       RevitServices.Transactions.TransactionManager.Instance.EnsureInTransaction(RevitShared.Document);
@@ -144,7 +141,7 @@ namespace AnalyticalAutomation.AnalyticalElements
 
       if (!AnalyticalAutomation.Geometry.Curve.IsValidForAnalyticalMemberWithStatus(curve, out var curveValidForAnalyticalMemberStatus))
       {
-        _ = RevitShared.WriteError(curveValidForAnalyticalMemberStatus.Message);
+        RevitShared.WriteError(curveValidForAnalyticalMemberStatus.Message);
         return default;
       }
 
@@ -256,26 +253,7 @@ namespace AnalyticalAutomation.AnalyticalElements
 
     public override void CalculateAdjustmentData()
     {
-      Revit.Elements.Element element = Extensions.GetAssociatedElementIfExists(this);
-      if (element == default)
-      {
-        return;
-      }
-
-      SurroundingTolerance = Utilities.AdjustmentUtilities.GetSurroundingTolerance(element.InternalElement, Utilities.AdjustmentUtilities.ComputeThickness(element.InternalElement).Item1);
-      var bbMap = Utilities.AdjustmentUtilities.GetElementsBoundingBoxMap(new List<BuiltInCategory>
-      {
-        BuiltInCategory.OST_StructuralFraming,
-        BuiltInCategory.OST_StructuralColumns,
-        BuiltInCategory.OST_Walls,
-        BuiltInCategory.OST_Floors
-      }, default);
-      var joinedElementIds = Utilities.AdjustmentUtilities.FindJoinedElements(element.InternalElement, bbMap, new Utilities.InflateOptions(Utilities.InflateType.AllSides) );
-
-      foreach (var elementId in joinedElementIds)
-      {
-        NearbyPhysicalElements.Add(elementId);
-      }
+      CalculateAdjustmentDataFromAssociatedElement();
     }
 
     /// <summary>
@@ -321,7 +299,7 @@ namespace AnalyticalAutomation.AnalyticalElements
     /// </summary>
     private void cleanNonGeometricalParameters()
     {
-      InternalAnalyticalMember.StructuralRole = AnalyticalStructuralRole.NotDefined;
+      InternalAnalyticalMember.StructuralRole = AnalyticalStructuralRole.StructuralRoleUnset;
       InternalAnalyticalMember.SectionTypeId = new ElementId(ElementId.InvalidElementId.Value);
       InternalAnalyticalMember.MaterialId = new ElementId(ElementId.InvalidElementId.Value);
     }
@@ -336,7 +314,7 @@ namespace AnalyticalAutomation.AnalyticalElements
       {
         BuiltInCategory.OST_StructuralFraming => AnalyticalStructuralRole.StructuralRoleBeam,
         BuiltInCategory.OST_StructuralColumns => AnalyticalStructuralRole.StructuralRoleColumn,
-        _ => AnalyticalStructuralRole.NotDefined,
+        _ => AnalyticalStructuralRole.StructuralRoleUnset,
       };
       InternalAnalyticalMember.StructuralRole = structuralRole;
     }

@@ -6,7 +6,6 @@ using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
 
 using Revit.Elements;
 
-using RevitShared = DynamoRevitExtensionsBTsut.Application;
 
 namespace AnalyticalAutomation.AnalyticalElements
 {

@@ -1,7 +1,6 @@
 using Autodesk.DesignScript.Geometry;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using AnalyticalAutomation.Dynamo;
 using DynSurface = Autodesk.DesignScript.Geometry.Surface;
 using DynCurve = Autodesk.DesignScript.Geometry.Curve;
 using System;
@@ -17,6 +16,8 @@ using AnalyticalAutomation.RevitElements;
 
 namespace AnalyticalAutomation.Utilities
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
+
     internal static class TrimExtendDataUtils
     {
         internal static List<TrimExtendData> GetTrimExtendData(List<IntersectionNode> intersectionNodes, Dictionary<long, int> structuralElementsIndex, List<Geometry> geometryList)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.IFC;
 using AnalyticalAutomation.MvvmModels;
 using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
 namespace AnalyticalAutomation.Utilities

@@ -6,8 +6,6 @@ using DynamoServices;
 using Revit.Elements;
 using Revit.GeometryConversion;
 using RevitServices.Persistence;
-using RevitShared.Logger;
-using RevitShared.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +24,8 @@ using Wall = Autodesk.Revit.DB.Wall;
 
 namespace AnalyticalAutomation.Utilities
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
+
     internal static class AdjustmentUtilities
     {
         internal const int MaxAngleRoofAndHorizontal = 35;
@@ -737,6 +737,89 @@ namespace AnalyticalAutomation.Utilities
             }
 
             return elementsBoundingBoxMap;
+        }
+
+        /// <summary>
+        /// Trims or extends the end of a line, or the edge of a surface, that is nearest to the plane onto the plane, when it is
+        /// within the tolerance of it (double.MaxValue: always). The geometry is returned unchanged when it cannot be done.
+        /// </summary>
+        internal static T TrimExtendGeometryOnReferencePlane<T>(Plane plane, T geometry, double tolerance) where T : Geometry
+        {
+            if (plane == null || geometry == null)
+            {
+                return geometry;
+            }
+
+            double Distance(Point point) => Vector.ByTwoPoints(plane.Origin, point).Dot(plane.Normal);
+
+            // The point where the line through two points crosses the plane; null when it runs along the plane.
+            Point OntoPlane(Point from, Point to)
+            {
+                var direction = Vector.ByTwoPoints(from, to);
+                double along = direction.Dot(plane.Normal);
+                return along.IsAlmostZero() ? null : to.Add(direction.Scale(-Distance(to) / along));
+            }
+
+            if (geometry is Line line)
+            {
+                bool start = Math.Abs(Distance(line.StartPoint)) < Math.Abs(Distance(line.EndPoint));
+                Point end = start ? line.StartPoint : line.EndPoint;
+                Point other = start ? line.EndPoint : line.StartPoint;
+                Point moved = OntoPlane(other, end);
+                if (moved == null || Math.Abs(Distance(end)).IsGreaterThan(tolerance) || moved.IsAlmostEqualTo(other))
+                {
+                    return geometry;
+                }
+
+                return (T)(Geometry)(start ? Line.ByStartPointEndPoint(moved, other) : Line.ByStartPointEndPoint(other, moved));
+            }
+
+            if (geometry is Surface surface && !(surface is PolySurface))
+            {
+                var outline = surface.SuppsDynCore(true);
+                var vertices = outline.GetOuterPolyCurves()[0].Curves().Select(c => c.StartPoint).ToList();
+                int count = vertices.Count;
+                int edge = Enumerable.Range(0, count)
+                    .OrderBy(i => Math.Max(Math.Abs(Distance(vertices[i])), Math.Abs(Distance(vertices[(i + 1) % count]))))
+                    .First();
+                int next = (edge + 1) % count;
+                if (Math.Max(Math.Abs(Distance(vertices[edge])), Math.Abs(Distance(vertices[next]))).IsGreaterThan(tolerance))
+                {
+                    return geometry;
+                }
+
+                // The edge's ends slide along their neighbouring edges onto the plane.
+                Point first = OntoPlane(vertices[(edge + count - 1) % count], vertices[edge]);
+                Point second = OntoPlane(vertices[(next + 1) % count], vertices[next]);
+                if (first == null || second == null)
+                {
+                    return geometry;
+                }
+
+                vertices[edge] = first;
+                vertices[next] = second;
+                var loops = new List<PolyCurve> { PolyCurve.ByJoinedCurves(vertices.Select((p, i) => (Curve)Line.ByStartPointEndPoint(p, vertices[(i + 1) % count]))) };
+                loops.AddRange(outline.GetInnerPolyCurves().First());
+                return (T)(Geometry)Surface.ByPatch(loops[0]).TrimWithEdgeLoops(loops);
+            }
+
+            return geometry;
+        }
+
+        /// <summary>
+        /// Moves the geometry across the reference line's direction so that its axis lies on the reference line;
+        /// null when the geometry is not a line parallel to the reference.
+        /// </summary>
+        internal static Geometry AlignGeometryWithReference(this Geometry reference, Geometry geometry)
+        {
+            if (!(reference is Line referenceLine) || !(geometry is Line line) || !line.Direction.IsAlmostParallel(referenceLine.Direction))
+            {
+                return null;
+            }
+
+            var offset = Vector.ByTwoPoints(line.StartPoint, referenceLine.StartPoint);
+            var across = offset.Subtract(referenceLine.Direction.Normalized().Scale(offset.Dot(referenceLine.Direction.Normalized())));
+            return across.Length.IsAlmostZero() ? geometry : geometry.Translate(across, across.Length);
         }
     }
 }

@@ -10,10 +10,11 @@ using Plane = Autodesk.DesignScript.Geometry.Plane;
 using Curve = Autodesk.DesignScript.Geometry.Curve;
 using Line = Autodesk.DesignScript.Geometry.Line;
 using Arc = Autodesk.DesignScript.Geometry.Arc;
-using Autodesk.Revit.DB.Analysis;
 
 namespace AnalyticalAutomation.Utilities
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
+
     internal class TrimExtendData : IDisposable
     {
         public TrimExtendData(ElementId id, Geometry geometry, int end, bool isReadOnly = false, bool hasAssociation = false)
