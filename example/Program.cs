@@ -19,7 +19,7 @@ using DS = Autodesk.DesignScript.Geometry;
 
 namespace Example
 {
-    public static class Program
+    public static partial class Program
     {
         public static void Main()
         {
