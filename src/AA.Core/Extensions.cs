@@ -138,13 +138,13 @@ namespace AnalyticalAutomation
 
                 if (matchingWallType != null && matchingFloorType != null)
                 {
-                    if (associatedElement is Revit.Elements.WallType)
+                    if (associatedElement is Revit.Elements.Wall)
                     {
                         matchingType = matchingWallType;
                         return AnalyticalPanelMatchingTypeEnum.Wall;
                     }
 
-                    if (associatedElement is Revit.Elements.FloorType)
+                    if (associatedElement is Revit.Elements.Floor)
                     {
                         matchingType = matchingFloorType;
                         return AnalyticalPanelMatchingTypeEnum.Floor;

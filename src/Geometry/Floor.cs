@@ -2,8 +2,6 @@ using AnalyticalAutomation.Properties;
 
 using DynamoCoreExtensionsBTsut;
 using DynamoCoreExtensionsBTsut.SuppsDynCore;
-using RevitExtensionsBTsut.RevitSuppsRvtCore;
-using DynamoRevitExtensionsBTsut.Extensions;
 
 using RevitServices.Persistence;
 using RevitServices.Transactions;
@@ -20,8 +18,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Analysis;
 using Dynamo.Graph.Nodes;
 
 using Plane = Autodesk.DesignScript.Geometry.Plane;
@@ -105,7 +101,7 @@ namespace AnalyticalAutomation.Geometry
 				}
 
 				var curveLoop = new CurveLoop();
-				polyCurveAfterTransformation.Curves().ForEach(
+				polyCurveAfterTransformation.Curves().ToList().ForEach(
 					curveDyn =>
 					{
 						curveLoop.Append(ProtoToRevitCurve.ToRevitType(curveDyn));

@@ -175,6 +175,14 @@ namespace Autodesk.DesignScript.Geometry
 
         internal EllipseArc(Conic conic) { Conic = conic; }
 
+        /// <summary>The arc of the ellipse centred on the plane's origin with its radii along the plane's X and Y axes, angles in degrees.</summary>
+        public static EllipseArc ByPlaneRadiiAngles(Plane plane, double xRadius, double yRadius, double startAngle, double sweepAngle)
+        {
+            if (xRadius <= Eps || yRadius <= Eps || sweepAngle <= 0) throw new ArgumentException("The radii and the sweep must be positive.");
+            return new EllipseArc(new Conic(plane.Origin, plane.XAxis.Normalized().Scale(xRadius), plane.YAxis.Normalized().Scale(yRadius),
+                startAngle * Math.PI / 180, sweepAngle * Math.PI / 180));
+        }
+
         public override Point StartPoint => Conic.AtParam(0);
         public override Point EndPoint => Conic.AtParam(1);
         public override double Length => Conic.Length;

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): curves (lines, circular arcs) and their intersections.
+// Stand-in for the Revit API (Autodesk.Revit.DB): curves (lines, circular arcs, ellipse arcs) and their intersections.
 using System;
 using System.Collections.Generic;
 
@@ -310,5 +310,79 @@ namespace Autodesk.Revit.DB
             }
             return new CurveIntersectResult(overlaps.Count > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint, overlaps);
         }
+    }
+
+    /// <summary>An ellipse arc: the points center + RadiusX cos a XDirection + RadiusY sin a YDirection for a from the start to the end parameter.</summary>
+    public class Ellipse : Curve
+    {
+        private readonly double startParameter;
+        private readonly double endParameter;
+
+        private Ellipse(XYZ center, double radiusX, double radiusY, XYZ xDirection, XYZ yDirection, double startParameter, double endParameter)
+        {
+            Center = center;
+            RadiusX = radiusX;
+            RadiusY = radiusY;
+            XDirection = xDirection;
+            YDirection = yDirection;
+            this.startParameter = startParameter;
+            this.endParameter = endParameter;
+        }
+
+        /// <summary>The ellipse arc, or a circular arc when the radii are equal.</summary>
+        public static Curve CreateCurve(XYZ center, double xRadius, double yRadius, XYZ xAxis, XYZ yAxis, double startParameter, double endParameter)
+        {
+            if (Math.Abs(xRadius - yRadius) < 1e-9) return Arc.Create(center, xRadius, startParameter, endParameter, xAxis, yAxis);
+            if (xRadius <= 1e-9 || yRadius <= 1e-9) throw new ArgumentException("The radii must be positive.");
+            if (endParameter <= startParameter || endParameter - startParameter > 2 * Math.PI + 1e-12) throw new ArgumentException("The parameters must span at most a full turn.");
+            var x = xAxis.Normalize();
+            var y = (yAxis - x * yAxis.DotProduct(x)).Normalize();
+            if (x.IsZeroLength() || y.IsZeroLength()) throw new ArgumentException("The axes must be two independent vectors.");
+            return new Ellipse(center, xRadius, yRadius, x, y, startParameter, endParameter);
+        }
+
+        public XYZ Center { get; }
+        public double RadiusX { get; }
+        public double RadiusY { get; }
+        public XYZ XDirection { get; }
+        public XYZ YDirection { get; }
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
+
+        /// <summary>The start and end angles in radians.</summary>
+        public double GetEndParameter(int index) => index == 0 ? startParameter : endParameter;
+
+        private XYZ PointAt(double angle) => Center + XDirection * (RadiusX * Math.Cos(angle)) + YDirection * (RadiusY * Math.Sin(angle));
+
+        public override XYZ GetEndPoint(int index) => PointAt(index == 0 ? startParameter : endParameter);
+
+        /// <summary>The length of a fine polyline along the arc.</summary>
+        public override double Length
+        {
+            get
+            {
+                double length = 0;
+                for (int i = 0; i < 720; i++) length += Evaluate(i / 720.0, true).DistanceTo(Evaluate((i + 1) / 720.0, true));
+                return length;
+            }
+        }
+
+        public override XYZ Evaluate(double parameter, bool normalized) =>
+            PointAt(normalized ? startParameter + parameter * (endParameter - startParameter) : parameter);
+
+        public override Curve CreateReversed() => new Ellipse(Center, RadiusX, RadiusY, XDirection, -YDirection, -endParameter, -startParameter);
+
+        public override Curve CreateTransformed(Transform transform) =>
+            new Ellipse(transform.OfPoint(Center), RadiusX, RadiusY, transform.OfVector(XDirection), transform.OfVector(YDirection), startParameter, endParameter);
+
+        public override IList<XYZ> Tessellate()
+        {
+            int count = Math.Max(2, (int)Math.Ceiling((endParameter - startParameter) / Tolerances.ArcStep));
+            var points = new List<XYZ>();
+            for (int i = 0; i <= count; i++) points.Add(Evaluate((double)i / count, true));
+            return points;
+        }
+
+        public override CurveIntersectResult Intersect(Curve curve, CurveIntersectResultOption option) =>
+            throw new NotSupportedException("Only lines and arcs intersect in this stand-in.");
     }
 }

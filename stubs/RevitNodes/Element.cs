@@ -2,7 +2,9 @@
 using System;
 using System.Globalization;
 using Revit.GeometryConversion;
+using RevitServices.Persistence;
 using DB = Autodesk.Revit.DB;
+using DS = Autodesk.DesignScript.Geometry;
 
 namespace Revit.Elements
 {
@@ -52,6 +54,9 @@ namespace Revit.Elements
         /// <summary>The elevation in Dynamo's length unit.</summary>
         public double Elevation => UnitConverter.ToDynamo(InternalLevel.Elevation, true);
 
+        /// <summary>The elevation above the project base point in Dynamo's length unit.</summary>
+        public double ProjectElevation => UnitConverter.ToDynamo(InternalLevel.ProjectElevation, true);
+
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Level(Name = {0}, Elevation = {1})", Name, Elevation);
     }
 
@@ -74,6 +79,34 @@ namespace Revit.Elements
         internal DB.FamilyInstance InternalFamilyInstance { get; }
 
         public override DB.Element InternalElement => InternalFamilyInstance;
+
+        /// <summary>A beam of the type along the curve, with the level as its reference level, in the current document.</summary>
+        public static StructuralFraming BeamByCurve(DS.Curve curve, Level level, FamilyType structuralFramingType)
+        {
+            CheckArguments(curve, level, structuralFramingType);
+            var beam = new DB.FamilyInstance(structuralFramingType.InternalFamilySymbol, curve.ToRevitType(), level.InternalLevel);
+            return new StructuralFraming(CurrentDocument.AddElement(beam));
+        }
+
+        /// <summary>A column of the type along the line, from the level to the document's level closest to the line's top.</summary>
+        public static StructuralFraming ColumnByCurve(DS.Curve curve, Level level, FamilyType structuralColumnType)
+        {
+            CheckArguments(curve, level, structuralColumnType);
+            var line = curve.ToRevitType();
+            double top = Math.Max(line.GetEndPoint(0).Z, line.GetEndPoint(1).Z);
+            var topLevel = (DB.Level)CurrentDocument.GetElement(CurrentDocument.LevelClosestTo(top));
+            var column = new DB.FamilyInstance(structuralColumnType.InternalFamilySymbol, line, level.InternalLevel, topLevel);
+            return new StructuralFraming(CurrentDocument.AddElement(column));
+        }
+
+        private static DB.Document CurrentDocument => DocumentManager.Instance.CurrentDBDocument;
+
+        private static void CheckArguments(DS.Curve curve, Level level, FamilyType type)
+        {
+            if (curve == null) throw new ArgumentNullException(nameof(curve));
+            if (level == null) throw new ArgumentNullException(nameof(level));
+            if (type == null) throw new ArgumentNullException(nameof(type));
+        }
 
         public override string ToString() => $"StructuralFraming(Name = {Name})";
     }
@@ -132,6 +165,16 @@ namespace Revit.Elements
         public override DB.Element InternalElement => InternalFloorType;
 
         public override string ToString() => $"FloorType(Name = {Name})";
+    }
+
+    public static class ElementSelector
+    {
+        /// <summary>The current document's element of the id, wrapped; an exception when there is none.</summary>
+        public static Element ByElementId(long elementId, bool isRevitOwned = true)
+        {
+            var element = DocumentManager.Instance.CurrentDBDocument.GetElement(new DB.ElementId(elementId));
+            return element?.ToDSType(isRevitOwned) ?? throw new ArgumentException($"Could not find element {elementId}.");
+        }
     }
 
     public static class ElementWrapper

@@ -61,7 +61,7 @@ namespace Revit.GeometryConversion
 {
     public static class RevitToProtoCurve
     {
-        /// <summary>A Revit line or arc as a Dynamo curve.</summary>
+        /// <summary>A Revit line, arc or ellipse arc as a Dynamo curve.</summary>
         public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion = true)
         {
             switch (curve)
@@ -70,8 +70,13 @@ namespace Revit.GeometryConversion
                     return DS.Line.ByStartPointEndPoint(line.GetEndPoint(0).ToPoint(performHostUnitConversion), line.GetEndPoint(1).ToPoint(performHostUnitConversion));
                 case Arc arc:
                     return DS.Arc.ByThreePoints(arc.GetEndPoint(0).ToPoint(performHostUnitConversion), arc.Evaluate(0.5, true).ToPoint(performHostUnitConversion), arc.GetEndPoint(1).ToPoint(performHostUnitConversion));
+                case Ellipse ellipse:
+                    var plane = DS.Plane.ByOriginXAxisYAxis(ellipse.Center.ToPoint(performHostUnitConversion), ellipse.XDirection.ToVector(), ellipse.YDirection.ToVector());
+                    double start = ellipse.GetEndParameter(0), sweep = ellipse.GetEndParameter(1) - start;
+                    return DS.EllipseArc.ByPlaneRadiiAngles(plane, UnitConverter.ToDynamo(ellipse.RadiusX, performHostUnitConversion),
+                        UnitConverter.ToDynamo(ellipse.RadiusY, performHostUnitConversion), start * 180 / System.Math.PI, sweep * 180 / System.Math.PI);
                 default:
-                    throw new System.NotSupportedException("Only lines and arcs are converted.");
+                    throw new System.NotSupportedException("Only lines, arcs and ellipse arcs are converted.");
             }
         }
     }

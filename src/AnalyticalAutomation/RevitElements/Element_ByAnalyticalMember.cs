@@ -3,7 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Revit.Elements;
 using Dynamo.Graph.Nodes;
-using DynamoRevitExtensionsBTsut.DynGeometry;
 using DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt;
 using AnalyticalAutomation.AnalyticalElements;
 using AnalyticalAutomation.Properties;
@@ -249,11 +248,11 @@ namespace AnalyticalAutomation.RevitElements
 
         private static void UpdateLevelsInheritedFromColumn(Autodesk.Revit.DB.Structure.AnalyticalMember analyticalMemberRvt, Revit.Elements.StructuralFraming associatedColumnDyn)
         {
-            var topLevelId = analyticalMemberRvt.GetParameterById(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM).AsElementId();
-            associatedColumnDyn.SetElemDynParameterById(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, topLevelId);
+            var topLevelId = analyticalMemberRvt.GetHighestAssociatedLevel();
+            associatedColumnDyn.SetElemDynParameterById(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, topLevelId);
 
-            var baseLevelId = analyticalMemberRvt.GetParameterById(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM).AsElementId();
-            associatedColumnDyn.SetElemDynParameterById(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, baseLevelId);
+            var baseLevelId = analyticalMemberRvt.GetLowestAssociatedLevel();
+            associatedColumnDyn.SetElemDynParameterById(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, baseLevelId);
         }
 
         private static void SetStructuralFramingJoin(Revit.Elements.Element structuralFramingDyn, bool isJoinAllowed)

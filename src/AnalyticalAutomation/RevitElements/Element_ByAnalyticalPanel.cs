@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Revit.Elements;
 using Dynamo.Graph.Nodes;
-using DynamoRevitExtensionsBTsut.DynGeometry;
 using AnalyticalAutomation.AnalyticalElements;
 
 namespace AnalyticalAutomation.RevitElements
