@@ -22,7 +22,7 @@ namespace AnalyticalAutomation.Tests
             DS.Point.ByCoordinates(x0, y0, z), DS.Point.ByCoordinates(x1, y0, z), DS.Point.ByCoordinates(x1, y1, z), DS.Point.ByCoordinates(x0, y1, z),
         });
 
-        private static List<AnalyticalElements.AnalyticalElement> CreateAll(Model model, out List<Revit.Elements.Element> physical)
+        internal static List<AnalyticalElements.AnalyticalElement> CreateAll(Model model, out List<Revit.Elements.Element> physical)
         {
             physical = model.Columns.Values.Concat<Autodesk.Revit.DB.Element>(model.Beams.Values)
                 .Concat(new Autodesk.Revit.DB.Element[] { model.Wall, model.Floor }).Select(e => e.ToDSType(true)).ToList();
