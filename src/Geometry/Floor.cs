@@ -101,7 +101,7 @@ namespace AnalyticalAutomation.Geometry
 				}
 
 				var curveLoop = new CurveLoop();
-				polyCurveAfterTransformation.Curves().ToList().ForEach(
+				polyCurveAfterTransformation.Curves().ForEach(
 					curveDyn =>
 					{
 						curveLoop.Append(ProtoToRevitCurve.ToRevitType(curveDyn));

@@ -53,7 +53,7 @@ namespace Autodesk.DesignScript.Geometry
             return new PolyCurve(chain);
         }
 
-        public Curve[] Curves() => curves.ToArray();
+        public List<Curve> Curves() => curves.ToList();
 
         /// <summary>The planar surface bounded by this closed poly-curve.</summary>
         public Surface Patch() => Surface.ByPatch(this);
