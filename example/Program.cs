@@ -31,6 +31,7 @@ namespace Example
             Clustering();
             ProjectUnits();
             var analyticalElements = AnalyticalElements(model);
+            Evaluation(model, analyticalElements);
         }
 
         private static void Title(string text) => Console.WriteLine($"\n== {text} ==");

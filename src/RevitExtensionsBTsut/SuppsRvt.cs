@@ -30,5 +30,26 @@ namespace RevitExtensionsBTsut
                 .OfType<Opening>()
                 .Select(opening => CurveLoop.Create(opening.BoundaryCurves.Cast<Curve>().ToList()))
                 .ToList();
+
+        /// <summary>
+        /// The host's solids as if nothing were cut in them: each rebuilt from its largest face's outer boundary (the holes left
+        /// out) moved through the solid's thickness.
+        /// </summary>
+        public IList<Solid> GetGeometryWithoutCutOuts()
+        {
+            var solids = new List<Solid>();
+            var geometry = hostObject.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine });
+            if (geometry == null)
+                return solids;
+
+            foreach (var solid in geometry.OfType<Solid>().Where(s => s.Volume > 0))
+            {
+                var face = solid.Faces.Cast<Face>().OfType<PlanarFace>().OrderByDescending(f => f.Area).First();
+                double thickness = solid.Edges.Cast<Edge>().Max(e => (face.Origin - e.Evaluate(0)).DotProduct(face.FaceNormal));
+                solids.Add(GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { face.GetEdgesAsCurveLoops()[0] }, face.FaceNormal.Negate(), thickness,
+                    new SolidOptions(ElementId.InvalidElementId, ElementId.InvalidElementId)));
+            }
+            return solids;
+        }
     }
 }

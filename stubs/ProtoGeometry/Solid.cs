@@ -131,6 +131,7 @@ namespace Autodesk.DesignScript.Geometry
                     return Surface.FromPolygons(MergedSection(plane.Origin, plane.XAxis, plane.YAxis), plane.Origin, plane.XAxis, plane.YAxis).ToArray<Geometry>();
                 case Surface surface when !(surface is PolySurface):
                     var section = MergedSection(surface.O, surface.U, surface.V);
+                    if (section.Count == 0) section = CoplanarFaces(surface);
                     if (section.Count == 0) return new Geometry[0];
                     return Surface.FromPolygons(Poly2.Combine(section, surface.Region.Polygons(), false, Eps), surface.O, surface.U, surface.V).ToArray<Geometry>();
                 case Curve curve:
@@ -142,6 +143,18 @@ namespace Autodesk.DesignScript.Geometry
                     return Kernel.Intersect(other, this);
             }
         }
+
+        /// <summary>The faces lying in the surface's plane (where the plane only touches the solid), in the surface's (u, v)
+        /// coordinates, counter-clockwise about its normal.</summary>
+        private List<List<P2>> CoplanarFaces(Surface surface) =>
+            Faces.Where(f => f.N.Cross(surface.N).Length <= 1e-9 && Math.Abs(Vector.ByTwoPoints(surface.O, f.O).Dot(surface.N)) <= Eps)
+                .Select(f => f.Region.Polygons().Select(l =>
+                {
+                    var loop = l.Select(q => surface.ToUV(f.FromUV(q))).ToList();
+                    if (f.N.Dot(surface.N) < 0) loop.Reverse();
+                    return loop;
+                }).ToList())
+                .Aggregate(new List<List<P2>>(), (all, s) => all.Count == 0 ? s : Poly2.Combine(all, s, true, Eps));
 
         internal Near NearestTo(Geometry other)
         {

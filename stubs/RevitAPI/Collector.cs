@@ -56,6 +56,33 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element element) => type.IsInstanceOfType(element);
     }
 
+    /// <summary>A box between two corners (feet).</summary>
+    public class Outline
+    {
+        public Outline(XYZ minimumPoint, XYZ maximumPoint)
+        {
+            MinimumPoint = minimumPoint;
+            MaximumPoint = maximumPoint;
+        }
+
+        public XYZ MinimumPoint { get; }
+        public XYZ MaximumPoint { get; }
+    }
+
+    /// <summary>Passes the elements whose bounding box meets the outline (touching counts).</summary>
+    public class BoundingBoxIntersectsFilter : ElementFilter
+    {
+        private readonly Outline outline;
+
+        public BoundingBoxIntersectsFilter(Outline outline) { this.outline = outline ?? throw new ArgumentNullException(nameof(outline)); }
+
+        internal override bool Passes(Element element)
+        {
+            var box = element.get_BoundingBox(null);
+            return box != null && Enumerable.Range(0, 3).All(i => box.Min[i] <= outline.MaximumPoint[i] && outline.MinimumPoint[i] <= box.Max[i]);
+        }
+    }
+
     /// <summary>The elements of a document (in the order of their ids) that pass every filter applied so far.</summary>
     public class FilteredElementCollector : IEnumerable<Element>
     {

@@ -34,12 +34,15 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<BuiltInCategory, Category> categories = new Dictionary<BuiltInCategory, Category>();
         private Units units = new Units();
         private long nextId = 1000;
+        private long nextSystemId = 100000;
 
         public Document()
         {
             Settings = new Settings(this);
             Create = new Autodesk.Revit.Creation.Document(this);
             ActiveView = AddElement(new View { Name = "{3D}" });
+            AnalyticalNodes = new AnalyticalNodes(this);
+            AddSystemElement(new FillPatternElement(new FillPattern("<Solid fill>", true)) { Name = "<Solid fill>" });
         }
 
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = new Autodesk.Revit.ApplicationServices.Application();
@@ -75,12 +78,27 @@ namespace Autodesk.Revit.DB
         {
             if (element == null) throw new ArgumentNullException(nameof(element));
             if (element.Document != null) throw new InvalidOperationException("The element is already in a document.");
-            element.Id = new ElementId(nextId++);
-            element.Document = this;
-            elements[element.Id] = element;
-            ordered.Add(element);
+            Add(element, nextId++);
+            if (element is Structure.AnalyticalElement) AnalyticalNodes.Update();
             return element;
         }
+
+        /// <summary>Adds an element the document makes for itself (analytical nodes, fill patterns), with ids of their own range
+        /// so that the ids of the elements callers add do not depend on them.</summary>
+        internal T AddSystemElement<T>(T element) where T : Element => Add(element, nextSystemId++);
+
+        private T Add<T>(T element, long id) where T : Element
+        {
+            element.Id = new ElementId(id);
+            element.Document = this;
+            elements[element.Id] = element;
+            int index = ordered.FindIndex(e => e.Id.Value > id);
+            ordered.Insert(index < 0 ? ordered.Count : index, element);
+            return element;
+        }
+
+        /// <summary>The analytical nodes of the analytical members, panels and openings.</summary>
+        internal AnalyticalNodes AnalyticalNodes { get; }
 
         /// <summary>
         /// Deletes an element and those that depend on it (a panel's analytical openings, a host's openings and sketch,
@@ -99,11 +117,13 @@ namespace Autodesk.Revit.DB
                 deleted.Add(id);
                 foreach (var dependent in element.DependentIds().Reverse()) pending.Push(dependent);
             }
+            bool analytical = deleted.Any(id => elements[id] is Structure.AnalyticalElement);
             foreach (var id in deleted)
             {
                 ordered.Remove(elements[id]);
                 elements.Remove(id);
             }
+            if (analytical) AnalyticalNodes.Update();
             associationManager?.Forget(deleted);
             if (ActiveView != null && deleted.Contains(ActiveView.Id)) ActiveView = null;
             return deleted;

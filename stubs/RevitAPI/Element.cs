@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
         OST_SWallRectOpening,
         OST_Views,
         OST_Walls,
+        OST_AnalyticalNodes,
     }
 
     public class Category
@@ -111,7 +112,15 @@ namespace Autodesk.Revit.DB
         public IList<Parameter> GetOrderedParameters() => Bindings().Select(b => new Parameter(this, b)).ToList();
 
         /// <summary>The box around the element's geometry in model coordinates (whatever the view), or null when it has none.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Of(BuildGeometry().SelectMany(GeometryElement.Vertices));
+        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Of(BoundingPoints());
+
+        /// <summary>Whether the element is hidden in the view.</summary>
+        public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);
+
+        /// <summary>The elements that depend on this one (those deleted with it and the analytical nodes it hosts) that pass the filter.</summary>
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            DependentIds().Concat(Document?.AnalyticalNodes.HostedOn(this) ?? Enumerable.Empty<ElementId>())
+                .Where(id => filter == null || filter.PassesFilter(Document?.GetElement(id))).ToList();
 
         /// <summary>The element's geometry in model coordinates, or null when it has none.</summary>
         public GeometryElement get_Geometry(Options options)
@@ -123,6 +132,9 @@ namespace Autodesk.Revit.DB
         internal virtual IEnumerable<ParameterBinding> Bindings() => Enumerable.Empty<ParameterBinding>();
 
         internal virtual IEnumerable<GeometryObject> BuildGeometry() => Enumerable.Empty<GeometryObject>();
+
+        /// <summary>The points the element's bounding box encloses.</summary>
+        internal virtual IEnumerable<XYZ> BoundingPoints() => BuildGeometry().SelectMany(GeometryElement.Vertices);
 
         /// <summary>The elements deleted with this one.</summary>
         internal virtual IEnumerable<ElementId> DependentIds() => Enumerable.Empty<ElementId>();
@@ -202,9 +214,23 @@ namespace Autodesk.Revit.DB
         internal override BuiltInCategory BuiltInCategoryOf => BuiltInCategory.OST_Grids;
     }
 
+    /// <summary>A view: the elements hidden in it and its per-element graphic overrides.</summary>
     public class View : Element
     {
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+
+        internal HashSet<ElementId> HiddenIds { get; } = new HashSet<ElementId>();
+
         internal override BuiltInCategory BuiltInCategoryOf => BuiltInCategory.OST_Views;
+
+        public void HideElements(ICollection<ElementId> elementIds) => HiddenIds.UnionWith(elementIds);
+
+        public void UnhideElements(ICollection<ElementId> elementIds) => HiddenIds.ExceptWith(elementIds);
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) { overrides[elementId] = overrideGraphicSettings; }
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
+            overrides.TryGetValue(elementId, out var settings) ? settings : new OverrideGraphicSettings();
     }
 
     public class Material : Element

@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A closed polyhedron; its faces are planar polygons, possibly with holes.</summary>
-    public class Solid : GeometryObject
+    public partial class Solid : GeometryObject
     {
         private readonly List<PlanarFace> faces;
         private readonly List<Edge> edges;

@@ -27,6 +27,12 @@ namespace Autodesk.Revit.DB.Structure
         /// <summary>The structural material (a Material's id), or the invalid id.</summary>
         public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
 
+        /// <summary>The connectors joining the element to the hubs of its analytical nodes.</summary>
+        public ConnectorManager ConnectorManager { get; internal set; } = new ConnectorManager();
+
+        /// <summary>A member's curve; other analytical elements have none.</summary>
+        public virtual Curve GetCurve() => throw new InvalidOperationException("The analytical element is not a member: it has no curve.");
+
         /// <summary>The curves the element is drawn with.</summary>
         internal abstract IEnumerable<Curve> Curves { get; }
 
@@ -71,12 +77,13 @@ namespace Autodesk.Revit.DB.Structure
         public static bool IsValidCurve(Curve curve) =>
             curve != null && curve.IsBound && (curve is Line || (curve is Arc arc && !arc.IsClosedCircle)) && curve.Length >= Tolerances.ShortCurve;
 
-        public Curve GetCurve() => curve;
+        public override Curve GetCurve() => curve;
 
         public void SetCurve(Curve newCurve)
         {
             if (!IsValidCurve(newCurve)) throw new ArgumentException("The curve is not valid for an analytical member.");
             curve = newCurve;
+            Document?.AnalyticalNodes.Update();
         }
 
         /// <summary>The section type (a FamilySymbol's id), or the invalid id.</summary>
@@ -112,6 +119,7 @@ namespace Autodesk.Revit.DB.Structure
             string error = CheckContour(curveLoop, out _, out _);
             if (error != null) throw new ArgumentException(error);
             outerContour = CurveLoop.CreateViaCopy(curveLoop);
+            Document?.AnalyticalNodes.Update();
         }
 
         /// <summary>True when the loop could be a panel's outer contour: closed, planar, not crossing itself.</summary>
@@ -188,6 +196,7 @@ namespace Autodesk.Revit.DB.Structure
             string error = Document == null ? null : CheckOpening(curveLoop, Document, PanelId);
             if (error != null) throw new ArgumentException(error);
             outerContour = CurveLoop.CreateViaCopy(curveLoop);
+            Document?.AnalyticalNodes.Update();
         }
 
         internal override IEnumerable<Curve> Curves => outerContour;
@@ -212,6 +221,8 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         internal AnalyticalToPhysicalAssociationManager(Document document) { this.document = document; }
+
+        public Document Document => document;
 
         /// <summary>The document's manager (one per document).</summary>
         public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document document) =>

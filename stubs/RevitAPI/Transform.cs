@@ -29,6 +29,15 @@ namespace Autodesk.Revit.DB
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
 
+        /// <summary>Sets a basis vector: 0 for X, 1 for Y, 2 for Z.</summary>
+        public void set_Basis(int index, XYZ basis)
+        {
+            if (index == 0) BasisX = basis;
+            else if (index == 1) BasisY = basis;
+            else if (index == 2) BasisZ = basis;
+            else throw new ArgumentOutOfRangeException(nameof(index));
+        }
+
         public bool IsIdentity =>
             Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 

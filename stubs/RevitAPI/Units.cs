@@ -12,6 +12,9 @@ namespace Autodesk.Revit.DB
 
         public ForgeTypeId(string typeId) { TypeId = typeId ?? string.Empty; }
 
+        /// <summary>True for the empty identifier (no unit, no symbol).</summary>
+        public bool Empty() => TypeId.Length == 0;
+
         public bool Equals(ForgeTypeId other) => other is object && TypeId == other.TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -23,6 +26,7 @@ namespace Autodesk.Revit.DB
     public static class SpecTypeId
     {
         public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
+        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
     }
 
     public static class UnitTypeId
@@ -32,23 +36,54 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.0");
         public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.0");
         public static ForgeTypeId Inches { get; } = new ForgeTypeId("autodesk.unit.unit:inches-1.0.0");
+        public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.0");
+        public static ForgeTypeId SquareCentimeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareCentimeters-1.0.0");
+        public static ForgeTypeId SquareMillimeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMillimeters-1.0.0");
+        public static ForgeTypeId SquareFeet { get; } = new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.0");
+        public static ForgeTypeId SquareInches { get; } = new ForgeTypeId("autodesk.unit.unit:squareInches-1.0.0");
     }
 
     public class FormatOptions
     {
         private readonly ForgeTypeId unitTypeId;
 
+        private ForgeTypeId symbolTypeId = new ForgeTypeId();
+
         public FormatOptions(ForgeTypeId unitTypeId) { this.unitTypeId = unitTypeId; }
 
+        public FormatOptions(FormatOptions other) : this(other.unitTypeId)
+        {
+            symbolTypeId = other.symbolTypeId;
+            Accuracy = other.Accuracy;
+        }
+
         public ForgeTypeId GetUnitTypeId() => unitTypeId;
+
+        /// <summary>The unit symbol written after formatted values; empty (none) by default.</summary>
+        public ForgeTypeId GetSymbolTypeId() => symbolTypeId;
+
+        public void SetSymbolTypeId(ForgeTypeId symbolTypeId) { this.symbolTypeId = symbolTypeId ?? new ForgeTypeId(); }
+
+        /// <summary>The step values are rounded to.</summary>
+        public double Accuracy { get; set; } = 0.001;
+
+        /// <summary>The symbols a unit may be shown with: none (the empty id) and its own.</summary>
+        public static IList<ForgeTypeId> GetValidSymbols(ForgeTypeId unitTypeId) =>
+            UnitFormatUtils.SymbolOf(unitTypeId) is string symbol
+                ? new List<ForgeTypeId> { new ForgeTypeId(), new ForgeTypeId("autodesk.unit.symbol:" + symbol) }
+                : new List<ForgeTypeId> { new ForgeTypeId() };
     }
 
     public class Units
     {
         private readonly Dictionary<ForgeTypeId, FormatOptions> formatOptions = new Dictionary<ForgeTypeId, FormatOptions>();
 
-        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
-            formatOptions.TryGetValue(specTypeId, out var options) ? options : new FormatOptions(UnitTypeId.Feet);
+        /// <summary>A copy of the spec's format options; a spec that has none is shown in feet, an area in the square of the length unit.</summary>
+        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId)
+        {
+            if (formatOptions.TryGetValue(specTypeId, out var options)) return new FormatOptions(options);
+            return new FormatOptions(specTypeId == SpecTypeId.Area ? UnitFormatUtils.SquareOf(GetFormatOptions(SpecTypeId.Length).GetUnitTypeId()) : UnitTypeId.Feet);
+        }
 
         public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) { formatOptions[specTypeId] = options; }
     }

@@ -21,6 +21,9 @@ namespace Revit.Elements
 
         public string Name => InternalElement.Name;
 
+        /// <summary>The box around the element in Dynamo's length unit.</summary>
+        public Autodesk.DesignScript.Geometry.BoundingBox BoundingBox => InternalElement.get_BoundingBox(null)?.ToProtoType();
+
         /// <summary>Runs a wrapper's initialisation, as Dynamo does.</summary>
         protected void SafeInit(Action init) { init(); }
 

@@ -74,6 +74,9 @@ namespace Revit.GeometryConversion
                     throw new System.NotSupportedException("Only lines and arcs are converted.");
             }
         }
+
+        /// <summary>As above; the reference that Dynamo would tag the curve with does not change the curve.</summary>
+        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion, Reference referenceOverride) => ToProtoType(curve, performHostUnitConversion);
     }
 
     public static class ProtoToRevitCurve

@@ -74,7 +74,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                     HashSet<ElementId> connectedAnalyticals = new HashSet<ElementId>();
                     HashSet<ElementId> referenceElems = new HashSet<ElementId>();
-                    EvaluationUtilities.GetConnectedAnalyticalElements(ale, managerAnalytical, connectedAnalyticals, referenceElems);
+                    EvaluationUtilities.GetConnectedAnalyticalElements(ale, managerAnalytical, connectedAnalyticals, referenceElems, true);
 
                     var currentAssocId = managerAnalytical.GetAssociatedElementId(ale.Id);
                     Autodesk.Revit.DB.Element currentAssocHost = RevitShared.Document.GetElement(currentAssocId);

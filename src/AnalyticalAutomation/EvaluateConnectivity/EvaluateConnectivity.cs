@@ -626,7 +626,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                     {
                         List<XYZ> edgePoints = DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt.Extensions.GetRvtElementSolids(physicalFamilyInstance, opL).SelectMany(EvaluationUtilities.GetSolidEdgePoints).ToList();
                         XYZ upNormal = Revit.GeometryConversion.GeometryPrimitiveConverter.ToXyz(line.GetDefaultNormal(0), false);
-                        edgePoints.Sort(new SortXYZPointsByDir(upNormal));
+                        edgePoints.Sort(new SortPointsByDir(upNormal));
 
                         XYZ bottomPt = edgePoints[0];
                         XYZ topPt = edgePoints[edgePoints.Count - 1];
@@ -768,7 +768,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                             strLog.Add(@$"The analytical panel is completely outside of the physical element boundaries with id: {protoElem.Id}");
                         }
 
-                        var analyticalAreaStr = UnitFormatUtils.Format(RevitShared.Document.GetUnits(), SpecTypeId.Area, srf.Area.ToRevit(), false);
+                        var analyticalAreaStr = UnitFormatUtils.Format(RevitShared.Document.GetUnits(), SpecTypeId.Area, srf.Area.ToRevit().ToRevit(), false);
 
                         strLog.Add(@$"The area of the analytical panel associated with the physical counterpart with id :{protoElem.Id} is {analyticalAreaStr}");
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.DesignScript.Geometry;
-using Service;
 using Autodesk.Revit.DB.Structure;
 using Revit.GeometryConversion;
 using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
@@ -19,6 +18,8 @@ using Surface = Autodesk.DesignScript.Geometry.Surface;
 
 namespace AnalyticalAutomation.EvaluateConnectivity
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
+
     internal static class EvaluationUtilities
     {
         internal static void GetConnectedElements
