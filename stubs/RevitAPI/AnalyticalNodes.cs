@@ -86,10 +86,6 @@ namespace Autodesk.Revit.DB
     {
         internal List<Connector> Items { get; } = new List<Connector>();
 
-        public int Size => Items.Count;
-
-        public bool IsEmpty => Items.Count == 0;
-
         public ConnectorSetIterator ForwardIterator() => new ConnectorSetIterator(Items);
 
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
@@ -105,8 +101,6 @@ namespace Autodesk.Revit.DB
         public bool MoveNext() => ++index < items.Count;
 
         public object Current => index >= 0 && index < items.Count ? items[index] : null;
-
-        public void Reset() { index = -1; }
     }
 
     /// <summary>A reference to (a part of) an element.</summary>

@@ -35,13 +35,7 @@ namespace Autodesk.Revit.DB
 
     public class FillPattern
     {
-        public FillPattern(string name, bool isSolidFill)
-        {
-            Name = name;
-            IsSolidFill = isSolidFill;
-        }
-
-        public string Name { get; }
+        public FillPattern(string name, bool isSolidFill) { IsSolidFill = isSolidFill; }
 
         public bool IsSolidFill { get; }
     }

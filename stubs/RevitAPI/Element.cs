@@ -225,8 +225,6 @@ namespace Autodesk.Revit.DB
 
         public void HideElements(ICollection<ElementId> elementIds) => HiddenIds.UnionWith(elementIds);
 
-        public void UnhideElements(ICollection<ElementId> elementIds) => HiddenIds.ExceptWith(elementIds);
-
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) { overrides[elementId] = overrideGraphicSettings; }
 
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>

@@ -6,16 +6,10 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>The material and graphics style of a created solid; the stand-in's solids carry neither.</summary>
     public class SolidOptions
     {
-        public SolidOptions(ElementId materialId, ElementId graphicsStyleId)
-        {
-            MaterialId = materialId;
-            GraphicsStyleId = graphicsStyleId;
-        }
-
-        public ElementId MaterialId { get; }
-        public ElementId GraphicsStyleId { get; }
+        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { }
     }
 
     public static class GeometryCreationUtilities
