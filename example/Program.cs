@@ -31,6 +31,7 @@ namespace Example
             Clustering();
             ProjectUnits();
             var analyticalElements = AnalyticalElements(model);
+            Evaluation(model, analyticalElements);
             PhysicalElements(model, analyticalElements);
         }
 
