@@ -7,6 +7,7 @@ using Point = Autodesk.DesignScript.Geometry.Point;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     public static partial class AnalyticalAdjustment
     {
         private static void ResolveSpecialCases(double tolerance)
@@ -286,7 +287,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
         }
         private static void ResolveNodeToNodeRelations(double tolerance, bool preserveElementsVerticality, bool preserveElementsHorizontality)
         {
-            IOrderedEnumerable<double?> weights = Nodes.Select(n => n.Weight).Distinct().OrderBy(w => w);
+            IOrderedEnumerable<double?> weights = Nodes.Select(n => n?.Weight).Distinct().OrderBy(w => w);
 
             int nodeIndex = 0;
             while (nodeIndex < Nodes.Count)

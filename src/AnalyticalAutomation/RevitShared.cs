@@ -124,6 +124,11 @@ namespace AnalyticalAutomation
             }
         }
 
+        static public void WriteError(ActualLocationHelpers.LocationError error)
+        {
+            WriteError(error, CurrentException);
+        }
+
         static public void WriteError(ActualLocationHelpers.LocationError error, string message)
         {
             string messageToWrite = message;

@@ -106,6 +106,14 @@ namespace DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt
             return vector.Subtract(plane.Normal.Scale(vector.Dot(plane.Normal)));
         }
 
+        /// <summary>
+        /// Whether the point lies on the plane.
+        /// </summary>
+        public static bool IsOn(this Plane plane, Point point)
+        {
+            return Math.Abs(Vector.ByTwoPoints(plane.Origin, point).Dot(plane.Normal.Normalized())) < Tolerance;
+        }
+
         public static bool IsAlmostParallel(this Vector vector, Vector other)
         {
             return vector.Normalized().Cross(other.Normalized()).Length < Tolerance;

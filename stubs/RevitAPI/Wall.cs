@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
     /// Parameters: ELEM_TYPE_PARAM, WALL_BASE_CONSTRAINT (level id), WALL_BASE_OFFSET, WALL_HEIGHT_TYPE (top level id;
     /// the invalid id for an unconnected height), WALL_TOP_OFFSET, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL (radians).
     /// </summary>
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
         private WallType wallType;
         private Curve path;                  // the location curve at elevation 0

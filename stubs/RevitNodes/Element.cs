@@ -52,6 +52,9 @@ namespace Revit.Elements
         /// <summary>The elevation in Dynamo's length unit.</summary>
         public double Elevation => UnitConverter.ToDynamo(InternalLevel.Elevation, true);
 
+        /// <summary>The elevation above the project base point in Dynamo's length unit.</summary>
+        public double ProjectElevation => UnitConverter.ToDynamo(InternalLevel.ProjectElevation, true);
+
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Level(Name = {0}, Elevation = {1})", Name, Elevation);
     }
 

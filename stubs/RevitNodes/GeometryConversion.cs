@@ -62,7 +62,7 @@ namespace Revit.GeometryConversion
     public static class RevitToProtoCurve
     {
         /// <summary>A Revit line or arc as a Dynamo curve.</summary>
-        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion = true)
+        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion = true, Reference referenceOverride = null)
         {
             switch (curve)
             {

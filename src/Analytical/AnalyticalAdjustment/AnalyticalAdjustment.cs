@@ -2,31 +2,25 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Analytical.ElementalStructure.Parts.Tabular;
-using Analytical.ExtensionalStructure;
 
-using AnalyticalAutomation.AnalyticalAdjustment.AnalyticalComparisonAdjustments;
 using AnalyticalAutomation.AnalyticalElements;
 using AnalyticalAutomation.Utilities;
 
 
-using AnalyticalAutomationUtilities;
 
 using Autodesk.DesignScript.Geometry;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 
-using DynamoRevitExtensionsTeltaLia;
+using DynamoRevitExtensionsBTsut;
 
 using DynamoServices;
 
 using RevitServices.Persistence;
 
-using RevitShared.Helpers;
 
-using RevitExtensionsTeltaLia;
+using RevitExtensionsBTsut;
 
-using elements = Analytical.Elements;
 
 
 namespace AnalyticalAutomation.AnalyticalAdjustment

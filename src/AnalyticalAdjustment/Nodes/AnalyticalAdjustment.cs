@@ -10,7 +10,6 @@ using Curve = Autodesk.DesignScript.Geometry.Curve;
 using Element = Revit.Elements.Element;
 using Autodesk.DesignScript.Runtime;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Dynamo.Graph.Nodes;
 using DynamoServices;
 using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
@@ -34,7 +33,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             var timerStart = RevitShared.TracingStart();
             Document.Application.PurgeReleasedAPIObjects();
 
-            var geometricalDataMap = geomData.AsDictionary();
+            var geometricalDataMap = AdjustmentUtilities.AsDictionary(geomData);
             var inclinedRoofPlanes = new Dictionary<long, List<Tuple<int, Plane>>>();
             var beamsFromRoof = new List<long>();
             var beamsPlanesIds = new List<List<int>>();

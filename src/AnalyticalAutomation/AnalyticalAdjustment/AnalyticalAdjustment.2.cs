@@ -9,14 +9,14 @@ using GeometryObject = Autodesk.Revit.DB.GeometryObject;
 using Line = Autodesk.DesignScript.Geometry.Line;
 using Plane = Autodesk.DesignScript.Geometry.Plane;
 using Elements = Revit.Elements;
-using DynamoRevitExtensionsTeltaLia;
-using DynamoRevitExtensionsTeltaLia.RvtElementsSuppsDynRvt;
-using RevitExtensionsTeltaLia;
-using Autodesk.DesignScript.Interfaces;
+using DynamoRevitExtensionsBTsut;
+using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
+using RevitExtensionsBTsut;
 using DynamoServices;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     /// <summary>
     /// Automates the analytical model with considering practical construction to be closed as much as possible according to the theoretical model. 
     /// </summary>
@@ -49,7 +49,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             for (int i = 0; i < raftersToProcess.Count; i++)
             {
-                if (RevitExtensionsTeltaLia.Extensions.IsOperationAborted())
+                if (RevitExtensionsBTsut.Extensions.IsOperationAborted())
                 {
                     throw new OperationCanceledException();
                 }
@@ -66,7 +66,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                             geometry, structuralElementsIndex, geomDataDict, inflateOptions);
                         if (intersections.Count != 0)
                         {
-                            var trimExtendData = new TrimExtendData(new ElementId(raftersToProcess[i].Key), results[index], elementIdEnd, throughOpening: false, pullOutward: false);
+                            var trimExtendData = new TrimExtendData(new ElementId(raftersToProcess[i].Key), results[index], elementIdEnd, isReadOnly: false, hasAssociation: false);
                             var data = TrimExtendDataUtils.GetTrimExtendData(new List<IntersectionNode>(intersections[elementIdEnd].Children), structuralElementsIndex, results);
                             data = data.Where(x => !purlins.Contains(x.Id.Value) && !horizontalBracings.Contains(x.Id.Value)).ToList();
                             double tol = ElementGeometricalData.GetTolerance(structuralElements[index].InternalElement, geomDataDict);
@@ -154,7 +154,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             var inflateOptions = new InflateOptions(InflateType.AllSides);
             for (int i = 0; i < visitedBeamsToBeConnected.Count; i++)
             {
-                if (RevitExtensionsTeltaLia.Extensions.IsOperationAborted())
+                if (RevitExtensionsBTsut.Extensions.IsOperationAborted())
                 {
                     throw new OperationCanceledException();
                 }
@@ -170,7 +170,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                     if (intersections.Count != 0)
                     {
-                        var trimExtendData = new TrimExtendData(new ElementId(visitedBeamsToBeConnected[i].Key), results[index], rafterEndIndex, throughOpening: false, pullOutward: false);
+                        var trimExtendData = new TrimExtendData(new ElementId(visitedBeamsToBeConnected[i].Key), results[index], rafterEndIndex, isReadOnly: false, hasAssociation: false);
                         var data = TrimExtendDataUtils.GetTrimExtendData(new List<IntersectionNode>(intersections[rafterEndIndex].Children), structuralElementsIndex, results);
                         double tol = ElementGeometricalData.GetTolerance(structuralElements[index].InternalElement, geomDataDict);
                         var dataInTolerance = data.GetAllTrimExtendDataInTolerance(trimExtendData, tol, geomDataDict);
@@ -312,7 +312,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                             {
                                 for (int j = 0; j < intersectionNodes.Count; j++)
                                 {
-                                    var parentTrimExtendData = new TrimExtendData(intersectionNodes[j].Id, results[index], intersectionNodes[j].End, throughOpening: false, pullOutward: false);
+                                    var parentTrimExtendData = new TrimExtendData(intersectionNodes[j].Id, results[index], intersectionNodes[j].End, isReadOnly: false, hasAssociation: false);
                                     var data = TrimExtendDataUtils.GetTrimExtendData(new List<IntersectionNode>(intersectionNodes[j].Children), structuralElementsIndex, results);
                                     var closest = data.GetClosestTrimExtendData(parentTrimExtendData, geomDataDict);
                                     if (closest != null)
@@ -325,7 +325,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                                                 if (parentElementCurve.IsVertical())
                                                 {
 
-                                                    TrimExtendDataUtils.AdjustGeometryEnd(structuralElementsIndex, ref results, parentTrimExtendData, closest, geomDataDict, pullOutward: false);
+                                                    TrimExtendDataUtils.AdjustGeometryEnd(structuralElementsIndex, ref results, parentTrimExtendData, closest, geomDataDict, slopedBeamsDirectionCanBeChanged: false);
                                                 }
                                             }
                                         }
@@ -358,9 +358,9 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 if (beamSupport != null && beamToBeConnected != null)
                 {
                     var trimExtendDataBeam = new TrimExtendData(new ElementId(beamIdToBeConnected), beamToBeConnected,
-                        endToBeConnected, throughOpening: false, pullOutward: false);
+                        endToBeConnected, isReadOnly: false, hasAssociation: false);
                     var trimExtendDataBeamSupport = new TrimExtendData(new ElementId(beamIdSupport), beamSupport, -1,
-                        throughOpening: false, pullOutward: false);
+                        isReadOnly: false, hasAssociation: false);
 
                     TrimExtendDataUtils.AdjustGeometryEnd(structuralElementsIndex, ref results,
                         trimExtendDataBeam, trimExtendDataBeamSupport, geomDataDict, true);

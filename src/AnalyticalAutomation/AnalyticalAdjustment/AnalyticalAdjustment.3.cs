@@ -60,7 +60,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             List<Autodesk.DesignScript.Geometry.Geometry> localCurves = new List<Autodesk.DesignScript.Geometry.Geometry>(geometry);
 
             // Extract geometrical data as dictionary for faster access
-            Dictionary<long, ElementGeometricalData> geomDataMap = geomData.AsDictionary();
+            Dictionary<long, ElementGeometricalData> geomDataMap = AdjustmentUtilities.AsDictionary(geomData);
 
             // Get the element index from id
             Dictionary<long, int> elementsIndexMap = structuralElements.GetElementsIndexMap();
@@ -167,8 +167,8 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                             visitedElements.Add(intersectionsGrouped[i].Key.Value, 0);
                             visitedElements.Add(intersectionsGrouped[i].Key.Value, 1);
 
-                            p1 = closestGeom1.ConnectMainBeamEndWithSupportAtEnd(pairCurve, 0);
-                            p2 = closestGeom2.ConnectMainBeamEndWithSupportAtEnd(pairCurve, 1);
+                            p1 = closestGeom1.ConnectMainBeamEndWithSupportAtEnd(pairCurve, 0, true);
+                            p2 = closestGeom2.ConnectMainBeamEndWithSupportAtEnd(pairCurve, 1, true);
 
                             Autodesk.DesignScript.Geometry.Line l = closestGeom1 as Autodesk.DesignScript.Geometry.Line;
                             if(l != null)
@@ -339,7 +339,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 // Get trim extend data of children
                 List<TrimExtendData> childrenExtendData = intersectionsGroupedSorted[i].Children.GetTrimExtendData(elementsIndexMap, localCurves);
 
-                double parentTolerance = structuralElements[index].InternalElement.GetTolerance(geomDataMap);
+                double parentTolerance = ElementGeometricalData.GetTolerance(structuralElements[index].InternalElement, geomDataMap);
                 List<TrimExtendData> suspiciousTrimExtendData = childrenExtendData.GetAllTrimExtendDataInTolerance(currentParentTrimExtendData, parentTolerance, geomDataMap);
                 List<TrimExtendData> closeNeighboors = new List<TrimExtendData>();
                 List<IntersectionNode> intersectionsNodesWithVisitedClosestTrimExtendData = new List<IntersectionNode>();

@@ -7,9 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using AnalyticalAutomation.InPlanAlignment;
 using AnalyticalAutomation.RevitElements;
-using AnalyticalAutomation.ReferenceArcsStraighten;
 using AnalyticalAutomation.Utilities;
-using DSApplication = Autodesk.DesignScript.Interfaces.Application;
 using Dynamo.Graph.Nodes;
 using DynamoRevitExtensionsBTsut;
 using DynamoRevitExtensionsBTsut.DynHelpers;
@@ -21,8 +19,6 @@ using Revit.GeometryConversion;
 using RvtElements = Revit.Elements;
 using RvtStructure = Autodesk.Revit.DB.Structure;
 using ProtoElements = Autodesk.DesignScript.Geometry;
-using AnalyticalAutomation.AnalyticalGraph;
-using AnalyticalAutomation.AnalyticalSplit;
 using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
 using Element = Revit.Elements.Element;
 using Category = Revit.Elements.Category;
@@ -36,6 +32,7 @@ using Wall = Autodesk.Revit.DB.Wall;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     public static partial class AnalyticalAdjustment
     {
         [NodeName("Adjust elements geometry to the nearest Level")]
@@ -53,7 +50,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 { "geometry", geometry } };
             }
             Dictionary<Element, ProtoElements.Geometry> elemGeometry = structuralElements.AsDictionary(geometry);
-            Dictionary<long, ElementGeometricalData> geomDataDict = geomData.AsDictionary();
+            Dictionary<long, ElementGeometricalData> geomDataDict = AdjustmentUtilities.AsDictionary(geomData);
             List<long> notAlignedElements1 = new List<long>();
             List<long> notAlignedElements2 = new List<long>();
             List<long> alignedElements = new List<long>();
@@ -352,7 +349,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     { "geometry", geometry }, { "alignedElements", alignedElements } };
             RevitExtensionsBTsut.Extensions.UpdateStatusWindowMessage(Properties.Resources.R180);
             Dictionary<Element, ProtoElements.Geometry> elemGeometry = structuralElements.AsDictionary(geometry);
-            Dictionary<long, ElementGeometricalData> geomDataDict = geomData.AsDictionary();
+            Dictionary<long, ElementGeometricalData> geomDataDict = AdjustmentUtilities.AsDictionary(geomData);
             Func<Element, bool> predicate = (Element elem) =>
             {
                 if (elem == null || elem.InternalElement == null)

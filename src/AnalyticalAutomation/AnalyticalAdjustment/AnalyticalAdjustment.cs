@@ -3,24 +3,21 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.Concurrent;
 using Autodesk.DesignScript.Geometry;
-using Autodesk.DesignScript.Interfaces;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Analysis;
 using RevitServices.Persistence;
 using DynamoServices;
 using AnalyticalAutomation.Utilities;
 using RevitExtensionsBTsut;
 using DynamoRevitExtensionsBTsut;
 using DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt;
-using RevitServices.Elements;
-using AnalyticalAutomation.SlopesDetection;
 using Curve = Autodesk.DesignScript.Geometry.Curve;
 using Plane = Autodesk.DesignScript.Geometry.Plane;
 using Geometry = Autodesk.DesignScript.Geometry.Geometry;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     public static partial class AnalyticalAdjustment
     {
         private static void TryToMergePlaneGroups

@@ -27,6 +27,7 @@ using Plane = Autodesk.DesignScript.Geometry.Plane;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     public static partial class AnalyticalAdjustment
     {
         #region [Private Methods]
@@ -68,7 +69,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 if (analyticalElement is AnalyticalMember)
                 {
                     AnalyticalMember analyticalMember = analyticalElement as AnalyticalMember;
-                    NodalCurve nodalElement = new NodalCurve(analyticalMember);
+                    NodalCurve nodalElement = new NodalCurve(analyticalMember, 0);
                     
                     //set previous curve as element curve
                     if (previousCurveBindings.Count > 0 && previousCurveBindings.ContainsKey(analyticalElement))
@@ -88,7 +89,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 else if (analyticalElement is AnalyticalPanel)
                 {
                     AnalyticalPanel analyticalPanel = analyticalElement as AnalyticalPanel;
-                    NodalSurface nodalElement = new NodalSurface(analyticalPanel);
+                    NodalSurface nodalElement = new NodalSurface(analyticalPanel, 0);
                     
                     //set previous surface as element surface
                     if (previousSurfaceBindings.Count > 0 && previousSurfaceBindings.ContainsKey(analyticalElement))
@@ -150,11 +151,11 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                         foreach (NodalElement nodalElement in NodalElements)
                         {
-                            if (nodalElement.IsPlanar && ((AnalyticalPanel)nodalElement.Element).InternalAnalyticalPanel.StructuralRole == priority.StructuralRole)
+                            if (nodalElement.IsPlanar && ((AnalyticalPanel)nodalElement.Element).InternalAnalyticalPanel.StructuralRole.Equals(priority.StructuralRole))
                             {
                                 nodalElement.UpdateWeight(weight);
                             }
-                            else if (!nodalElement.IsPlanar && ((AnalyticalMember)nodalElement.Element).InternalAnalyticalMember.StructuralRole == priority.StructuralRole)
+                            else if (!nodalElement.IsPlanar && ((AnalyticalMember)nodalElement.Element).InternalAnalyticalMember.StructuralRole.Equals(priority.StructuralRole))
                             {
                                 nodalElement.UpdateWeight(weight);
                             }
@@ -251,7 +252,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 };
             }
 
-            Extensions.UpdateStatusWindowMessage(AnalyticalAutomation.Properties.Resources.R185);
+            RevitExtensionsBTsut.Extensions.UpdateStatusWindowMessage(AnalyticalAutomation.Properties.Resources.R185);
 
             Dictionary<Element, Geometry> elementsS = (from x in elements
                                                        where x.Key!= null && x.Key.InternalElement != null && x.Key.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns
@@ -269,7 +270,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             foreach (KeyValuePair<Element, Geometry> elementS in elementsS)
             {
-                if (Extensions.IsOperationAborted()) throw new OperationCanceledException();
+                if (RevitExtensionsBTsut.Extensions.IsOperationAborted()) throw new OperationCanceledException();
 
                 Element eS = elementS.Key;
                 if (eS.InternalElement != null && elements[elementS.Key].BoundingBox != null && builtInCategoriesS.Contains(eS.InternalElement.Category.BuiltInCategory))

@@ -1,27 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.DesignScript.Interfaces;
 using Autodesk.DesignScript.Runtime;
 using AdskPoint = Autodesk.DesignScript.Geometry.Point;
 using RevitPoint = Autodesk.Revit.DB.XYZ;
 using AdskCurve = Autodesk.DesignScript.Geometry.Curve;
 using AdskLine = Autodesk.DesignScript.Geometry.Line;
 using AdskArc = Autodesk.DesignScript.Geometry.Arc;
-using AdskEllipse = Autodesk.DesignScript.Geometry.Ellipse;
 using RevitCurve = Autodesk.Revit.DB.Curve;
 using RevitLine = Autodesk.Revit.DB.Line;
 using RevitArc = Autodesk.Revit.DB.Arc;
-using RevitEllipse = Autodesk.Revit.DB.Ellipse;
-using RevitConic = Autodesk.Revit.DB.Conic;
-using RevitSurface = Autodesk.Revit.DB.Surface;
 using ADS = Autodesk.DesignScript.Geometry;
 using AD = Autodesk.Revit.DB;
 using Revit.Elements;
 using RevitServices.Persistence;
 using RevitServices.Transactions;
 using Revit.GeometryConversion;
-using Revit.GeometryReferences;
 using Autodesk.DesignScript.Geometry;
 using AnalyticalAutomation.Utilities;
 using ProtoGeometry = Autodesk.DesignScript.Geometry;
@@ -30,6 +24,7 @@ using DynamoUnits;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     public static partial class AnalyticalAdjustment
     {
         /// <summary>
@@ -203,7 +198,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             for (int i = 0; i < orderedRafters.Count; i++)
             {
-                if (RevitExtensionsTeltaLia.Extensions.IsOperationAborted())
+                if (RevitExtensionsBTsut.Extensions.IsOperationAborted())
                     throw new OperationCanceledException();
 
                 int raIdx = -1;
@@ -227,7 +222,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                         if (potentialRaftersMainBeamsIntersections.Count == 0)
                             continue;
 
-                        TrimExtendData best = new TrimExtendData(new AD.ElementId(orderedRafters[i].Key), results[raIdx], theEnd, visited: false, isFraming: false);
+                        TrimExtendData best = new TrimExtendData(new AD.ElementId(orderedRafters[i].Key), results[raIdx], theEnd, isReadOnly: false, hasAssociation: false);
 
                         List<TrimExtendData> allIntersections = TrimExtendDataUtils.GetTrimExtendData(new List<IntersectionNode>(potentialRaftersMainBeamsIntersections[theEnd].Children), structuralElementsIndex, results).
                             Where(x => !purlins.Contains(x.Id.Value) && !horizontalBracings.Contains(x.Id.Value)).ToList();
@@ -251,7 +246,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                         }
 
                         AdjustmentUtilities.GetIntersectionNodes(options, columnWallsBoundingBoxMap, geometry, structuralElementsIndex, mainBeamsIntersectionsGroup, potentialBestIntersections,
-                            ref cheduleaNodes, geomDataDict, isExtremeRafterPoint: true);
+                            ref cheduleaNodes, geomDataDict, addSecondaryBeams: true);
 
                         List<TrimExtendData> allPotentialBestIntersections = TrimExtendDataUtils.GetTrimExtendData(cheduleaNodes, structuralElementsIndex, results);
                         // add the intersection between the dependent rafters
@@ -316,11 +311,11 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                                     else
                                     {
                                         // construct intersection between rafters with intersecting planes
-                                        intersectionLine = DynamoRevitExtensionsTeltaLia.RvtElementsSuppsDynRvt.Extensions.IntersectPlane(inclinedRoofPlanes[alteredEnd.Item1.Id.Value].First().Item2,
+                                        intersectionLine = DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt.Extensions.IntersectPlane(inclinedRoofPlanes[alteredEnd.Item1.Id.Value].First().Item2,
                                             inclinedRoofPlanes[alteredEnd.Item2.Id.Value].First().Item2);
 
                                         // need flat line
-                                        if (intersectionLine != null && DynamoRevitExtensionsTeltaLia.RvtElementsSuppsDynRvt.Extensions.IsHorizontal(intersectionLine))
+                                        if (intersectionLine != null && DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt.Extensions.IsHorizontal(intersectionLine))
                                         {
                                             int referenceIdx = -1;
                                             // get the geometry

@@ -20,7 +20,7 @@ namespace AnalyticalAutomation.Utilities
 
     internal static class TrimExtendDataUtils
     {
-        internal static List<TrimExtendData> GetTrimExtendData(List<IntersectionNode> intersectionNodes, Dictionary<long, int> structuralElementsIndex, List<Geometry> geometryList)
+        internal static List<TrimExtendData> GetTrimExtendData(this List<IntersectionNode> intersectionNodes, Dictionary<long, int> structuralElementsIndex, List<Geometry> geometryList)
         {
             List<TrimExtendData> retVal = new List<TrimExtendData>();
 
@@ -290,7 +290,7 @@ namespace AnalyticalAutomation.Utilities
         }
 
         internal static TrimExtendData GetClosestTrimExtendData(
-            List<TrimExtendData> dataList, 
+            this List<TrimExtendData> dataList, 
             TrimExtendData trimExtendData, 
             Dictionary<long, ElementGeometricalData> geomDataDict,
             Autodesk.DesignScript.Geometry.Point point = null)
@@ -497,7 +497,7 @@ namespace AnalyticalAutomation.Utilities
         }
 
         internal static Autodesk.DesignScript.Geometry.Point AdjustTrimExtendDataPairGeometries(
-            TrimExtendDataPair pair, 
+            this TrimExtendDataPair pair, 
             InflateOptions options, 
             List<Revit.Elements.Element> structuralElements,
             Dictionary<long, int> structuralElementsIndex,
@@ -608,7 +608,7 @@ namespace AnalyticalAutomation.Utilities
         }
 
         internal static List<TrimExtendData> GetAllTrimExtendDataInTolerance(
-            List<TrimExtendData> dataList, 
+            this List<TrimExtendData> dataList, 
             TrimExtendData trimExtendData,
             double currentTol,
             Dictionary<long, ElementGeometricalData> geomDataDict)
@@ -770,7 +770,7 @@ namespace AnalyticalAutomation.Utilities
         }
 
         internal static Geometry AlignGeometryOnReferencePlanes(
-            Revit.Elements.Element elem,
+            this Revit.Elements.Element elem,
             Dictionary<int, List<PlaneIntersection>> planesMap, Dictionary<int, PlaneEquation> planesEq,
             Geometry geomToAlign,
             double tolerance,

@@ -5,27 +5,19 @@ using System.Runtime.ConstrainedExecution;
 using System.Data.Common;
 using Autodesk.DesignScript.Geometry;
 using Autodesk.Revit;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 
 using Autodesk.Revit.DB.Structure;
 
-using Dynamo.Logging;
-using Dynamo.Events;
 using Dynamo.Graph.Nodes;
-using Dynamo.Graph.Annotations;
 
 using Autodesk.DesignScript.Runtime;
 
-using RevitAnalyticalModelUtilities;
 
-using RevitServices.Elements;
 using RevitServices.Transactions;
 using RevitServices.Persistence;
 
 using RevitServices;
-using RevitServices.External.Automation;
 
 using Revit.Elements;
 using Revit.GeometryConversion;
@@ -272,18 +264,18 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                 var associated = element.GetAssociatedElementsIfExists();
 
-                if (associated == null && mode == FilterForSelectionOption.CreateOnlyNew || mode == FilterForSelectionOption.CreateAndUpdate)
+                if (associated == null && mode == FilterForSelectionOption.CreateOnlyNew || mode == FilterForSelectionOption.RecreateAll)
                 {
                     output.Add(element);
                 }
 
-                if (associated != null && mode == FilterForSelectionOption.CreateAndUpdate)
+                if (associated != null && mode == FilterForSelectionOption.RecreateAll)
                 {
                     toDelete = toDelete.Concat(associated).ToList();
                 }
             }
 
-            if (toDelete.Count != 0 && mode == FilterForSelectionOption.CreateAndUpdate)
+            if (toDelete.Count != 0 && mode == FilterForSelectionOption.RecreateAll)
             {
                 TransactionManager.Instance.EnsureInTransaction(RevitShared.Document);
                 RevitShared.Document.Delete(toDelete);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq;
 using Autodesk.DesignScript.Geometry;
-using Autodesk.DesignScript.Geometry.DesignScriptSpecific;
 using Autodesk.DesignScript.Runtime;
 using Autodesk.Revit.DB;
 using AnalyticalAutomation.AnalyticalElements;
@@ -16,6 +15,7 @@ using Point = Autodesk.DesignScript.Geometry.Point;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
 
     /// <summary>
     /// Class to enable adjustment of analytical model 

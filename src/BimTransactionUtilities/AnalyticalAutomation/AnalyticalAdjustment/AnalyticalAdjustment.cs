@@ -22,6 +22,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             public bool IsFreeNode => JoiningElements.Count <= 1;
             public double NodeTolerance { get; set; }
             public List<Autodesk.Revit.DB.ElementId> PhysicalJoinedElements { get; set; } = new List<Autodesk.Revit.DB.ElementId>();
+            public int AllowedConnections => JoiningElements.Count;
 
             public Node(Point point, double weight)
             {
@@ -118,10 +119,10 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             private static bool IsAllowedToBeMoved(NodalElement nodalElem)
             {
-                var manager = AnalyticalToPhysicalAssociationManager.GetAnalyticalToPhysicalAssociationManager(BimTransactionUtilities.RevitUtilities.RevitShared.Document);
+                var manager = AnalyticalToPhysicalAssociationManager.GetAnalyticalToPhysicalAssociationManager(RevitShared.Document);
                 if (manager != null && manager.HasAssociation(nodalElem.Element.InternalElement.Id))
                 {
-                    var element = BimTransactionUtilities.RevitUtilities.RevitShared.Document.GetElement(manager.GetAssociatedElementId(nodalElem.Element.InternalElement.Id));
+                    var element = RevitShared.Document.GetElement(manager.GetAssociatedElementId(nodalElem.Element.InternalElement.Id));
 
                     if(element == null)
                     {
@@ -266,6 +267,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
         {
             public Surface Surface { get; set; }
             public List<Node> BoundaryNodes { get; set; } = new List<Node>();
+            public bool Contains(Node node) => BoundaryNodes.Contains(node);
             public NodalSurface(AnalyticalElements.AnalyticalPanel element, double weight) : base(element, weight)
             {
                 Element = element;

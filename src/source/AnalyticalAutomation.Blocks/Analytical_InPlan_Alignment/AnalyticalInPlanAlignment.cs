@@ -21,6 +21,7 @@ using Surface = Autodesk.DesignScript.Geometry.Surface;
 
 namespace AnalyticalAutomation.AnalyticalAdjustment
 {
+    using Geometry = Autodesk.DesignScript.Geometry.Geometry;
     /// <summary>
     /// Node that will allign and group elements in projection to plan.
     /// Useable for columns group/ wall foundation - they must be adjusted with respect to each-other.
@@ -295,7 +296,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 BuiltInCategory.OST_Walls)
                 return null;
 
-            var wallLocationCurve = Extensions.GetLocationCurve(structuralElem.InternalElement);
+            var wallLocationCurve = Extensions.GetLocationCurve(structuralElem.InternalElement, null, null);
             Curve wallCurve = wallLocationCurve != null ? wallLocationCurve.ToProtoType() : null;
             if (wallCurve != null)
                 wallCurve = wallCurve.PullGeometryOntoPlane(projPlane) as Curve;

@@ -31,7 +31,7 @@ namespace AnalyticalAutomation.Utilities
         internal const int MaxAngleRoofAndHorizontal = 35;
         internal const int MaxAngleBetweenRoofPlanes = 2;
 
-        internal static List<ElementId> FindJoinedElements(Autodesk.Revit.DB.Element element, Dictionary<ElementId, BoundingBoxXYZ> boundingBoxMap, InflateOptions options)
+        internal static List<ElementId> FindJoinedElements(this Autodesk.Revit.DB.Element element, Dictionary<ElementId, BoundingBoxXYZ> boundingBoxMap, InflateOptions options)
         {
             var joinedElement = new List<ElementId>();
             if (element == null)
@@ -239,7 +239,7 @@ namespace AnalyticalAutomation.Utilities
             return connectedEnd;
         }
 
-        internal static Point ConnectMainBeamEndWithSupportAtEnd(Geometry analyticalSupport, Curve beamLocationCurve, int end, bool isSupportedEnd)
+        internal static Point ConnectMainBeamEndWithSupportAtEnd(this Geometry analyticalSupport, Curve beamLocationCurve, int end, bool isSupportedEnd)
         {
             Point connectedEnd = null;
             if (beamLocationCurve == null || analyticalSupport == null || (end != 0 && end != 1))
@@ -656,7 +656,7 @@ namespace AnalyticalAutomation.Utilities
             }
         }
 
-        internal static Dictionary<Element, Geometry> AsDictionary(List<Element> structuralElements, List<Geometry> geometry)
+        internal static Dictionary<Element, Geometry> AsDictionary(this List<Element> structuralElements, List<Geometry> geometry)
         {
             var elemToGeometryDict = new Dictionary<Element, Geometry>();
             if (structuralElements == null || geometry == null || structuralElements.Count != geometry.Count)
@@ -692,7 +692,7 @@ namespace AnalyticalAutomation.Utilities
             return elemToGeometricalDataDict;
         }
 
-        internal static Dictionary<long, int> GetElementsIndexMap(List<Element> elements)
+        internal static Dictionary<long, int> GetElementsIndexMap(this List<Element> elements)
         {
             var elementsIndexMap = new Dictionary<long, int>();
 
