@@ -28,7 +28,7 @@ namespace Example
             var model = new Model();
 
             RulesAndPriorities();
-            Clustering();
+            Alignment(model);
             ProjectUnits();
             var analyticalElements = AnalyticalElements(model);
         }
@@ -55,51 +55,6 @@ namespace Example
             foreach (var priority in priorities.AdjustmentPriorities)
             {
                 Console.WriteLine($"priority {priority.Type} role {priority.StructuralRole}");
-            }
-        }
-
-        // Wall and beam axes in two directions, a few centimetres apart around three lines per direction.
-        private static readonly (long id, double x1, double y1, double x2, double y2)[] Axes =
-        {
-            (1, 0.00, 0.02, 6.0, 0.02), (2, 6.0, -0.01, 12.0, -0.01), (3, 0.0, 5.03, 6.0, 5.03),
-            (4, 6.0, 4.98, 12.0, 4.98), (5, 0.0, 10.0, 12.0, 10.0),
-            (6, 0.01, 0.0, 0.01, 5.0), (7, -0.02, 5.0, -0.02, 10.0), (8, 6.04, 0.0, 6.04, 10.0),
-            (9, 11.97, 0.0, 11.97, 5.0), (10, 12.0, 5.0, 12.0, 10.0),
-        };
-
-        // The data points the data-preparation node gives: the line ax + by + c = 0 of each axis and its direction.
-        private static void DataPoints(out List<DataPoint> dataPoints, out List<DirDataPoint> dirDataPoints)
-        {
-            dataPoints = new List<DataPoint>();
-            dirDataPoints = new List<DirDataPoint>();
-            foreach (var (id, x1, y1, x2, y2) in Axes)
-            {
-                bool alongY = Math.Abs(x1 - x2) < 1e-9;
-                var line = alongY ? Tuple.Create(1.0, 0.0, -x1) : Tuple.Create(0.0, 1.0, -y1);
-                var dataPoint = new DataPoint { Id = id, StartPoint = DS.Point.ByCoordinates(x1, y1, 0) };
-                dataPoint.Lines.Add(line);
-                dataPoints.Add(dataPoint);
-                double length = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));
-                dirDataPoints.Add(new DirDataPoint { Angle = alongY ? 90 : 0, prLength = Tuple.Create(length, 1) });
-            }
-        }
-
-        private static void Clustering()
-        {
-            Title("Grid line clustering");
-            DataPoints(out var dataPoints, out var dirDataPoints);
-            var result = KMeansClustering.ComputeClustersLocations(dataPoints, dirDataPoints, 1, 1);
-            var planes = ((IEnumerable<DS.Plane>)result["Reference Planes"]).ToList();
-            var ids = ((IEnumerable<List<long>>)result["Ids"]).ToList();
-            for (int i = 0; i < planes.Count; i++)
-            {
-                Console.WriteLine($"plane origin {planes[i].Origin} normal {planes[i].Normal} ids [{string.Join(", ", ids[i])}]");
-            }
-
-            var geometry = Axes.Select(a => (DS.Geometry)DS.Line.ByStartPointEndPoint(DS.Point.ByCoordinates(a.x1, a.y1, 0), DS.Point.ByCoordinates(a.x2, a.y2, 0))).ToList();
-            foreach (var line in KMeansClustering.ComputeLinesInElementsBoundaries(geometry, planes))
-            {
-                Console.WriteLine($"boundary line {line}");
             }
         }
 

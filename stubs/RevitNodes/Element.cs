@@ -26,6 +26,11 @@ namespace Revit.Elements
 
         public virtual void Dispose() { }
 
+        /// <summary>Wrappers of the same Revit element are equal, as Dynamo hands out one wrapper per element.</summary>
+        public override bool Equals(object obj) => obj is Element other && (ReferenceEquals(this, other) || InternalElementId != null && InternalElementId == other.InternalElementId);
+
+        public override int GetHashCode() => InternalElementId?.GetHashCode() ?? 0;
+
         public override string ToString() => GetType().Name;
 
         public virtual string ToString(string format, IFormatProvider formatProvider) => ToString();

@@ -129,14 +129,14 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     if (geomBoundingBox != null)
                     {
                         elemHeight = (geomBoundingBox.MaxPoint.Z - geomBoundingBox.MinPoint.Z) * factorForColumnsAndWalls;
-                        if (!Double.IsInfinity(finalTopElevation) && !isAttachedToRoof)
+                        if (!Double.IsInfinity(finalTopElevation) && !isAttachedToTopLevel)
                         {
                             Plane topAlignmentPlane = Plane.ByOriginNormal(Point.ByCoordinates(0,0, finalTopElevation), Vector.ZAxis());
                             elemGeometry[pair.Key] = AdjustmentUtilities.TrimExtendGeometryOnReferencePlane(topAlignmentPlane, elemGeometry[pair.Key], elemHeight);
                         }
                         else if(!topAligned && Double.IsInfinity(finalTopElevation))
                             notAlignedForCurrentElem = true;
-                        if (!Double.IsInfinity(finalBottomElevation) && !isAttachedToTopLevel)
+                        if (!Double.IsInfinity(finalBottomElevation) && !isAttachedToRoof)
                         {
                             Plane bottomAlignmentPlane = Plane.ByOriginNormal(Point.ByCoordinates(0,0, finalBottomElevation), Vector.ZAxis());
                             elemGeometry[pair.Key] = AdjustmentUtilities.TrimExtendGeometryOnReferencePlane(bottomAlignmentPlane, elemGeometry[pair.Key], elemHeight);
