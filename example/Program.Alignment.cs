@@ -16,8 +16,8 @@ using Category = Revit.Elements.Category;
 
 namespace Example
 {
-    /// <summary>The elements the example adds to the model: a gable roof over the bay and a post and a wall a few centimetres off the levels.</summary>
-    public class RoofAndPosts
+    /// <summary>The gable roof the example adds over the bay.</summary>
+    public class Roof
     {
         public FamilySymbol RafterType { get; set; }
         /// <summary>Rafters by name: "S1", "S3", "S5" on the south slope (from beam 1 up to the ridge), "N1", "N3", "N5" on the north slope, at x = 1, 3, 5 m.</summary>
@@ -25,38 +25,41 @@ namespace Example
         public FamilyInstance Ridge { get; set; }
         /// <summary>Purlins by name: "S" and "N", halfway up each slope.</summary>
         public Dictionary<string, FamilyInstance> Purlins { get; } = new Dictionary<string, FamilyInstance>();
-        /// <summary>A column halfway along grid A, from 30 mm above level 0 to 40 mm below level 1.</summary>
-        public FamilyInstance Post { get; set; }
-        /// <summary>A wall along grid 1, from 40 mm above level 0 to 2.96 m.</summary>
-        public Wall Wall { get; set; }
+
+        public IEnumerable<Autodesk.Revit.DB.Element> Elements => Rafters.Values.Append(Ridge).Concat(Purlins.Values);
     }
 
     public static partial class Program
     {
         /// <summary>
-        /// Adds the gable roof over the bay (ridge along x at y = 2.5 m, z = 4.5 m; rafters 100x200 at x = 1, 3, 5 m from the eave beams
-        /// to the ridge; a purlin halfway up each slope), with a few ends a few centimetres off, and a post and a wall off the levels.
+        /// Adds a gable roof over the bay (ridge along x at y = 2.5 m, z = 4.5 m; rafters 100x200 at x = 1, 3, 5 m from the eave beams
+        /// to the ridge; a purlin halfway up each slope), with a few ends a few centimetres off.
         /// </summary>
-        public static RoofAndPosts AddRoofAndPosts(Model model)
+        public static Roof AddRoof(Model model)
         {
             var doc = model.Document;
-            var added = new RoofAndPosts();
-            added.RafterType = doc.AddElement(new FamilySymbol(BuiltInCategory.OST_StructuralFraming, Model.Ft(0.1), Model.Ft(0.2)) { Name = "R100x200", MaterialId = model.Concrete.Id });
+            var roof = new Roof();
+            roof.RafterType = doc.AddElement(new FamilySymbol(BuiltInCategory.OST_StructuralFraming, Model.Ft(0.1), Model.Ft(0.2)) { Name = "R100x200", MaterialId = model.Concrete.Id });
             FamilyInstance Beam(FamilySymbol type, XYZ a, XYZ b) => doc.AddElement(new FamilyInstance(type, Line.CreateBound(a, b), model.Roof));
 
-            added.Rafters["S1"] = Beam(added.RafterType, Model.At(1, 0, 3), Model.At(1, 2.5, 4.5));
-            added.Rafters["S3"] = Beam(added.RafterType, Model.At(3, 0, 3.02), Model.At(3, 2.46, 4.48));   // short of the ridge, 2 cm above the beam
-            added.Rafters["S5"] = Beam(added.RafterType, Model.At(5, 0, 3), Model.At(5, 2.5, 4.5));
-            added.Rafters["N1"] = Beam(added.RafterType, Model.At(1, 5, 3), Model.At(1, 2.5, 4.5));
-            added.Rafters["N3"] = Beam(added.RafterType, Model.At(3, 5, 3), Model.At(3, 2.53, 4.52));       // 3 cm past the ridge
-            added.Rafters["N5"] = Beam(added.RafterType, Model.At(5, 5, 3), Model.At(5, 2.5, 4.5));
-            added.Ridge = Beam(model.BeamType, Model.At(0, 2.5, 4.5), Model.At(6, 2.5, 4.5));
-            added.Purlins["S"] = Beam(added.RafterType, Model.At(1.03, 1.25, 3.75), Model.At(5, 1.25, 3.75));  // 3 cm short of rafter S1
-            added.Purlins["N"] = Beam(added.RafterType, Model.At(1, 3.75, 3.75), Model.At(5, 3.75, 3.75));
+            roof.Rafters["S1"] = Beam(roof.RafterType, Model.At(1, 0, 3), Model.At(1, 2.5, 4.5));
+            roof.Rafters["S3"] = Beam(roof.RafterType, Model.At(3, 0, 3.02), Model.At(3, 2.46, 4.48));   // short of the ridge, 2 cm above the beam
+            roof.Rafters["S5"] = Beam(roof.RafterType, Model.At(5, 0, 3), Model.At(5, 2.5, 4.5));
+            roof.Rafters["N1"] = Beam(roof.RafterType, Model.At(1, 5, 3), Model.At(1, 2.5, 4.5));
+            roof.Rafters["N3"] = Beam(roof.RafterType, Model.At(3, 5, 3), Model.At(3, 2.53, 4.52));       // 3 cm past the ridge
+            roof.Rafters["N5"] = Beam(roof.RafterType, Model.At(5, 5, 3), Model.At(5, 2.5, 4.5));
+            roof.Ridge = Beam(model.BeamType, Model.At(0, 2.5, 4.5), Model.At(6, 2.5, 4.5));
+            roof.Purlins["S"] = Beam(roof.RafterType, Model.At(1.03, 1.25, 3.75), Model.At(5, 1.25, 3.75));  // 3 cm short of rafter S1
+            roof.Purlins["N"] = Beam(roof.RafterType, Model.At(1, 3.75, 3.75), Model.At(5, 3.75, 3.75));
+            return roof;
+        }
 
-            added.Post = doc.AddElement(new FamilyInstance(model.ColumnType, Model.At(0, 2.5, 0), model.Ground, model.Roof, Model.Ft(0.03), Model.Ft(-0.04)));
-            added.Wall = Wall.Create(doc, Line.CreateBound(Model.At(0.2, 0, 0), Model.At(5.8, 0, 0)), model.WallType.Id, model.Ground.Id, Model.Ft(2.92), Model.Ft(0.04), false, true);
-            return added;
+        /// <summary>Adds a column halfway along grid A from 30 mm above level 0 to 40 mm below level 1, and a wall along grid 1 from 40 mm above level 0 to 2.96 m.</summary>
+        public static (FamilyInstance post, Wall wall) AddPostAndWallOffTheLevels(Model model)
+        {
+            var post = model.Document.AddElement(new FamilyInstance(model.ColumnType, Model.At(0, 2.5, 0), model.Ground, model.Roof, Model.Ft(0.03), Model.Ft(-0.04)));
+            var wall = Wall.Create(model.Document, Line.CreateBound(Model.At(0.2, 0, 0), Model.At(5.8, 0, 0)), model.WallType.Id, model.Ground.Id, Model.Ft(2.92), Model.Ft(0.04), false, true);
+            return (post, wall);
         }
 
         private static string Show(DS.Geometry geometry)
@@ -96,10 +99,9 @@ namespace Example
             Console.WriteLine($"  {changed} of {elements.Count} elements changed");
         }
 
-        private static List<Element> Selection(Model model, RoofAndPosts added) =>
+        private static List<Element> Selection(Model model, IEnumerable<Autodesk.Revit.DB.Element> added) =>
             model.Columns.Values.Concat<Autodesk.Revit.DB.Element>(model.Beams.Values)
-                .Concat(new Autodesk.Revit.DB.Element[] { model.Wall, model.Floor, added.Post, added.Wall, added.Ridge })
-                .Concat(added.Rafters.Values).Concat(added.Purlins.Values)
+                .Concat(new Autodesk.Revit.DB.Element[] { model.Wall, model.Floor }).Concat(added)
                 .Select(e => e.ToDSType(true)).ToList();
 
         private static string Ids<T>(IEnumerable<T> ids) => "[" + string.Join(", ", ids) + "]";
@@ -107,7 +109,8 @@ namespace Example
         /// <summary>Jobs 4 to 10 on the model with the roof, then the analytical elements from the final geometry, then a new selection that recreates all.</summary>
         private static void Alignment(Model model)
         {
-            var added = AddRoofAndPosts(model);
+            var (post, wall) = AddPostAndWallOffTheLevels(model);
+            var added = AddRoof(model).Elements.Prepend(wall).Prepend(post).ToList();
             Title("Filter for selection (create only new)");
             string log = Path.Combine(Path.GetTempPath(), "AnalyticalAutomation-alignment.log");
             var selection = Selection(model, added);
