@@ -132,7 +132,8 @@ namespace Example
             var dict = geomData.ToDictionary(d => d.Id);
             foreach (var e in elements.GroupBy(e => ElementGeometricalData.GetGeometricalDataKey(e.InternalElement)).Select(g => g.First()))
             {
-                Console.WriteLine($"  key {ElementGeometricalData.GetGeometricalDataKey(e.InternalElement)} ({e.InternalElement.Category.Name}): thickness {ElementGeometricalData.GetThickness(e.InternalElement, dict) / Model.Ft(1):0.###} m, width {ElementGeometricalData.GetWidth(e.InternalElement, dict) / Model.Ft(1):0.###} m");
+                double width = ElementGeometricalData.GetWidth(e.InternalElement, dict);
+                Console.WriteLine($"  key {ElementGeometricalData.GetGeometricalDataKey(e.InternalElement)} ({e.InternalElement.Category.Name}): thickness {ElementGeometricalData.GetThickness(e.InternalElement, dict) / Model.Ft(1):0.###} m, width {(width < 0 ? "none" : $"{width / Model.Ft(1):0.###} m")}");
             }
 
             Title("In-plan alignment to grids");

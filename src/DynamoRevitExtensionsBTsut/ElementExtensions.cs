@@ -1,4 +1,3 @@
-using Autodesk.DesignScript.Geometry;
 using Revit.GeometryConversion;
 using DB = Autodesk.Revit.DB;
 
