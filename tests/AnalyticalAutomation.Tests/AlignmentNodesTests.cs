@@ -226,8 +226,8 @@ namespace AnalyticalAutomation.Tests
             AssertLine(Of(result, farBeam), 0, 2.5, 3, 5, 2.5, 3);
             AssertLine(Of(result, model.Columns["A1"]), 0, 0, 0, 0, 0, 3);
 
-            var mismatched = Nodes.TrimExtendGeometry(elements, geometry, null);
-            Assert.Same(geometry, mismatched["geometry"]);
+            var noData = Nodes.TrimExtendGeometry(elements, geometry, null);
+            Assert.Same(geometry, noData["geometry"]);
         }
     }
 }
