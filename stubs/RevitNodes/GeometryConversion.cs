@@ -62,7 +62,7 @@ namespace Revit.GeometryConversion
     public static class RevitToProtoCurve
     {
         /// <summary>A Revit line, arc or ellipse arc as a Dynamo curve.</summary>
-        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion = true)
+        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion = true, Reference referenceOverride = null)
         {
             switch (curve)
             {
@@ -79,9 +79,6 @@ namespace Revit.GeometryConversion
                     throw new System.NotSupportedException("Only lines, arcs and ellipse arcs are converted.");
             }
         }
-
-        /// <summary>As above; the reference that Dynamo would tag the curve with does not change the curve.</summary>
-        public static DS.Curve ToProtoType(this Curve curve, bool performHostUnitConversion, Reference referenceOverride) => ToProtoType(curve, performHostUnitConversion);
     }
 
     public static class ProtoToRevitCurve
