@@ -31,6 +31,7 @@ namespace Example
             Alignment(model);
             ProjectUnits();
             var analyticalElements = AnalyticalElements(model);
+            Adjustment(model, analyticalElements);
             Evaluation(model, analyticalElements);
             PhysicalElements(model, analyticalElements);
         }

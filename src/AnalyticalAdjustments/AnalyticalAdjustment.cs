@@ -40,7 +40,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                                         bool needToAdjust = false;
                                         if (ptIntersect.DistanceTo(f2.StartNode.Point) <= searchTolerance)
                                         {
-                                            if (!PhysicalElementConnectedToPhysicalElement(f1, f2))
+                                            if (PhysicalElementConnectedToPhysicalElement(f1, f2))
                                             {
                                                 f2.StartNode.Point = ptIntersect;
                                                 needToAdjust = true;
@@ -293,10 +293,10 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             while (nodeIndex < Nodes.Count)
             {
                 Node secondaryNode = Nodes[nodeIndex];
-                if (secondaryNode == null) { nodeIndex++; continue; }
+                if (secondaryNode == null || !secondaryNode.AllowedToBeMoved) { nodeIndex++; continue; }
                 foreach (double weight in weights.Where(v => v != null).ToList())
                 {
-                    foreach (Node nodeComparedWith in Nodes.Where(n => n.Weight == weight).OrderBy(n => n.DistanceSquared(secondaryNode)).ToList())
+                    foreach (Node nodeComparedWith in Nodes.Where(n => n?.Weight == weight).OrderBy(n => n.DistanceSquared(secondaryNode)).ToList())
                     {
                         if (secondaryNode != null && nodeComparedWith != null && nodeComparedWith != secondaryNode)
                         {
@@ -346,7 +346,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     }
                     if (!IsNodeValid(secondaryNode)) { break; }
                 }
-                if (IsNodeValid(secondaryNode))
+                if (Nodes.Contains(secondaryNode))
                 {
                     nodeIndex++;
                 }

@@ -1,0 +1,80 @@
+// The host's part for job 3: adjusting the analytical model by rules and priorities, run on the model's analytical elements
+// with a secondary beam added a little below level 1 and short of its supports, and a non-structural level beside level 1.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AnalyticalAutomation.AnalyticalAdjustment;
+using Autodesk.Revit.DB;
+using Revit.Elements;
+using AnalyticalElement = AnalyticalAutomation.AnalyticalElements.AnalyticalElement;
+using AnalyticalMember = AnalyticalAutomation.AnalyticalElements.AnalyticalMember;
+using AnalyticalPanel = AnalyticalAutomation.AnalyticalElements.AnalyticalPanel;
+using RevitElement = AnalyticalAutomation.RevitElements.Element;
+using DS = Autodesk.DesignScript.Geometry;
+
+namespace Example
+{
+    public static partial class Program
+    {
+        /// <summary>
+        /// Adds a non-structural level at 2.95 m and a secondary beam along y = 2.5 m at 2.97 m, from 30 mm off beam A to 30 mm
+        /// short of beam B, with its analytical member. Returns the beam.
+        /// </summary>
+        public static FamilyInstance AddSecondaryBeam(Model model, out AnalyticalElement analytical)
+        {
+            model.Document.AddElement(new Autodesk.Revit.DB.Level { Name = "Level 1 finish", Elevation = Model.Ft(2.95), IsStructural = false });
+            var beam = model.Document.AddElement(new FamilyInstance(model.BeamType, Line.CreateBound(Model.At(0.03, 2.5, 2.97), Model.At(5.98, 2.5, 2.97)), model.Roof));
+            var element = beam.ToDSType(true);
+            analytical = AnalyticalElement.CreateAnalyticalElements(new List<Revit.Elements.Element> { element }, new List<DS.Geometry> { RevitElement.GetActualLocation(element, out _, out _) }).Single();
+            return beam;
+        }
+
+        /// <summary>A member's end points or a panel's corners.</summary>
+        private static string Nodes(object geometry) => geometry switch
+        {
+            DS.Curve curve => $"{P(curve.StartPoint)} -> {P(curve.EndPoint)}",
+            IEnumerable<DS.Curve> perimeter => string.Join(" ", perimeter.Select(c => P(c.StartPoint))),
+            _ => geometry?.ToString() ?? "null",
+        };
+
+        private static string Nodes(AnalyticalElement element) =>
+            element is AnalyticalMember member ? Nodes(member.Curve) : Nodes(((AnalyticalPanel)element).Surface.PerimeterCurves());
+
+        private static void Adjustment(Model model, List<AnalyticalElement> analyticalElements)
+        {
+            Title("Adjust the analytical model by rules and priorities");
+            var beam = AddSecondaryBeam(model, out var secondary);
+            var elements = analyticalElements.Append(secondary).ToList();
+            var before = elements.Select(Nodes).ToList();
+
+            var ruleSet = Rules.CombineRules(
+                Rules.SnapToClosestLevel(0.05, true),
+                Rules.AllowMiddleConnectionsToCurves(),
+                Rules.ElementToElement(0.2, Priorities.SendElementsToBack(beam.ToDSType(true))));
+            Console.WriteLine($"rules: {string.Join(", ", ruleSet.AdjustmentRules.Select(r => r.Type))}; secondary beam {beam.Id} sent to back");
+            var adjusted = AnalyticalAdjustment.Adjust(elements, ruleSet);
+            Console.WriteLine($"adjusted elements {((List<AnalyticalElement>)adjusted["AnalyticalElements"]).Count}, target geometries {((List<object>)adjusted["TargetGeometry"]).Count}");
+            for (int i = 0; i < elements.Count; i++)
+            {
+                var after = Nodes(elements[i]);
+                if (after != before[i])
+                {
+                    Console.WriteLine($"  analytical {elements[i].Id}: {before[i]}  =>  {after}");
+                }
+            }
+
+            var document = elements.Select(Nodes).ToList();
+            var preview = AnalyticalAdjustment.Adjust(elements, Rules.SnapToClosestGrid(0.05), true);
+            var target = (List<object>)preview["TargetGeometry"];
+            Console.WriteLine($"preview of SnapToClosestGrid(0.05): elements written {((List<AnalyticalElement>)preview["AnalyticalElements"]).Count}, target geometries {target.Count}");
+            for (int i = 0; i < elements.Count; i++)
+            {
+                if (Nodes(target[i]) != document[i])
+                {
+                    Console.WriteLine($"  analytical {elements[i].Id}: target {Nodes(target[i])}, in the document {Nodes(elements[i])}");
+                }
+            }
+            Console.WriteLine($"document unchanged by the preview: {elements.Select(Nodes).SequenceEqual(document)}");
+        }
+    }
+}
