@@ -75,6 +75,8 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     if (previousCurveBindings.Count > 0 && previousCurveBindings.ContainsKey(analyticalElement))
                     {
                         nodalElement.Curve = previousCurveBindings[analyticalElement];
+                        nodalElement.MoveNode(nodalElement.StartNode, nodalElement.Curve.StartPoint);
+                        nodalElement.MoveNode(nodalElement.EndNode, nodalElement.Curve.EndPoint);
                     }
                     
                     NodalElements.Add(nodalElement);
@@ -95,6 +97,11 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     if (previousSurfaceBindings.Count > 0 && previousSurfaceBindings.ContainsKey(analyticalElement))
                     {
                         nodalElement.Surface = previousSurfaceBindings[analyticalElement];
+                        var previousPoints = nodalElement.Surface.Vertices.Select(v => v.PointGeometry).ToList();
+                        for (int i = 0; i < previousPoints.Count && previousPoints.Count == nodalElement.BoundaryNodes.Count; i++)
+                        {
+                            nodalElement.MoveNode(nodalElement.BoundaryNodes[i], previousPoints[i]);
+                        }
                     }
 
                     NodalElements.Add(nodalElement);
