@@ -24,8 +24,6 @@ namespace Autodesk.DesignScript.Geometry
 
         public static Plane ByOriginNormal(Point origin, Vector normal) => new Plane(origin, normal);
         public static Plane XY() => new Plane(Point.Origin(), Vector.ZAxis());
-        public static Plane XZ() => new Plane(Point.Origin(), Vector.YAxis());
-        public static Plane YZ() => new Plane(Point.Origin(), Vector.XAxis());
 
         /// <summary>The plane through three points; the first is the origin, the X axis points to the second.</summary>
         public static Plane ByThreePoints(Point p1, Point p2, Point p3)

@@ -20,26 +20,6 @@ namespace Autodesk.DesignScript.Geometry
         internal static Solid ByPolygonFaces(IEnumerable<IEnumerable<IEnumerable<Point>>> faces) =>
             new Solid(new[] { faces.Select(f => Surface.ByLoops(f.Select(Surface.PolygonLoop))) });
 
-        /// <summary>The profile swept along a vector (arcs of the profile are replaced by chords of at most 5°).</summary>
-        internal static Solid ByExtrusion(Surface profile, Vector direction)
-        {
-            double dn = direction.Dot(profile.N);
-            if (Math.Abs(dn) < Eps) throw new ArgumentException("The extrusion direction lies in the profile's plane.");
-            var loops = profile.Loops.Select(l => l.SelectMany(c => c.Polyline()).ToList()).Select(l => dn > 0 ? l : Enumerable.Reverse(l).ToList()).ToList();
-            var faces = new List<List<List<Point>>>
-            {
-                loops.Select(l => Enumerable.Reverse(l).ToList()).ToList(),
-                loops.Select(l => l.Select(p => p.Add(direction)).ToList()).ToList(),
-            };
-            foreach (var l in loops)
-                for (int i = 0; i < l.Count; i++)
-                {
-                    Point a = l[i], b = l[(i + 1) % l.Count];
-                    faces.Add(new List<List<Point>> { new List<Point> { a, b, b.Add(direction), a.Add(direction) } });
-                }
-            return ByPolygonFaces(faces);
-        }
-
         /// <summary>The faces of an axis-aligned box, normals outward; faces of zero extent are left out.</summary>
         internal static IEnumerable<Surface> BoxFaces(Point min, Point max)
         {

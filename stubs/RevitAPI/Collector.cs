@@ -111,13 +111,9 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
 
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => With(e => e.Category != null && e.Category.Id == categoryId);
-
         public FilteredElementCollector WherePasses(ElementFilter filter) => With(filter.Passes);
 
         public FilteredElementCollector WhereElementIsNotElementType() => With(e => !(e is ElementType));
-
-        public FilteredElementCollector WhereElementIsElementType() => With(e => e is ElementType);
 
         public FilteredElementCollector Excluding(ICollection<ElementId> ids) => With(e => !ids.Contains(e.Id));
 
@@ -128,8 +124,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> ToElementIds() => Collect().Select(e => e.Id).ToList();
 
         public Element FirstElement() => Collect().FirstOrDefault();
-
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 
         public int GetElementCount() => Collect().Count();
 

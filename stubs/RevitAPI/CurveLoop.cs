@@ -37,13 +37,6 @@ namespace Autodesk.Revit.DB
             return new Plane(origin, x, y);
         }
 
-        public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-        {
-            var normal = (point2 - point1).CrossProduct(point3 - point1);
-            if (normal.GetLength() < 1e-12) throw new ArgumentException("The points are on one line.");
-            return CreateByOriginAndBasis(point1, point2 - point1, normal.CrossProduct(point2 - point1));
-        }
-
         /// <summary>A point's coordinates in the plane and its signed distance from it.</summary>
         public void Project(XYZ point, out UV uv, out double distance)
         {
@@ -68,9 +61,6 @@ namespace Autodesk.Revit.DB
         }
 
         public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original.curves);
-
-        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform) =>
-            Create(loop.curves.Select(c => c.CreateTransformed(transform)).ToList());
 
         /// <summary>Adds a curve at the end; it must start where the loop ends.</summary>
         public void Append(Curve curve)
@@ -123,17 +113,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        /// <summary>True when the loop runs counterclockwise seen from the tip of the normal.</summary>
-        public bool IsCounterclockwise(XYZ normal) => GeometryMath.Newell(GeometryMath.Polygon(curves)).DotProduct(normal) > 0;
-
-        /// <summary>Reverses the loop's direction.</summary>
-        public void Flip()
-        {
-            var reversed = curves.Select(c => c.CreateReversed()).Reverse().ToList();
-            curves.Clear();
-            curves.AddRange(reversed);
-        }
-
         public void Transform(Transform transform)
         {
             var moved = curves.Select(c => c.CreateTransformed(transform)).ToList();
@@ -153,8 +132,6 @@ namespace Autodesk.Revit.DB
 
         public void Append(Curve curve) => curves.Add(curve ?? throw new ArgumentNullException(nameof(curve)));
 
-        public int Size => curves.Count;
-
         public bool IsEmpty => curves.Count == 0;
 
         public Curve this[int index] => curves[index];
@@ -170,8 +147,6 @@ namespace Autodesk.Revit.DB
         private readonly List<CurveArray> arrays = new List<CurveArray>();
 
         public void Append(CurveArray curveArray) => arrays.Add(curveArray ?? throw new ArgumentNullException(nameof(curveArray)));
-
-        public int Size => arrays.Count;
 
         public bool IsEmpty => arrays.Count == 0;
 

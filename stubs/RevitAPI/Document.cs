@@ -148,9 +148,6 @@ namespace Autodesk.Revit.DB
             return category;
         }
 
-        /// <summary>The elevation (feet) of a level of this document, or 0 for no level.</summary>
-        internal double ElevationOf(ElementId levelId) => GetElement(levelId) is Level level ? level.Elevation : 0;
-
         /// <summary>The level whose elevation is closest to a height (the lower one on a tie), or the invalid id when there is none.</summary>
         internal ElementId LevelClosestTo(double z) =>
             Levels.OrderBy(l => Math.Abs(l.Elevation - z)).ThenBy(l => l.Elevation).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;

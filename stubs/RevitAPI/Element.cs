@@ -146,7 +146,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A type of elements (a family symbol, a wall type, a floor type).</summary>
     public class ElementType : Element
     {
-        public string FamilyName { get; set; } = string.Empty;
     }
 
     public class Location { }

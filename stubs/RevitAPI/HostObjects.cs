@@ -51,8 +51,6 @@ namespace Autodesk.Revit.DB
             structuralMaterialIndex = null;
         }
 
-        public int LayerCount => layers.Count;
-
         /// <summary>The total thickness in feet.</summary>
         public double GetWidth() => layers.Sum(l => l.Width);
 

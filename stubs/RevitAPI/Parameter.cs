@@ -79,8 +79,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId AsElementId() => binding.Get() as ElementId ?? ElementId.InvalidElementId;
 
-        public string AsString() => binding.Get() as string;
-
         /// <summary>Writes a length (feet), an angle (radians) or another number; false when the parameter is read-only, not a number or the value is refused.</summary>
         public bool Set(double value) => StorageType == StorageType.Double && Write(value);
 

@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
-        public bool ComputeReferences { get; set; }
         public View View { get; set; }
     }
 
@@ -26,8 +25,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> objects;
 
         internal GeometryElement(IEnumerable<GeometryObject> objects) { this.objects = objects.ToList(); }
-
-        public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.Of(objects.SelectMany(Vertices));
 
         internal static IEnumerable<XYZ> Vertices(GeometryObject geometryObject) =>
             geometryObject is Solid solid ? solid.Vertices : geometryObject is Curve curve ? curve.Tessellate() : Enumerable.Empty<XYZ>();
@@ -46,12 +43,11 @@ namespace Autodesk.Revit.DB
         internal Solid(List<List<List<XYZ>>> faceLoops)
         {
             // Orient every loop outward: the signed volume must be positive.
-            if (SignedVolume(faceLoops, out _) < 0)
+            if (SignedVolume(faceLoops) < 0)
             {
                 faceLoops = faceLoops.Select(face => face.Select(loop => Enumerable.Reverse(loop).ToList()).ToList()).ToList();
             }
-            Volume = SignedVolume(faceLoops, out var centroid);
-            Centroid = centroid;
+            Volume = SignedVolume(faceLoops);
 
             var unique = new Dictionary<string, Edge>();
             faces = new List<PlanarFace>();
@@ -81,10 +77,9 @@ namespace Autodesk.Revit.DB
         private static string Key(XYZ p) => string.Format(CultureInfo.InvariantCulture, "{0:0.000000},{1:0.000000},{2:0.000000}", p.X, p.Y, p.Z);
 
         /// <summary>The volume of the region the loops bound, from the tetrahedra they make with the origin; their orientation gives the sign.</summary>
-        private static double SignedVolume(List<List<List<XYZ>>> faceLoops, out XYZ centroid)
+        private static double SignedVolume(List<List<List<XYZ>>> faceLoops)
         {
             double volume = 0;
-            var moment = XYZ.Zero;
             foreach (var loop in faceLoops.SelectMany(face => face))
             {
                 for (int i = 1; i + 1 < loop.Count; i++)
@@ -92,10 +87,8 @@ namespace Autodesk.Revit.DB
                     var a = loop[0]; var b = loop[i]; var c = loop[i + 1];
                     double v = a.DotProduct(b.CrossProduct(c)) / 6;
                     volume += v;
-                    moment += (a + b + c) * (v / 4);
                 }
             }
-            centroid = Math.Abs(volume) > 1e-15 ? moment / volume : XYZ.Zero;
             return volume;
         }
 
@@ -107,13 +100,6 @@ namespace Autodesk.Revit.DB
 
         public double Volume { get; }
 
-        public double SurfaceArea => faces.Sum(f => f.Area);
-
-        private XYZ Centroid { get; }
-
-        public XYZ ComputeCentroid() => Centroid;
-
-        public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.Of(Vertices);
     }
 
     public abstract class Face : GeometryObject
@@ -121,9 +107,6 @@ namespace Autodesk.Revit.DB
         internal Face(List<List<Edge>> loops) { Loops = loops; }
 
         internal List<List<Edge>> Loops { get; }
-
-        /// <summary>The face's boundary: the outer loop first (counterclockwise seen from outside the solid), then the holes.</summary>
-        public EdgeArrayArray EdgeLoops => new EdgeArrayArray(Loops.Select(l => new EdgeArray(l)).ToList());
 
         public IList<CurveLoop> GetEdgesAsCurveLoops() => Loops.Select(l => CurveLoop.Create(l.Select(e => e.AsCurve()).ToList())).ToList();
 
@@ -161,8 +144,6 @@ namespace Autodesk.Revit.DB
 
         public Curve AsCurve() => curve;
 
-        public double ApproximateLength => curve.Length;
-
         /// <summary>The point at a normalised parameter (0 at the start, 1 at the end).</summary>
         public XYZ Evaluate(double parameter) => curve.Evaluate(parameter, true);
 
@@ -175,22 +156,9 @@ namespace Autodesk.Revit.DB
 
         internal EdgeArray(List<Edge> edges) { this.edges = edges; }
 
-        public int Size => edges.Count;
         public bool IsEmpty => edges.Count == 0;
         public Edge this[int index] => edges[index];
         public IEnumerator GetEnumerator() => edges.GetEnumerator();
-    }
-
-    public class EdgeArrayArray : IEnumerable
-    {
-        private readonly List<EdgeArray> arrays;
-
-        internal EdgeArrayArray(List<EdgeArray> arrays) { this.arrays = arrays; }
-
-        public int Size => arrays.Count;
-        public bool IsEmpty => arrays.Count == 0;
-        public EdgeArray this[int index] => arrays[index];
-        public IEnumerator GetEnumerator() => arrays.GetEnumerator();
     }
 
     public class FaceArray : IEnumerable
@@ -199,7 +167,6 @@ namespace Autodesk.Revit.DB
 
         internal FaceArray(List<Face> faces) { this.faces = faces; }
 
-        public int Size => faces.Count;
         public bool IsEmpty => faces.Count == 0;
         public Face this[int index] => faces[index];
         public IEnumerator GetEnumerator() => faces.GetEnumerator();

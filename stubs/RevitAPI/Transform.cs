@@ -38,9 +38,6 @@ namespace Autodesk.Revit.DB
             else throw new ArgumentOutOfRangeException(nameof(index));
         }
 
-        public bool IsIdentity =>
-            Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
         /// <summary>A rotation by an angle (radians, counterclockwise around the axis) about an axis through the origin.</summary>
@@ -69,24 +66,5 @@ namespace Autodesk.Revit.DB
 
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
-        public Transform Inverse
-        {
-            get
-            {
-                // Rows of the inverse of the 3x3 basis matrix, from the cofactors.
-                var x = BasisX; var y = BasisY; var z = BasisZ;
-                double det = x.DotProduct(y.CrossProduct(z));
-                if (Math.Abs(det) < 1e-15) throw new InvalidOperationException("The transform cannot be inverted.");
-                var r0 = y.CrossProduct(z) / det;
-                var r1 = z.CrossProduct(x) / det;
-                var r2 = x.CrossProduct(y) / det;
-                var bx = new XYZ(r0.X, r1.X, r2.X);
-                var by = new XYZ(r0.Y, r1.Y, r2.Y);
-                var bz = new XYZ(r0.Z, r1.Z, r2.Z);
-                var inverse = new Transform(XYZ.Zero, bx, by, bz);
-                inverse.Origin = -inverse.OfVector(Origin);
-                return inverse;
-            }
-        }
     }
 }

@@ -102,10 +102,6 @@ namespace Autodesk.Revit.DB
 
         public WallCrossSection CrossSection { get; set; } = WallCrossSection.Vertical;
 
-        public bool Flipped => flipped;
-
-        public void Flip() { flipped = !flipped; }
-
         /// <summary>The exterior side's unit normal (tilted with a slanted wall); at the middle of an arc wall.</summary>
         public XYZ Orientation
         {

@@ -33,16 +33,7 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ p) => Subtract(p).GetLength();
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
-        public XYZ Divide(double f) => Multiply(1 / f);
         public bool IsZeroLength() => GetLength() < 1e-12;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
-
-        /// <summary>The angle to another vector, between 0 and pi.</summary>
-        public double AngleTo(XYZ right)
-        {
-            double cos = Normalize().DotProduct(right.Normalize());
-            return Math.Acos(Math.Max(-1, Math.Min(1, cos)));
-        }
 
         /// <summary>The angle from this vector to another, both projected on the plane of the normal, counterclockwise around the normal, between 0 and 2 pi.</summary>
         public double AngleOnPlaneTo(XYZ right, XYZ normal)
