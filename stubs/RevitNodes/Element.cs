@@ -10,7 +10,14 @@ namespace Revit.Elements
 {
     public abstract class Element : IDisposable, IFormattable
     {
-        public abstract DB.Element InternalElement { get; }
+        private readonly DB.Element wrapped;
+
+        /// <summary>For wrappers that keep their Revit element themselves.</summary>
+        protected Element() { }
+
+        internal Element(DB.Element element) { wrapped = element; InternalElementId = element.Id; InternalUniqueId = element.UniqueId; }
+
+        public virtual DB.Element InternalElement => wrapped;
 
         protected DB.ElementId InternalElementId { get; set; }
 
@@ -44,20 +51,14 @@ namespace Revit.Elements
     /// <summary>Any Revit element that has no dedicated wrapper.</summary>
     public class UnknownElement : Element
     {
-        private readonly DB.Element element;
-
-        internal UnknownElement(DB.Element element) { this.element = element; InternalElementId = element.Id; InternalUniqueId = element.UniqueId; }
-
-        public override DB.Element InternalElement => element;
+        internal UnknownElement(DB.Element element) : base(element) { }
     }
 
     public class Level : Element
     {
-        internal Level(DB.Level level) { InternalLevel = level; InternalElementId = level.Id; InternalUniqueId = level.UniqueId; }
+        internal Level(DB.Level level) : base(level) { }
 
-        internal DB.Level InternalLevel { get; }
-
-        public override DB.Element InternalElement => InternalLevel;
+        internal DB.Level InternalLevel => (DB.Level)InternalElement;
 
         /// <summary>The elevation in Dynamo's length unit.</summary>
         public double Elevation => UnitConverter.ToDynamo(InternalLevel.Elevation, true);
@@ -70,11 +71,7 @@ namespace Revit.Elements
 
     public class Grid : Element
     {
-        internal Grid(DB.Grid grid) { InternalGrid = grid; InternalElementId = grid.Id; InternalUniqueId = grid.UniqueId; }
-
-        internal DB.Grid InternalGrid { get; }
-
-        public override DB.Element InternalElement => InternalGrid;
+        internal Grid(DB.Grid grid) : base(grid) { }
 
         public override string ToString() => $"Grid(Name = {Name})";
     }
@@ -82,11 +79,7 @@ namespace Revit.Elements
     /// <summary>A beam or a column (Dynamo wraps both as structural framing).</summary>
     public class StructuralFraming : Element
     {
-        internal StructuralFraming(DB.FamilyInstance instance) { InternalFamilyInstance = instance; InternalElementId = instance.Id; InternalUniqueId = instance.UniqueId; }
-
-        internal DB.FamilyInstance InternalFamilyInstance { get; }
-
-        public override DB.Element InternalElement => InternalFamilyInstance;
+        internal StructuralFraming(DB.FamilyInstance instance) : base(instance) { }
 
         /// <summary>A beam of the type along the curve, with the level as its reference level, in the current document.</summary>
         public static StructuralFraming BeamByCurve(DS.Curve curve, Level level, FamilyType structuralFramingType)
@@ -121,22 +114,14 @@ namespace Revit.Elements
 
     public class Wall : Element
     {
-        internal Wall(DB.Wall wall) { InternalWall = wall; InternalElementId = wall.Id; InternalUniqueId = wall.UniqueId; }
-
-        internal DB.Wall InternalWall { get; }
-
-        public override DB.Element InternalElement => InternalWall;
+        internal Wall(DB.Wall wall) : base(wall) { }
 
         public override string ToString() => $"Wall(Name = {Name})";
     }
 
     public class Floor : Element
     {
-        internal Floor(DB.Floor floor) { InternalFloor = floor; InternalElementId = floor.Id; InternalUniqueId = floor.UniqueId; }
-
-        internal DB.Floor InternalFloor { get; }
-
-        public override DB.Element InternalElement => InternalFloor;
+        internal Floor(DB.Floor floor) : base(floor) { }
 
         public override string ToString() => $"Floor(Name = {Name})";
     }
@@ -144,33 +129,23 @@ namespace Revit.Elements
     /// <summary>A family type, such as a beam or column section.</summary>
     public class FamilyType : Element
     {
-        internal FamilyType(DB.FamilySymbol symbol) { InternalFamilySymbol = symbol; InternalElementId = symbol.Id; InternalUniqueId = symbol.UniqueId; }
+        internal FamilyType(DB.FamilySymbol symbol) : base(symbol) { }
 
-        internal DB.FamilySymbol InternalFamilySymbol { get; }
-
-        public override DB.Element InternalElement => InternalFamilySymbol;
+        internal DB.FamilySymbol InternalFamilySymbol => (DB.FamilySymbol)InternalElement;
 
         public override string ToString() => $"FamilyType(Name = {Name})";
     }
 
     public class WallType : Element
     {
-        internal WallType(DB.WallType wallType) { InternalWallType = wallType; InternalElementId = wallType.Id; InternalUniqueId = wallType.UniqueId; }
-
-        internal DB.WallType InternalWallType { get; }
-
-        public override DB.Element InternalElement => InternalWallType;
+        internal WallType(DB.WallType wallType) : base(wallType) { }
 
         public override string ToString() => $"WallType(Name = {Name})";
     }
 
     public class FloorType : Element
     {
-        internal FloorType(DB.FloorType floorType) { InternalFloorType = floorType; InternalElementId = floorType.Id; InternalUniqueId = floorType.UniqueId; }
-
-        internal DB.FloorType InternalFloorType { get; }
-
-        public override DB.Element InternalElement => InternalFloorType;
+        internal FloorType(DB.FloorType floorType) : base(floorType) { }
 
         public override string ToString() => $"FloorType(Name = {Name})";
     }
