@@ -26,7 +26,7 @@ namespace Autodesk.DesignScript.Geometry
             Sweep = Math.Min(sweep, 2 * Math.PI);
         }
 
-        public static Conic Of(Curve curve) => curve is Arc arc ? arc.Conic : ((EllipseArc)curve).Conic;
+        public static Conic Of(Curve curve) => ((ConicCurve)curve).Conic;
 
         public bool IsCircle => Math.Abs(A.Length - B.Length) <= 1e-9 * Math.Max(A.Length, B.Length);
         public bool IsClosed => Sweep >= 2 * Math.PI - 1e-12;
@@ -125,12 +125,31 @@ namespace Autodesk.DesignScript.Geometry
         }
     }
 
-    /// <summary>A circle arc (a full circle when its sweep is 360°).</summary>
-    public class Arc : Curve
+    /// <summary>A curve along a conic: a circle arc or an ellipse arc.</summary>
+    public abstract class ConicCurve : Curve
     {
         internal readonly Conic Conic;
 
-        internal Arc(Conic conic) { Conic = conic; }
+        internal ConicCurve(Conic conic) { Conic = conic; }
+
+        public override Point StartPoint => Conic.AtParam(0);
+        public override Point EndPoint => Conic.AtParam(1);
+        public override double Length => Conic.Length;
+        public override bool IsClosed => Conic.IsClosed;
+        public override Vector Normal => Conic.Normal;
+        public override Point PointAtParameter(double parameter = 0.5) => Conic.AtParam(parameter);
+        public override Vector TangentAtParameter(double parameter = 0) => Conic.Derivative(Conic.T0 + parameter * Conic.Sweep).Normalized();
+        internal override IEnumerable<double> HeightCritical(Vector direction) => Conic.Critical(direction);
+        internal override IEnumerable<Point> Polyline() => Conic.Polyline();
+        internal override Point ClosestTo(Point point) => Conic.Closest(point);
+        internal override Geometry Map(Affine map) => Conic.Map(map).ToCurve();
+        internal override IEnumerable<Point> SamplePoints() => Conic.Extremes();
+    }
+
+    /// <summary>A circle arc (a full circle when its sweep is 360°).</summary>
+    public class Arc : ConicCurve
+    {
+        internal Arc(Conic conic) : base(conic) { }
 
         /// <summary>The arc from the first point through the second to the third.</summary>
         public static Arc ByThreePoints(Point firstPoint, Point secondPoint, Point thirdPoint)
@@ -147,33 +166,19 @@ namespace Autodesk.DesignScript.Geometry
             return new Arc(new Conic(center, x, y, 0, sweep));
         }
 
-        public override Point StartPoint => Conic.AtParam(0);
-        public override Point EndPoint => Conic.AtParam(1);
-        public override double Length => Conic.Length;
-        public override bool IsClosed => Conic.IsClosed;
-        public override Vector Normal => Conic.Normal;
-        public override Point PointAtParameter(double parameter = 0.5) => Conic.AtParam(parameter);
-        public override Vector TangentAtParameter(double parameter = 0) => Conic.Derivative(Conic.T0 + parameter * Conic.Sweep).Normalized();
         public override Curve Reverse() => new Arc(Conic.Reversed());
         internal override Curve Extend(double distance, bool atStart) => new Arc(Conic.Extended(distance, atStart));
         internal override Curve Trim(double t0, double t1) => new Arc(Conic.Sub(t0, t1));
         internal override double ParameterAt(Point point) => Conic.ParamClosest(point);
-        internal override IEnumerable<double> HeightCritical(Vector direction) => Conic.Critical(direction);
-        internal override IEnumerable<Point> Polyline() => Conic.Polyline();
-        internal override Point ClosestTo(Point point) => Conic.Closest(point);
-        internal override Geometry Map(Affine map) => Conic.Map(map).ToCurve();
-        internal override IEnumerable<Point> SamplePoints() => Conic.Extremes();
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture,
             "Arc(Normal = {0}, CenterPoint = {1}, Radius = {2:0.000}, SweepAngle = {3:0.000})", Normal, Conic.C, Conic.A.Length, Conic.Sweep * 180 / Math.PI);
     }
 
     /// <summary>An arc of an ellipse.</summary>
-    public class EllipseArc : Curve
+    public class EllipseArc : ConicCurve
     {
-        internal readonly Conic Conic;
-
-        internal EllipseArc(Conic conic) { Conic = conic; }
+        internal EllipseArc(Conic conic) : base(conic) { }
 
         /// <summary>The arc of the ellipse centred on the plane's origin with its radii along the plane's X and Y axes, angles in degrees.</summary>
         public static EllipseArc ByPlaneRadiiAngles(Plane plane, double xRadius, double yRadius, double startAngle, double sweepAngle)
@@ -183,22 +188,10 @@ namespace Autodesk.DesignScript.Geometry
                 startAngle * Math.PI / 180, sweepAngle * Math.PI / 180));
         }
 
-        public override Point StartPoint => Conic.AtParam(0);
-        public override Point EndPoint => Conic.AtParam(1);
-        public override double Length => Conic.Length;
-        public override bool IsClosed => Conic.IsClosed;
-        public override Vector Normal => Conic.Normal;
-        public override Point PointAtParameter(double parameter = 0.5) => Conic.AtParam(parameter);
-        public override Vector TangentAtParameter(double parameter = 0) => Conic.Derivative(Conic.T0 + parameter * Conic.Sweep).Normalized();
         public override Curve Reverse() => new EllipseArc(Conic.Reversed());
         internal override Curve Extend(double distance, bool atStart) => new EllipseArc(Conic.Extended(distance, atStart));
         internal override Curve Trim(double t0, double t1) => new EllipseArc(Conic.Sub(t0, t1));
         internal override double ParameterAt(Point point) => Conic.ParamClosest(Conic.Closest(point));
-        internal override IEnumerable<double> HeightCritical(Vector direction) => Conic.Critical(direction);
-        internal override IEnumerable<Point> Polyline() => Conic.Polyline();
-        internal override Point ClosestTo(Point point) => Conic.Closest(point);
-        internal override Geometry Map(Affine map) => Conic.Map(map).ToCurve();
-        internal override IEnumerable<Point> SamplePoints() => Conic.Extremes();
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture,
             "EllipseArc(Normal = {0}, CenterPoint = {1}, MajorAxis = {2}, MinorAxis = {3}, SweepAngle = {4:0.000})",
