@@ -132,12 +132,6 @@ namespace Autodesk.Revit.DB
 
         public void Append(Curve curve) => curves.Add(curve ?? throw new ArgumentNullException(nameof(curve)));
 
-        public bool IsEmpty => curves.Count == 0;
-
-        public Curve this[int index] => curves[index];
-
-        public void Clear() => curves.Clear();
-
         public IEnumerator GetEnumerator() => curves.GetEnumerator();
     }
 
@@ -147,10 +141,6 @@ namespace Autodesk.Revit.DB
         private readonly List<CurveArray> arrays = new List<CurveArray>();
 
         public void Append(CurveArray curveArray) => arrays.Add(curveArray ?? throw new ArgumentNullException(nameof(curveArray)));
-
-        public bool IsEmpty => arrays.Count == 0;
-
-        public CurveArray this[int index] => arrays[index];
 
         public IEnumerator GetEnumerator() => arrays.GetEnumerator();
     }

@@ -157,7 +157,6 @@ namespace Autodesk.Revit.DB
         internal EdgeArray(List<Edge> edges) { this.edges = edges; }
 
         public bool IsEmpty => edges.Count == 0;
-        public Edge this[int index] => edges[index];
         public IEnumerator GetEnumerator() => edges.GetEnumerator();
     }
 
@@ -167,8 +166,6 @@ namespace Autodesk.Revit.DB
 
         internal FaceArray(List<Face> faces) { this.faces = faces; }
 
-        public bool IsEmpty => faces.Count == 0;
-        public Face this[int index] => faces[index];
         public IEnumerator GetEnumerator() => faces.GetEnumerator();
     }
 
