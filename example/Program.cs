@@ -106,6 +106,11 @@ namespace Example
             Console.WriteLine($"ByElement again on beam {beam.Id}: member {again.Id}, members in the document {new Autodesk.Revit.DB.FilteredElementCollector(model.Document).OfClass(typeof(Autodesk.Revit.DB.Structure.AnalyticalMember)).GetElementCount()}");
             again.SetStructuralRole(Autodesk.Revit.DB.Structure.AnalyticalStructuralRole.StructuralRoleColumn);
             Console.WriteLine($"role set: {again.StructuralRole}");
+            var unassociated = AnalyticalAutomation.AnalyticalElements.AnalyticalMember.ByElement(beam, addAssociation: false);
+            Console.WriteLine($"ByElement on beam {beam.Id} with addAssociation false: member {unassociated.Id} associated {AnalyticalElement.HasAssociation(unassociated)}, after AssociateElement {AnalyticalElement.HasAssociation(unassociated.AssociateElement(beam))}");
+            var floor = physical.Last();
+            var panel = AnalyticalAutomation.AnalyticalElements.AnalyticalPanel.ByElement(floor);
+            Console.WriteLine($"ByElement again on floor {floor.Id}: panel {panel.Id} associated {AnalyticalElement.HasAssociation(panel)}, panels in the document {new Autodesk.Revit.DB.FilteredElementCollector(model.Document).OfClass(typeof(Autodesk.Revit.DB.Structure.AnalyticalPanel)).GetElementCount()}");
 
             var floorPanel = analytical.OfType<AnalyticalAutomation.AnalyticalElements.AnalyticalPanel>().First(p => p.Surface.Area > 20);
             floorPanel.AddOpeningsBySurfaces(new List<DS.Surface>

@@ -69,6 +69,16 @@ namespace AnalyticalAutomation.Tests
             var again = AnalyticalMember.ByElement(beam);
             Assert.Equal(shortBeam.Id, again.Id);
             Assert.Equal(8, new FilteredElementCollector(model.Document).OfClass(typeof(Autodesk.Revit.DB.Structure.AnalyticalMember)).GetElementCount());
+            var floorElement = physical.Last();
+            var panelAgain = AnalyticalPanel.ByElement(floorElement);
+            Assert.Equal(floor.Id, panelAgain.Id);
+            Assert.Equal(floorElement.InternalElement.Id, manager.GetAssociatedElementId(floor.InternalElement.Id));
+            Assert.Equal(2, new FilteredElementCollector(model.Document).OfClass(typeof(Autodesk.Revit.DB.Structure.AnalyticalPanel)).GetElementCount());
+
+            // addAssociation null leaves the association, false removes it.
+            Assert.True(AnalyticalElements.AnalyticalElement.HasAssociation(AnalyticalMember.ByElement(beam, addAssociation: null)));
+            Assert.False(AnalyticalElements.AnalyticalElement.HasAssociation(AnalyticalMember.ByElement(beam, addAssociation: false)));
+            Assert.False(AnalyticalElements.AnalyticalElement.HasAssociation(AnalyticalPanel.ByElement(floorElement, addAssociation: false)));
         }
 
         [Fact]

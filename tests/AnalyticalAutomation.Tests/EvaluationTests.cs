@@ -202,7 +202,7 @@ namespace AnalyticalAutomation.Tests
             List<Revit.Elements.Element> result = null;
             string text = Written(path => result = EvaluateAlignment.EvaluateVerticalAlignment(analytical, path));
 
-            Assert.Empty(result);
+            Assert.Equal(Manager.GetAssociatedElementId(Column("A1").Id), Assert.Single(result).InternalElement.Id);
             Assert.Equal($"Analytical counterparts of these physical elements are not vertically aligned: {Column("A1").Id} - {upper.Id}{Environment.NewLine}", text);
         }
 

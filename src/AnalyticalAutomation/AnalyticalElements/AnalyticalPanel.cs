@@ -334,11 +334,11 @@ namespace AnalyticalAutomation.AnalyticalElements
             {
                 if (addAssociation.Value)
                 {
-                    result.AssociateElement(element);
+                    result.AssociateElement(element, true);
                 }
                 else
                 {
-                    result.AssociateElement(null);
+                    result.RemoveAssociation();
                 }
             }
 

@@ -244,7 +244,7 @@ namespace AnalyticalAutomation.AnalyticalElements
         }
         else
         {
-          analyticalMember.AssociateElement(default, true);
+          analyticalMember.RemoveAssociation();
         }
       }
 

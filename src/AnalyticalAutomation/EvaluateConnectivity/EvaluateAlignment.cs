@@ -102,6 +102,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                         // report the misaligned pair
                         writeHandle.WriteLine("Analytical counterparts of these physical elements are not vertically aligned: {0} - {1}", currentAssocId, el);
+                        non_verticals.Add(le);
                     }
                 }
             }
