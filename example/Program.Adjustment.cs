@@ -44,14 +44,19 @@ namespace Example
         {
             Title("Adjust the analytical model by rules and priorities");
             var beam = AddSecondaryBeam(model, out var secondary);
-            var elements = analyticalElements.Append(secondary).ToList();
+            // A brace in plan whose end stops 60 mm short of the secondary beam: the priority decides how it meets it.
+            var brace = model.Document.AddElement(new FamilyInstance(model.BeamType, Line.CreateBound(Model.At(2, 4, 3), Model.At(3, 2.56, 3)), model.Roof)).ToDSType(true);
+            var elements = analyticalElements.Append(secondary).Concat(AnalyticalElement.CreateAnalyticalElements(
+                new List<Revit.Elements.Element> { brace }, new List<DS.Geometry> { RevitElement.GetActualLocation(brace, out _, out _) })).ToList();
             var before = elements.Select(Nodes).ToList();
 
-            var ruleSet = Rules.CombineRules(
+            AdjustmentRuleSet RuleSet(AdjustmentPriority priority) => Rules.CombineRules(
                 Rules.SnapToClosestLevel(0.05, true),
                 Rules.AllowMiddleConnectionsToCurves(),
-                Rules.ElementToElement(0.2, Priorities.SendElementsToBack(beam.ToDSType(true))));
-            Console.WriteLine($"rules: {string.Join(", ", ruleSet.AdjustmentRules.Select(r => r.Type))}; secondary beam {beam.Id} sent to back");
+                Rules.ElementToElement(0.2, priority));
+            var withoutPriority = (List<object>)AnalyticalAdjustment.Adjust(elements, RuleSet(null), true)["TargetGeometry"];
+            var ruleSet = RuleSet(Priorities.SendElementsToBack(secondary));
+            Console.WriteLine($"rules: {string.Join(", ", ruleSet.AdjustmentRules.Select(r => r.Type))}; secondary beam {beam.Id}'s analytical member {secondary.Id} sent to back");
             var adjusted = AnalyticalAdjustment.Adjust(elements, ruleSet);
             Console.WriteLine($"adjusted elements {((List<AnalyticalElement>)adjusted["AnalyticalElements"]).Count}, target geometries {((List<object>)adjusted["TargetGeometry"]).Count}");
             for (int i = 0; i < elements.Count; i++)
@@ -60,6 +65,13 @@ namespace Example
                 if (after != before[i])
                 {
                     Console.WriteLine($"  analytical {elements[i].Id}: {before[i]}  =>  {after}");
+                }
+            }
+            for (int i = 0; i < elements.Count; i++)
+            {
+                if (Nodes(withoutPriority[i]) != Nodes(elements[i]))
+                {
+                    Console.WriteLine($"  the priority changed analytical {elements[i].Id}: {Nodes(withoutPriority[i])} without it, {Nodes(elements[i])} with it");
                 }
             }
 
