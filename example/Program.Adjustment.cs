@@ -23,7 +23,13 @@ namespace Example
         public static FamilyInstance AddSecondaryBeam(Model model, out AnalyticalElement analytical)
         {
             model.Document.AddElement(new Autodesk.Revit.DB.Level { Name = "Level 1 finish", Elevation = Model.Ft(2.95), IsStructural = false });
-            var beam = model.Document.AddElement(new FamilyInstance(model.BeamType, Line.CreateBound(Model.At(0.03, 2.5, 2.97), Model.At(5.98, 2.5, 2.97)), model.Roof));
+            return AddBeam(model, Model.At(0.03, 2.5, 2.97), Model.At(5.98, 2.5, 2.97), out analytical);
+        }
+
+        /// <summary>Adds a beam of the model's beam type on level 1 with its analytical member. Returns the beam.</summary>
+        private static FamilyInstance AddBeam(Model model, XYZ start, XYZ end, out AnalyticalElement analytical)
+        {
+            var beam = model.Document.AddElement(new FamilyInstance(model.BeamType, Line.CreateBound(start, end), model.Roof));
             var element = beam.ToDSType(true);
             analytical = AnalyticalElement.CreateAnalyticalElements(new List<Revit.Elements.Element> { element }, new List<DS.Geometry> { RevitElement.GetActualLocation(element, out _, out _) }).Single();
             return beam;
@@ -45,9 +51,8 @@ namespace Example
             Title("Adjust the analytical model by rules and priorities");
             var beam = AddSecondaryBeam(model, out var secondary);
             // A brace in plan whose end stops 60 mm short of the secondary beam: the priority decides how it meets it.
-            var brace = model.Document.AddElement(new FamilyInstance(model.BeamType, Line.CreateBound(Model.At(2, 4, 3), Model.At(3, 2.56, 3)), model.Roof)).ToDSType(true);
-            var elements = analyticalElements.Append(secondary).Concat(AnalyticalElement.CreateAnalyticalElements(
-                new List<Revit.Elements.Element> { brace }, new List<DS.Geometry> { RevitElement.GetActualLocation(brace, out _, out _) })).ToList();
+            AddBeam(model, Model.At(2, 4, 3), Model.At(3, 2.56, 3), out var brace);
+            var elements = analyticalElements.Append(secondary).Append(brace).ToList();
             var before = elements.Select(Nodes).ToList();
 
             AdjustmentRuleSet RuleSet(AdjustmentPriority priority) => Rules.CombineRules(
@@ -66,12 +71,9 @@ namespace Example
                 {
                     Console.WriteLine($"  analytical {elements[i].Id}: {before[i]}  =>  {after}");
                 }
-            }
-            for (int i = 0; i < elements.Count; i++)
-            {
-                if (Nodes(withoutPriority[i]) != Nodes(elements[i]))
+                if (Nodes(withoutPriority[i]) != after)
                 {
-                    Console.WriteLine($"  the priority changed analytical {elements[i].Id}: {Nodes(withoutPriority[i])} without it, {Nodes(elements[i])} with it");
+                    Console.WriteLine($"  the priority changed analytical {elements[i].Id}: {Nodes(withoutPriority[i])} without it, {after} with it");
                 }
             }
 
