@@ -111,8 +111,8 @@ namespace Autodesk.Revit.DB
 
         public IList<Parameter> GetOrderedParameters() => Bindings().Select(b => new Parameter(this, b)).ToList();
 
-        /// <summary>The box around the element's geometry in model coordinates (whatever the view), or null when it has none.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Of(BoundingPoints());
+        /// <summary>The box around the element's geometry in model coordinates, or null when it has none or is hidden in the view.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) => IsHidden(view) ? null : BoundingBoxXYZ.Of(BoundingPoints());
 
         /// <summary>Whether the element is hidden in the view.</summary>
         public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);

@@ -73,6 +73,14 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void ColumnHiddenInTheActiveViewIsLeftOutOfTheBoundaryConditionSearch()
+        {
+            Doc.ActiveView.HideElements(new List<ElementId> { Column("B1").Id });
+
+            Assert.Equal(Ids(Column("A2"), Column("B2"), model.Wall), Connectivity.FindElementsThatNeedBC(Nodes())["TotalNodes"]);
+        }
+
+        [Fact]
         public void NodesCloserThanTheToleranceAreGrouped()
         {
             // The floor's corner is 28 mm from B1's top, the short beam's end 50 mm from B2's top.

@@ -104,6 +104,8 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                         continue;
 
                     BoundingBoxXYZ geoBB = el.get_BoundingBox(RevitShared.Document.ActiveView);
+                    if (geoBB == null)
+                        continue;
                     double geoHeight = Math.Abs(geoBB.Max.Z - geoBB.Min.Z);
 
                     // the node has to be in the lower half of the element
