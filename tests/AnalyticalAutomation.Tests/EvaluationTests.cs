@@ -175,6 +175,18 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void ModelConnectivityReportWithoutUnconnectedNodesCountsEveryNodeConnected()
+        {
+            Dictionary<string, object> data = null;
+            string text = Written(path => data = Connectivity.AnalyticalModelConnectivityRaport(
+                Nodes(), null, null, null, null, Connectivity.CountOpeningNodes(Panels), new List<ElementId>(), Model.Ft(0.06), false, path));
+
+            // 20 nodes less the 4 opening nodes.
+            Assert.Equal("16", data["ConnectedNodesCount"]);
+            Assert.Contains("\t* 100.00% of the models' elements are connected", text);
+        }
+
+        [Fact]
         public void AnalyticalElementsAreComparedWithTheirPhysicalElements()
         {
             string text = Written(path => Connectivity.EvaluateAnalyticalElement(analytical, path));

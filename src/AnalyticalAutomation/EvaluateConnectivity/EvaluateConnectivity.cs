@@ -946,7 +946,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
 
                     // remove floor corners from the list of unconnected nodes
-                    totalIdsProblematic = unconnectedNodes.Select(x => new ElementId(x.Id)).Except(unconnectedFloorNodes).ToList();
+                    totalIdsProblematic = (unconnectedNodes ?? new List<Revit.Elements.Element>()).Select(x => new ElementId(x.Id)).Except(unconnectedFloorNodes).ToList();
 
                     if(elementsWithBC != null && elementsWithBC.ContainsKey("UnconnectedNodes") && elementsWithBC["UnconnectedNodes"] != null)
                     {
