@@ -64,7 +64,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
             });
 
             // order elements by ascending elevation
-            analyticalColumnsWallsFloors.OrderBy(x => x.BoundingBox.MinPoint.Z).ToList();
+            analyticalColumnsWallsFloors = analyticalColumnsWallsFloors.OrderBy(x => x.BoundingBox.MinPoint.Z).ToList();
             using (StreamWriter writeHandle = new StreamWriter(logFilePath, false))
             {
                 foreach (var le in analyticalColumnsWallsFloors)
@@ -102,7 +102,8 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                         // report the misaligned pair
                         writeHandle.WriteLine("Analytical counterparts of these physical elements are not vertically aligned: {0} - {1}", currentAssocId, el);
-                        non_verticals.Add(le);
+                        if (!non_verticals.Contains(le))
+                            non_verticals.Add(le);
                     }
                 }
             }

@@ -205,7 +205,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
             {
                 var analyticalElem = RevitShared.Document.GetElement(analyticalElemId) as AnalyticalElement;
                 if (analyticalElem == null)
-                    return unconnectedNodesThatNeedBC;
+                    continue;
 
                 if (analyticalElem.StructuralRole == AnalyticalStructuralRole.StructuralRoleColumn)
                 {
@@ -224,7 +224,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                 {
                     var panelLines = (analyticalElem as AnalyticalPanel).GetOuterContour();
                     if (panelLines == null)
-                        return unconnectedNodesThatNeedBC;
+                        continue;
 
                     var curveToSearch = panelLines.OfType<Curve>().OrderBy(x => x.Evaluate(0.5, true).Z).Where(x => x != null).FirstOrDefault();
                     List<ReferencePoint> analyticalNodes = EvaluationUtilities.GetAnalyticalNodes(analyticalElem)

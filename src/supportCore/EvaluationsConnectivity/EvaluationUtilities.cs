@@ -140,6 +140,8 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                 alignment = true;
             }
 
+            refGeom?.Dispose();
+            elemToBeCheckedGeom?.Dispose();
             return alignment;
         }
 
@@ -317,6 +319,12 @@ namespace AnalyticalAutomation.EvaluateConnectivity
             loop.Append(curve03);
             loop.Append(curve04);
 
+            surfaces.ForEach(x => x.Dispose());
+            if (surfaces.Count > 1)
+                surface.Dispose();
+            plane.Dispose();
+            direction.Dispose();
+            dynSolid.Dispose();
             return loop;
         }
 
