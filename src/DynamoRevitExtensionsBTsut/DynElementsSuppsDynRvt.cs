@@ -76,7 +76,7 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
         protected static double Parameter(DB.Element element, DB.BuiltInParameter parameter) => element.get_Parameter(parameter)?.AsDouble() ?? 0;
 
         protected static double LevelElevation(DB.Element element, DB.BuiltInParameter parameter) =>
-            (element.Document.GetElement(element.get_Parameter(parameter)?.AsElementId() ?? DB.ElementId.InvalidElementId) as DB.Level)?.Elevation ?? 0;
+            (element.Document.GetElement(element.get_Parameter(parameter)?.AsElementId() ?? DB.ElementId.InvalidElementId) as DB.Level)?.ProjectElevation ?? 0;
 
         /// <summary>
         /// The loop of Revit curves as a closed Dynamo poly-curve.
@@ -184,7 +184,7 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
                 return null;
             }
             var loops = sketch.Profile.Cast<DB.CurveArray>().Select(array => array.Cast<DB.Curve>())
-                .Concat(floor.FindInserts(true, false, false, false).Select(id => ((DB.Opening)floor.Document.GetElement(id)).BoundaryCurves.Cast<DB.Curve>()))
+                .Concat(floor.FindInserts(true, false, false, false).Select(id => floor.Document.GetElement(id)).OfType<DB.Opening>().Select(opening => opening.BoundaryCurves.Cast<DB.Curve>()))
                 .Select(curves => ToPolyCurve(curves.Select(OnTop)))
                 .ToList();
             return Surface.ByPatch(loops[0]).TrimWithEdgeLoops(loops);

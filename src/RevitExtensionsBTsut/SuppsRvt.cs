@@ -28,8 +28,17 @@ namespace RevitExtensionsBTsut
             hostObject.FindInserts(true, false, false, false)
                 .Select(id => hostObject.Document.GetElement(id))
                 .OfType<Opening>()
-                .Select(opening => CurveLoop.Create(opening.BoundaryCurves.Cast<Curve>().ToList()))
+                .Select(opening => CurveLoop.Create(opening.IsRectBoundary ? Rectangle(opening.BoundaryRect) : opening.BoundaryCurves.Cast<Curve>().ToList()))
                 .ToList();
+
+        /// <summary>
+        /// The sides of a rectangular wall opening from two opposite corners: two horizontal and two vertical lines.
+        /// </summary>
+        private static IList<Curve> Rectangle(IList<XYZ> corners)
+        {
+            XYZ a = corners[0], c = corners[1], b = new XYZ(c.X, c.Y, a.Z), d = new XYZ(a.X, a.Y, c.Z);
+            return new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, d), Line.CreateBound(d, a) };
+        }
 
         /// <summary>
         /// The host's solids as if nothing were cut in them: each rebuilt from its largest face's outer boundary (the holes left

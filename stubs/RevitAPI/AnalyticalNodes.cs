@@ -35,8 +35,8 @@ namespace Autodesk.Revit.DB
         }
 
         private Level ReferenceLevel =>
-            Document?.Levels.Where(l => l.Elevation <= Position.Z + Tolerances.Vertex).OrderByDescending(l => l.Elevation).FirstOrDefault()
-            ?? Document?.Levels.OrderBy(l => l.Elevation).FirstOrDefault();
+            Document?.Levels.Where(l => l.ProjectElevation <= Position.Z + Tolerances.Vertex).OrderByDescending(l => l.ProjectElevation).FirstOrDefault()
+            ?? Document?.Levels.OrderBy(l => l.ProjectElevation).FirstOrDefault();
 
         internal override BuiltInCategory BuiltInCategoryOf => BuiltInCategory.OST_AnalyticalNodes;
 
@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
             yield return ParameterBinding.ForInteger(BuiltInParameter.EDGE_IS_SHOWN_IN_ANALYTICAL_MODEL,
                 () => (Hub?.Joined.Count ?? 0) > 1 || GetPointElementReference() != null ? 1 : 0);
             yield return ParameterBinding.ForElementId(BuiltInParameter.ANALYTICAL_REFERENCE_LEVEL_PARAM, () => ReferenceLevel?.Id ?? ElementId.InvalidElementId);
-            yield return ParameterBinding.ForDouble(BuiltInParameter.ANALYTICAL_OFFSET_PARAM, () => Position.Z - (ReferenceLevel?.Elevation ?? 0));
+            yield return ParameterBinding.ForDouble(BuiltInParameter.ANALYTICAL_OFFSET_PARAM, () => Position.Z - (ReferenceLevel?.ProjectElevation ?? 0));
         }
     }
 

@@ -150,7 +150,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The level whose elevation is closest to a height (the lower one on a tie), or the invalid id when there is none.</summary>
         internal ElementId LevelClosestTo(double z) =>
-            Levels.OrderBy(l => Math.Abs(l.Elevation - z)).ThenBy(l => l.Elevation).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+            Levels.OrderBy(l => Math.Abs(l.ProjectElevation - z)).ThenBy(l => l.ProjectElevation).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
     }
 
     /// <summary>The document's settings: its categories.</summary>

@@ -187,9 +187,14 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class Level : Element
     {
-        /// <summary>Elevation in feet.</summary>
-        public double Elevation { get; set; }
-        public double ProjectElevation => Elevation;
+        /// <summary>Elevation in feet from the level's elevation base (the project base point or the survey point).</summary>
+        public double Elevation { get => ProjectElevation - ElevationBaseHeight; set => ProjectElevation = value + ElevationBaseHeight; }
+
+        /// <summary>Elevation in feet in the model's internal coordinates.</summary>
+        public double ProjectElevation { get; private set; }
+
+        /// <summary>The height of the level's elevation base in the model's internal coordinates, in feet; 0 unless set.</summary>
+        public double ElevationBaseHeight { get; set; }
 
         /// <summary>Whether the level is a structural (main) level; false unless set.</summary>
         public bool IsStructural { get; set; }

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): beam and column types (box sections) and their instances.
+// Stand-in for the Revit API (Autodesk.Revit.DB): beam, column and generic model types (box sections) and their instances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,8 +6,8 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// A beam or column type with a rectangular section of a width (b) and a depth (h), in feet, and a structural material.
-    /// Its geometry is that box, one foot long: a beam's along X (section in Y, Z), a column's along Z (section in X, Y).
+    /// A beam, column or generic model type with a rectangular section of a width (b) and a depth (h), in feet, and a structural material.
+    /// Its geometry is that box, one foot long: a beam's or generic model's along X (section in Y, Z), a column's along Z (section in X, Y).
     /// Parameters: STRUCTURAL_MATERIAL_PARAM (material id).
     /// </summary>
     public class FamilySymbol : ElementType
@@ -17,12 +17,12 @@ namespace Autodesk.Revit.DB
 
         private readonly BuiltInCategory category;
 
-        /// <summary>A type of the structural framing (beams) or structural columns category.</summary>
+        /// <summary>A type of the structural framing (beams), structural columns or generic models category.</summary>
         public FamilySymbol(BuiltInCategory category, double sectionWidth, double sectionDepth)
         {
-            if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns)
+            if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns && category != BuiltInCategory.OST_GenericModel)
             {
-                throw new ArgumentException("A family type is of the structural framing or structural columns category.");
+                throw new ArgumentException("A family type is of the structural framing, structural columns or generic models category.");
             }
             if (sectionWidth <= 0 || sectionDepth <= 0) throw new ArgumentException("The section's width and depth must be positive.");
             this.category = category;
@@ -83,8 +83,9 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// A beam or a column: its type's box section swept along its axis, centred on it.
-    /// A beam follows its location curve (a line or an arc) and has a reference level.
+    /// A beam, a column or a hosted instance: its type's box section swept along its axis, centred on it.
+    /// A beam follows its location curve (a line or an arc) and has a reference level; a hosted instance (a floor-based fixture, say)
+    /// runs one foot along X from its point.
     /// A column runs from its base level plus base offset to its top level plus top offset: vertical at a point
     /// (LocationPoint) or slanted (LocationCurve, from bottom to top).
     /// Rotation turns the section around the axis (radians); for a vertical column it is the rotation in plan.
@@ -132,10 +133,18 @@ namespace Autodesk.Revit.DB
             topLevelId = LevelIdOf(topLevel);
             this.baseOffset = baseOffset;
             this.topOffset = topOffset;
-            if (topLevel.Elevation + topOffset <= baseLevel.Elevation + baseOffset + Tolerances.ShortCurve)
+            if (topLevel.ProjectElevation + topOffset <= baseLevel.ProjectElevation + baseOffset + Tolerances.ShortCurve)
             {
                 throw new ArgumentException("The column's top must be above its base.");
             }
+        }
+
+        /// <summary>An instance hosted by a wall or floor at a point.</summary>
+        public FamilyInstance(FamilySymbol symbol, XYZ point, HostObject host)
+        {
+            this.symbol = symbol ?? throw new ArgumentNullException(nameof(symbol));
+            Host = host ?? throw new ArgumentNullException(nameof(host));
+            curve = Line.CreateBound(point, point + XYZ.BasisX * FamilySymbol.NominalLength);
         }
 
         private FamilyInstance(FamilySymbol symbol, Curve curve, Level baseLevel, Level topLevel, bool beamWhenPossible)
@@ -148,7 +157,7 @@ namespace Autodesk.Revit.DB
                 isColumn = true;
                 baseLevelId = LevelIdOf(baseLevel);
                 topLevelId = LevelIdOf(topLevel);
-                SetColumnAxis(curve, baseLevel.Elevation, topLevel.Elevation);
+                SetColumnAxis(curve, baseLevel.ProjectElevation, topLevel.ProjectElevation);
             }
             else
             {
@@ -197,6 +206,9 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>The wall or floor that hosts the instance, or null.</summary>
+        public Element Host { get; }
+
         /// <summary>The section's rotation around the axis in radians (for a vertical column, its rotation in plan).</summary>
         public double Rotation { get; set; }
 
@@ -207,7 +219,7 @@ namespace Autodesk.Revit.DB
 
         internal bool IsSlanted => isColumn && !basePoint.IsAlmostEqualTo(topPoint, Tolerances.Vertex);
 
-        internal override BuiltInCategory BuiltInCategoryOf => symbol.IsColumn ? BuiltInCategory.OST_StructuralColumns : BuiltInCategory.OST_StructuralFraming;
+        internal override BuiltInCategory BuiltInCategoryOf => symbol.BuiltInCategoryOf;
 
         public override ElementId GetTypeId() => symbol.Id;
 
@@ -216,7 +228,7 @@ namespace Autodesk.Revit.DB
 
         private double BottomZ => Elevation(baseLevelId) + baseOffset;
         private double TopZ => Elevation(topLevelId) + topOffset;
-        private double Elevation(ElementId levelId) => Get<Level>(levelId)?.Elevation ?? 0;
+        private double Elevation(ElementId levelId) => Get<Level>(levelId)?.ProjectElevation ?? 0;
 
         /// <summary>The axis: a beam's curve; a column's line from bottom to top.</summary>
         internal Curve Axis => isColumn
@@ -286,9 +298,9 @@ namespace Autodesk.Revit.DB
             if (!isColumn) yield break;
 
             yield return ParameterBinding.ForElementId(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, () => baseLevelId,
-                v => Get<Level>(v) is Level level && Rises(level.Elevation + baseOffset, TopZ) && Assign(() => baseLevelId = v));
+                v => Get<Level>(v) is Level level && Rises(level.ProjectElevation + baseOffset, TopZ) && Assign(() => baseLevelId = v));
             yield return ParameterBinding.ForElementId(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, () => topLevelId,
-                v => Get<Level>(v) is Level level && Rises(BottomZ, level.Elevation + topOffset) && Assign(() => topLevelId = v));
+                v => Get<Level>(v) is Level level && Rises(BottomZ, level.ProjectElevation + topOffset) && Assign(() => topLevelId = v));
             yield return new ParameterBinding(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, StorageType.Double, () => baseOffset,
                 v => Rises(Elevation(baseLevelId) + (double)v, TopZ) && Assign(() => baseOffset = (double)v));
             yield return new ParameterBinding(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, StorageType.Double, () => topOffset,

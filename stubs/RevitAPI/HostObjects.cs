@@ -143,9 +143,10 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Opening> Openings =>
             Document?.Elements.OfType<Opening>().Where(o => o.Host == this) ?? Enumerable.Empty<Opening>();
 
-        /// <summary>The openings cut in the host (the rectangular wall openings only with addRectOpenings).</summary>
+        /// <summary>The openings cut in the host (the rectangular wall openings only with addRectOpenings) and the family instances it hosts.</summary>
         public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
-            Openings.Where(o => addRectOpenings || !o.IsRectBoundary).Select(o => o.Id).ToList();
+            Openings.Where(o => addRectOpenings || !o.IsRectBoundary).Select(o => o.Id)
+                .Concat(Document?.Elements.OfType<FamilyInstance>().Where(i => i.Host == this).Select(i => i.Id) ?? Enumerable.Empty<ElementId>()).ToList();
 
         internal override IEnumerable<ElementId> DependentIds() => Openings.Select(o => o.Id);
 
@@ -198,25 +199,8 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> BoundaryRect =>
             IsRectBoundary && Host is Wall wall ? new List<XYZ> { wall.PointAt(Polygon[0].U, Polygon[0].V), wall.PointAt(Polygon[2].U, Polygon[2].V) } : new List<XYZ>();
 
-        /// <summary>The opening's boundary: the given curves, or a rectangular wall opening's four lines on the wall's centre plane.</summary>
-        public CurveArray BoundaryCurves
-        {
-            get
-            {
-                if (curves != null) return curves;
-                var array = new CurveArray();
-                if (Host is Wall wall)
-                {
-                    for (int i = 0; i < Polygon.Count; i++)
-                    {
-                        var a = Polygon[i];
-                        var b = Polygon[(i + 1) % Polygon.Count];
-                        array.Append(Line.CreateBound(wall.PointAt(a.U, a.V), wall.PointAt(b.U, b.V)));
-                    }
-                }
-                return array;
-            }
-        }
+        /// <summary>The opening's boundary: the given curves; null for a rectangular opening, whose corners BoundaryRect gives.</summary>
+        public CurveArray BoundaryCurves => curves;
 
         internal override BuiltInCategory BuiltInCategoryOf => Host is Wall ? BuiltInCategory.OST_SWallRectOpening : BuiltInCategory.OST_FloorOpening;
     }

@@ -59,10 +59,10 @@ namespace Autodesk.Revit.DB
             double uMin = us.Min(), uMax = us.Max(), zMin = polygon.Min(p => p.Z), zMax = polygon.Max(p => p.Z);
             if (uMax - uMin < Tolerances.ShortCurve || zMax - zMin < Tolerances.ShortCurve) throw new ArgumentException("The profile is too small.");
 
-            var levels = document.Levels.OrderBy(l => l.Elevation).ToList();
-            var baseLevel = levels.LastOrDefault(l => l.Elevation <= zMin + Tolerances.Vertex) ?? levels.FirstOrDefault();
+            var levels = document.Levels.OrderBy(l => l.ProjectElevation).ToList();
+            var baseLevel = levels.LastOrDefault(l => l.ProjectElevation <= zMin + Tolerances.Vertex) ?? levels.FirstOrDefault();
             var path = Line.CreateBound(origin + along * uMin, origin + along * uMax);
-            var wall = new Wall(wallType, path, baseLevel?.Id ?? ElementId.InvalidElementId, zMin - (baseLevel?.Elevation ?? 0), zMax - zMin, false)
+            var wall = new Wall(wallType, path, baseLevel?.Id ?? ElementId.InvalidElementId, zMin - (baseLevel?.ProjectElevation ?? 0), zMax - zMin, false)
             {
                 profile = polygon.Select((p, i) => ((us[i] - uMin) / (uMax - uMin), (p.Z - zMin) / (zMax - zMin))).ToList(),
             };
@@ -129,7 +129,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The base level.</summary>
         public override ElementId LevelId => baseLevelId;
 
-        private double Elevation(ElementId levelId) => Get<Level>(levelId)?.Elevation ?? 0;
+        private double Elevation(ElementId levelId) => Get<Level>(levelId)?.ProjectElevation ?? 0;
         private double BottomZ => Elevation(baseLevelId) + baseOffset;
         private double TopZ => Get<Level>(topLevelId) != null ? Elevation(topLevelId) + topOffset : BottomZ + unconnectedHeight;
 

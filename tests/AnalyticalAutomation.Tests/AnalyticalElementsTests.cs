@@ -82,6 +82,27 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void ActualLocationsKeepToThePhysicalElements()
+        {
+            var model = new Model();
+
+            // Levels measured from a survey point 10 m below the model's origin: the column stays where it is.
+            model.Ground.ElevationBaseHeight = model.Roof.ElevationBaseHeight = Model.Ft(-10);
+            var axis = (DS.Curve)RevitElement.GetActualLocation(model.Columns["A1"].ToDSType(true), out _, out _);
+            Assert.True(axis.StartPoint.IsAlmostEqualTo(DS.Point.ByCoordinates(0, 0, 0)) && axis.EndPoint.IsAlmostEqualTo(DS.Point.ByCoordinates(0, 0, 3)));
+
+            // A fixture standing on the floor is no opening of it.
+            var fixtureType = model.Document.AddElement(new FamilySymbol(BuiltInCategory.OST_GenericModel, Model.Ft(0.5), Model.Ft(0.5)));
+            model.Document.AddElement(new FamilyInstance(fixtureType, Model.At(4, 4, 3), model.Floor));
+            var floor = Assert.IsAssignableFrom<DS.Surface>(RevitElement.GetActualLocation(model.Floor.ToDSType(true), out _, out _));
+            Assert.Equal(29, floor.Area, 6);
+
+            // A wall's rectangular opening becomes its panel's opening.
+            model.Document.Create.NewOpening(model.Wall, Model.At(2, 5, 0.5), Model.At(3, 5, 2));
+            Assert.Equal(1.5, AnalyticalPanel.ByElement(model.Wall.ToDSType(true)).Openings.Single().Surface.Area, 6);
+        }
+
+        [Fact]
         public void MembersAndPanelsAreEditedThroughTheirNodes()
         {
             var model = new Model();
