@@ -239,11 +239,12 @@ namespace DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt
         }
 
         /// <summary>
-        /// The solids of an element's geometry.
+        /// The solids of an element's geometry, those nested in a family instance's geometry included.
         /// </summary>
         public static IList<DB.Solid> GetRvtElementSolids(this DB.Element element, DB.Options options)
         {
-            return element.get_Geometry(options)?.OfType<DB.Solid>().Where(s => s.Volume > 0).ToList() ?? new List<DB.Solid>();
+            return element.get_Geometry(options)?.SelectMany(g => g is DB.GeometryInstance instance ? instance.GetInstanceGeometry().ToList() : new List<DB.GeometryObject> { g })
+                .OfType<DB.Solid>().Where(s => s.Volume > 0).ToList() ?? new List<DB.Solid>();
         }
     }
 

@@ -83,7 +83,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// A beam, a column or a hosted instance: its type's box section swept along its axis, centred on it.
+    /// A beam, a column or a hosted instance: its type's box section swept along its axis, centred on it, nested in a GeometryInstance of its geometry.
     /// A beam follows its location curve (a line or an arc) and has a reference level; a hosted instance (a floor-based fixture, say)
     /// runs one foot along X from its point.
     /// A column runs from its base level plus base offset to its top level plus top offset: vertical at a point
@@ -330,7 +330,7 @@ namespace Autodesk.Revit.DB
                 var v = frame.Item2;
                 sections.Add(new List<XYZ> { p - u * b - v * h, p + u * b - v * h, p + u * b + v * h, p - u * b + v * h });
             }
-            yield return SolidBuilder.Sweep(sections);
+            yield return new GeometryInstance(new[] { SolidBuilder.Sweep(sections) });
         }
     }
 }

@@ -27,11 +27,23 @@ namespace Autodesk.Revit.DB
         internal GeometryElement(IEnumerable<GeometryObject> objects) { this.objects = objects.ToList(); }
 
         internal static IEnumerable<XYZ> Vertices(GeometryObject geometryObject) =>
-            geometryObject is Solid solid ? solid.Vertices : geometryObject is Curve curve ? curve.Tessellate() : Enumerable.Empty<XYZ>();
+            geometryObject is Solid solid ? solid.Vertices : geometryObject is Curve curve ? curve.Tessellate()
+            : geometryObject is GeometryInstance instance ? instance.GetInstanceGeometry().SelectMany(Vertices) : Enumerable.Empty<XYZ>();
 
         public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A family instance's geometry as the instance's element geometry holds it, nested in this.</summary>
+    public class GeometryInstance : GeometryObject
+    {
+        private readonly GeometryElement geometry;
+
+        internal GeometryInstance(IEnumerable<GeometryObject> objects) { geometry = new GeometryElement(objects); }
+
+        /// <summary>The nested geometry in model coordinates.</summary>
+        public GeometryElement GetInstanceGeometry() => geometry;
     }
 
     /// <summary>A closed polyhedron; its faces are planar polygons, possibly with holes.</summary>
