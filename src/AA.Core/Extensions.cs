@@ -40,7 +40,7 @@ namespace AnalyticalAutomation
 
         internal static bool HasGeometryProperForWall(this Autodesk.DesignScript.Geometry.Surface surface)
         {
-            return surface != null && surface.NormalAtParameter(0.5, 0.5).Z.AlmostEquals(1, RevitShared.Tolerance) == false;
+            return surface != null && Math.Abs(surface.NormalAtParameter(0.5, 0.5).Z).AlmostEquals(1, RevitShared.Tolerance) == false;
         }
 
         internal static bool HasGeometryProperForFloor(this Autodesk.DesignScript.Geometry.Surface surface)
@@ -52,7 +52,7 @@ namespace AnalyticalAutomation
         {
             if (curve is Autodesk.DesignScript.Geometry.Line)
             {
-                return curve.TangentAtParameter(0).Z.AlmostEquals(1, RevitShared.Tolerance) == false;
+                return Math.Abs(curve.TangentAtParameter(0).Z).AlmostEquals(1, RevitShared.Tolerance) == false;
             }
             else
             {
@@ -440,13 +440,13 @@ namespace AnalyticalAutomation
             }
 
             ConcurrentBag<Autodesk.Revit.DB.ElementId> indices = new ConcurrentBag<Autodesk.Revit.DB.ElementId>();
-            Parallel.ForEach(boundingBoxMap, keyPair =>
+            foreach (var keyPair in boundingBoxMap)
             {
                 if (keyPair.Value.Intersects(boundingBox))
                 {
                     indices.Add(keyPair.Key);
                 }
-            });
+            }
 
             return indices.ToList();
         }

@@ -96,7 +96,9 @@ namespace DynamoCoreExtensionsBTsut.SuppsDynCore.Geometry
                 return false;
             }
             var otherFaces = new SurfaceSuppsDynCore(other, true).faces;
-            return faces.Count == otherFaces.Count && faces.Zip(otherFaces, SameLoops).All(same => same);
+            bool equal = faces.Count == otherFaces.Count && faces.Zip(otherFaces, SameLoops).All(same => same);
+            otherFaces.SelectMany(f => f).ToList().ForEach(loop => loop.Dispose());
+            return equal;
         }
 
         private static bool SameLoops(List<PolyCurve> loops, List<PolyCurve> others) =>

@@ -81,7 +81,13 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
         /// <summary>
         /// The loop of Revit curves as a closed Dynamo poly-curve.
         /// </summary>
-        protected static PolyCurve ToPolyCurve(IEnumerable<DB.Curve> curves) => PolyCurve.ByJoinedCurves(curves.Select(c => c.ToProtoType(true)));
+        protected static PolyCurve ToPolyCurve(IEnumerable<DB.Curve> curves)
+        {
+            var converted = curves.Select(c => c.ToProtoType(true)).ToList();
+            var polyCurve = PolyCurve.ByJoinedCurves(converted);
+            converted.ForEach(c => c.Dispose());
+            return polyCurve;
+        }
     }
 
     /// <summary>
@@ -162,7 +168,10 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
             }
             var shift = DB.Transform.CreateTranslation(horizontal * (-wall.Width / 2));
             var outer = face.GetEdgesAsCurveLoops().OrderByDescending(l => l.GetExactLength()).First();
-            return ToPolyCurve(outer.Select(c => c.CreateTransformed(shift))).Patch();
+            var boundary = ToPolyCurve(outer.Select(c => c.CreateTransformed(shift)));
+            var midSurface = boundary.Patch();
+            boundary.Dispose();
+            return midSurface;
         }
     }
 
@@ -187,7 +196,11 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
                 .Concat(floor.FindInserts(true, false, false, false).Select(id => floor.Document.GetElement(id)).OfType<DB.Opening>().Select(opening => opening.BoundaryCurves.Cast<DB.Curve>()))
                 .Select(curves => ToPolyCurve(curves.Select(OnTop)))
                 .ToList();
-            return Surface.ByPatch(loops[0]).TrimWithEdgeLoops(loops);
+            var patch = Surface.ByPatch(loops[0]);
+            var top = patch.TrimWithEdgeLoops(loops);
+            patch.Dispose();
+            loops.ForEach(loop => loop.Dispose());
+            return top;
         }
 
         /// <summary>
