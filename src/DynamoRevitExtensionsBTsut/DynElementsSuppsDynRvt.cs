@@ -76,12 +76,18 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
         protected static double Parameter(DB.Element element, DB.BuiltInParameter parameter) => element.get_Parameter(parameter)?.AsDouble() ?? 0;
 
         protected static double LevelElevation(DB.Element element, DB.BuiltInParameter parameter) =>
-            (element.Document.GetElement(element.get_Parameter(parameter)?.AsElementId() ?? DB.ElementId.InvalidElementId) as DB.Level)?.Elevation ?? 0;
+            (element.Document.GetElement(element.get_Parameter(parameter)?.AsElementId() ?? DB.ElementId.InvalidElementId) as DB.Level)?.ProjectElevation ?? 0;
 
         /// <summary>
         /// The loop of Revit curves as a closed Dynamo poly-curve.
         /// </summary>
-        protected static PolyCurve ToPolyCurve(IEnumerable<DB.Curve> curves) => PolyCurve.ByJoinedCurves(curves.Select(c => c.ToProtoType(true)));
+        protected static PolyCurve ToPolyCurve(IEnumerable<DB.Curve> curves)
+        {
+            var converted = curves.Select(c => c.ToProtoType(true)).ToList();
+            var polyCurve = PolyCurve.ByJoinedCurves(converted);
+            converted.ForEach(c => c.Dispose());
+            return polyCurve;
+        }
     }
 
     /// <summary>
@@ -162,7 +168,10 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
             }
             var shift = DB.Transform.CreateTranslation(horizontal * (-wall.Width / 2));
             var outer = face.GetEdgesAsCurveLoops().OrderByDescending(l => l.GetExactLength()).First();
-            return ToPolyCurve(outer.Select(c => c.CreateTransformed(shift))).Patch();
+            var boundary = ToPolyCurve(outer.Select(c => c.CreateTransformed(shift)));
+            var midSurface = boundary.Patch();
+            boundary.Dispose();
+            return midSurface;
         }
     }
 
@@ -184,10 +193,14 @@ namespace DynamoRevitExtensionsBTsut.DynElementsSuppsDynRvt
                 return null;
             }
             var loops = sketch.Profile.Cast<DB.CurveArray>().Select(array => array.Cast<DB.Curve>())
-                .Concat(floor.FindInserts(true, false, false, false).Select(id => ((DB.Opening)floor.Document.GetElement(id)).BoundaryCurves.Cast<DB.Curve>()))
+                .Concat(floor.FindInserts(true, false, false, false).Select(id => floor.Document.GetElement(id)).OfType<DB.Opening>().Select(opening => opening.BoundaryCurves.Cast<DB.Curve>()))
                 .Select(curves => ToPolyCurve(curves.Select(OnTop)))
                 .ToList();
-            return Surface.ByPatch(loops[0]).TrimWithEdgeLoops(loops);
+            var patch = Surface.ByPatch(loops[0]);
+            var top = patch.TrimWithEdgeLoops(loops);
+            patch.Dispose();
+            loops.ForEach(loop => loop.Dispose());
+            return top;
         }
 
         /// <summary>
