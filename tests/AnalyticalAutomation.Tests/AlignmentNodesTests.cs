@@ -173,6 +173,9 @@ namespace AnalyticalAutomation.Tests
             AssertLine(Of(tight, post), 0, 2.5, 0.03, 0, 2.5, 2.96);
             AssertHeights(Of(tight, wall), 0.04, 2.96);
 
+            wall.AddAttachment(model.Document.AddElement(new FootPrintRoof()).Id, AttachmentLocation.Top);
+            AssertHeights(Of(Nodes.AdjustElementsToNearestLevel(1, 1, 1, elements, geometry, 0.1, 0.1, 0.1, geomData), wall), 0, 2.96);
+
             var columnsAndWallsOff = Nodes.AdjustElementsToNearestLevel(0, 1, 1, elements, geometry, 0.1, 0.1, 0.1, geomData);
             AssertLine(Of(columnsAndWallsOff, post), 0, 2.5, 0.03, 0, 2.5, 2.96);
 
