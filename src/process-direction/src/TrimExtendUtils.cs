@@ -72,7 +72,7 @@ namespace AnalyticalAutomation.Utilities
                                     {
                                         DynSurface surface = RvtElementsSuppsDynRvtApplier.SuppsDynRvt(curveLoop).GetSurface(true);
 
-                                        if (geometryList != null)
+                                        if (surface != null)
                                         {
                                             trimExtendData = new TrimExtendData(node.Id, surface, node.End, true, true);
                                         }
@@ -414,7 +414,8 @@ namespace AnalyticalAutomation.Utilities
                 if (newGeometry != null)
                 {
                     commonPoint =
-                        trimExtendDataCurve.IsVertical()
+                        trimExtendDataCurve == null
+                        || trimExtendDataCurve.IsVertical()
                         || trimExtendDataCurve.IsHorizontal()
                         || !slopedBeamsDirectionCanBeChanged
                         ? newGeometry.GetDefaultPoint(trimExtendData.End)

@@ -21,6 +21,7 @@ namespace AnalyticalAutomation.Utilities
         {
             DefaultTolerance = other.DefaultTolerance;
             IgnoreTol = other.IgnoreTol;
+            Type = other.Type;
         }
 
         public bool IgnoreTol { get; set; } = false;
