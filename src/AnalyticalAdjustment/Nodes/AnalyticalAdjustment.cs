@@ -51,6 +51,8 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             var rafterCountPerRoofPlane = new Dictionary<int, int>();
 
             if (structuralElements == null || geometry == null || geomData == null || structuralElements.Count != geometry.Count)
+            {
+                RevitShared.TracingEnd(timerStart);
                 return new Dictionary<string, object> {
                     { "Rafters", rafters },
                     { "HorizontalBracings", horizontalBracings },
@@ -63,8 +65,13 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     { "RoofPlanesIds", roofPlanesIds },
                     { "RoofPlanes", roofPlanes }
                 };
+            }
 
-            var vect = Plane.ByOriginNormal(DSPoint.ByCoordinates(0, 0, 0), DSVector.ZAxis());
+            var origin = DSPoint.ByCoordinates(0, 0, 0);
+            var zAxis = DSVector.ZAxis();
+            var vect = Plane.ByOriginNormal(origin, zAxis);
+            origin.Dispose();
+            zAxis.Dispose();
             var structuralElementsIndex = AdjustmentUtilities.GetElementsIndexMap(structuralElements);
 
             var beams = structuralElements.Where(x => x != null && x.InternalElement != null && (BuiltInCategory)x.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming).ToList();
@@ -82,6 +89,10 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             }).ToList();
 
             if (sortedBeams.Count == 0)
+            {
+                vect.Dispose();
+                Document.Application.PurgeReleasedAPIObjects();
+                RevitShared.TracingEnd(timerStart);
                 return new Dictionary<string, object> {
                     { "Rafters", rafters },
                     { "HorizontalBracings", horizontalBracings },
@@ -94,6 +105,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     { "RoofPlanesIds", roofPlanesIds },
                     { "RoofPlanes", roofPlanes }
                 };
+            }
 
             var inflateOptions = new InflateOptions(InflateType.AllSides);
 

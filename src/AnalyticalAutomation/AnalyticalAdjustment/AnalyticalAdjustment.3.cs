@@ -47,6 +47,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 roofPlanes == null ||
                 roofPlanes.Count != roofPlanesIds.Count)
             {
+                RevitShared.TracingEnd(t);
                 return new Dictionary<string, object>
                     {
                         {"structuralElements", structuralElements },

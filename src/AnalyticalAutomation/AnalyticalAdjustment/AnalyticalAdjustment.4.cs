@@ -46,6 +46,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             RevitShared.Document.Application.PurgeReleasedAPIObjects();
             if(structuralElements == null || geometry == null || structuralElements.Count != geometry.Count || geomData == null)
             {
+                RevitShared.TracingEnd(transactionLogID);
                 return new Dictionary<string, object>() { { "structuralElements", structuralElements },
                 { "geometry", geometry } };
             }
@@ -345,8 +346,11 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             RevitShared.Document.Application.PurgeReleasedAPIObjects();
             HashSet<long> alignedElements = new HashSet<long>();
             if (structuralElements == null || geometry == null || structuralElements.Count != geometry.Count || geomData == null)
+            {
+                RevitShared.TracingEnd(transactionLogID);
                 return new Dictionary<string, object>() { { "structuralElements", structuralElements },
                     { "geometry", geometry }, { "alignedElements", alignedElements } };
+            }
             RevitExtensionsBTsut.Extensions.UpdateStatusWindowMessage(Properties.Resources.R180);
             Dictionary<Element, ProtoElements.Geometry> elemGeometry = structuralElements.AsDictionary(geometry);
             Dictionary<long, ElementGeometricalData> geomDataDict = AdjustmentUtilities.AsDictionary(geomData);

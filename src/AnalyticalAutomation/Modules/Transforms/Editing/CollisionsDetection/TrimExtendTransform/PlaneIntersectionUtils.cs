@@ -137,6 +137,10 @@ namespace AnalyticalAutomation.Utilities
                             {
                                 planeIntersections.Add(new PlanesInt(pair.Key, planeIntersection.Id, intersectionOnPlane, distance));
                             }
+                            else
+                            {
+                                intersectionOnPlane.Dispose();
+                            }
                         }
                     }
                 });

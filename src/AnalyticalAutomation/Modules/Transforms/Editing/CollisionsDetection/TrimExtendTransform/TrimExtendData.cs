@@ -86,7 +86,10 @@ namespace AnalyticalAutomation.Utilities
 
                 if (distStart.IsGreaterThan(distEnd))
                 {
-                    dir = dir.Reverse();
+                    using (Vector forward = dir)
+                    {
+                        dir = forward.Reverse();
+                    }
                 }
             }
             return dir;
@@ -100,6 +103,7 @@ namespace AnalyticalAutomation.Utilities
             Vector normal = geometry.GetDefaultNormal(end);
             if (PhysicalCurve is Arc)
             {
+                normal?.Dispose();
                 normal = PhysicalCurve.GetDefaultNormal(end);
             }
             var element = RevitShared.Document.GetElement(Id);
@@ -109,10 +113,15 @@ namespace AnalyticalAutomation.Utilities
                 {
                     if (!normal.IsAlmostParallel(zAxis))
                     {
-                        normal = normal.Cross(zAxis).Normalized();
-                        using (Plane horizPlane = Plane.ByOriginNormal(defaultPoint, zAxis))
+                        using (Vector tangent = normal)
+                        using (Vector cross = tangent.Cross(zAxis))
                         {
-                            normal = normal.ProjectVec(horizPlane);
+                            normal = cross.Normalized();
+                        }
+                        using (Plane horizPlane = Plane.ByOriginNormal(defaultPoint, zAxis))
+                        using (Vector unprojected = normal)
+                        {
+                            normal = unprojected.ProjectVec(horizPlane);
                         }
                     }
                 }
@@ -139,12 +148,14 @@ namespace AnalyticalAutomation.Utilities
                 Vector docNormal = geometry.GetDefaultNormal();
                 if (physicalCurve is Arc)
                 {
+                    docNormal?.Dispose();
                     docNormal = physicalCurve.GetDefaultNormal();
                 }
 
                 Vector oppositeNormal = Vector.ZAxis();
                 if (docNormal.IsAlmostParallel(oppositeNormal))
                 {
+                    oppositeNormal.Dispose();
                     oppositeNormal = Vector.YAxis();
                 }
 

@@ -54,6 +54,11 @@ namespace AnalyticalAutomation.Utilities
         {
             return Equals(this, other);
         }
+
+        public override int GetHashCode()
+        {
+            return GetHashCode(this);
+        }
     }
 
     internal class ParentIntersectionNode : IntersectionNode
