@@ -21,6 +21,7 @@ namespace AnalyticalAutomation.Utilities
         {
             DefaultTolerance = other.DefaultTolerance;
             IgnoreTol = other.IgnoreTol;
+            Type = other.Type;
         }
 
         public bool IgnoreTol { get; set; } = false;
@@ -52,6 +53,11 @@ namespace AnalyticalAutomation.Utilities
         public bool Equals(IntersectionNode other)
         {
             return Equals(this, other);
+        }
+
+        public override int GetHashCode()
+        {
+            return GetHashCode(this);
         }
     }
 
