@@ -133,6 +133,21 @@ namespace AnalyticalAutomation.Tests
             Assert.Equal(!wallJoined, HasCorner(wall, 0.2, 5, 0));
         }
 
+        [Fact]
+        public void ElementToElementJoinsTheCornerOfATriangularFloor()
+        {
+            var model = new Model();
+            var analytical = AnalyticalElementsTests.CreateAll(model, out _);
+            var triangle = CurveLoop.Create(Model.Polygon(Model.At(6, 0, 3), Model.At(6, 5, 3), Model.At(0, 5, 3)));
+            var panel = (AnalyticalPanel)Analytical(new[] { Autodesk.Revit.DB.Floor.Create(model.Document, new List<CurveLoop> { triangle }, model.FloorType.Id, model.Roof.Id) }).Single();
+            analytical.Add(panel);
+
+            Adjustment.Adjust(analytical, Rules.ElementToElement(0.2));
+
+            Assert.True(HasCorner(panel, 6.02, 0.02, 3));
+            Assert.False(HasCorner(panel, 6, 0, 3));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -38,12 +38,14 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
-        public void SnapToGridRefusesAnElementThatIsNotAGrid()
+        public void SnapToGridRefusesAnElementThatIsNotAGridAndCombineRulesDropsThatNull()
         {
             var doc = TestDocument.Create(UnitTypeId.Meters);
             var level = doc.AddElement(new Autodesk.Revit.DB.Level { Name = "L1" }).ToDSType(true);
 
             Assert.Null(Rules.SnapToGrid(level));
+            Assert.Equal(new[] { AdjustmentRuleType.SnapToClosestGrid },
+                Rules.CombineRules(Rules.SnapToGrid(level), Rules.SnapToClosestGrid()).AdjustmentRules.Select(r => r.Type));
         }
 
         [Fact]

@@ -293,7 +293,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 }
 
                 newBoundary = newBoundary.Distinct().ToList();
-                if (newBoundary.Count > 3)
+                if (newBoundary.Count >= 3)
                 {
                     BoundaryNodes = newBoundary;
                 }

@@ -248,7 +248,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                 return finalSet;
             }
 
-            finalSet.AdjustmentRules.AddRange(rules.Where(r => r.Type != AdjustmentRuleType.None));
+            finalSet.AdjustmentRules.AddRange(rules.Where(r => r != null && r.Type != AdjustmentRuleType.None));
             return finalSet;
         }
     }
