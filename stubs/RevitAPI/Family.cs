@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): beam and column types (box sections) and their instances.
+// Stand-in for the Revit API (Autodesk.Revit.DB): beam, column and isolated footing types (box sections) and their instances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,8 +6,8 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// A beam or column type with a rectangular section of a width (b) and a depth (h), in feet, and a structural material.
-    /// Its geometry is that box, one foot long: a beam's along X (section in Y, Z), a column's along Z (section in X, Y).
+    /// A beam, column or isolated footing type with a rectangular section of a width (b) and a depth (h), in feet, and a structural
+    /// material. Its geometry is that box, one foot long: a beam's along X (section in Y, Z), a column's or footing's along Z (section in X, Y).
     /// Parameters: STRUCTURAL_MATERIAL_PARAM (material id).
     /// </summary>
     public class FamilySymbol : ElementType
@@ -17,12 +17,13 @@ namespace Autodesk.Revit.DB
 
         private readonly BuiltInCategory category;
 
-        /// <summary>A type of the structural framing (beams) or structural columns category.</summary>
+        /// <summary>A type of the structural framing (beams), structural columns or structural foundation (isolated footings) category.</summary>
         public FamilySymbol(BuiltInCategory category, double sectionWidth, double sectionDepth)
         {
-            if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns)
+            if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns &&
+                category != BuiltInCategory.OST_StructuralFoundation)
             {
-                throw new ArgumentException("A family type is of the structural framing or structural columns category.");
+                throw new ArgumentException("A family type is of the structural framing, structural columns or structural foundation category.");
             }
             if (sectionWidth <= 0 || sectionDepth <= 0) throw new ArgumentException("The section's width and depth must be positive.");
             this.category = category;
@@ -44,6 +45,8 @@ namespace Autodesk.Revit.DB
 
         internal bool IsColumn => category == BuiltInCategory.OST_StructuralColumns;
 
+        internal bool IsFooting => category == BuiltInCategory.OST_StructuralFoundation;
+
         internal override BuiltInCategory BuiltInCategoryOf => category;
 
         internal override IEnumerable<ParameterBinding> Bindings()
@@ -59,10 +62,10 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<GeometryObject> BuildGeometry()
         {
             double b = SectionWidth / 2, h = SectionDepth / 2;
-            var section = IsColumn
+            var section = IsColumn || IsFooting
                 ? new List<XYZ> { new XYZ(-b, -h, 0), new XYZ(b, -h, 0), new XYZ(b, h, 0), new XYZ(-b, h, 0) }
                 : new List<XYZ> { new XYZ(0, -b, -h), new XYZ(0, b, -h), new XYZ(0, b, h), new XYZ(0, -b, h) };
-            var axis = IsColumn ? XYZ.BasisZ * NominalLength : XYZ.BasisX * NominalLength;
+            var axis = IsColumn || IsFooting ? XYZ.BasisZ * NominalLength : XYZ.BasisX * NominalLength;
             yield return SolidBuilder.Extrude(new List<IList<XYZ>> { section }, axis);
         }
 
@@ -83,7 +86,8 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// A beam or a column: its type's box section swept along its axis, centred on it.
+    /// A beam, a column or an isolated footing: its type's box section swept along its axis, centred on it.
+    /// A footing is placed as a vertical column one foot (the type's nominal length) high, its top at its level.
     /// A beam follows its location curve (a line or an arc) and has a reference level.
     /// A column runs from its base level plus base offset to its top level plus top offset: vertical at a point
     /// (LocationPoint) or slanted (LocationCurve, from bottom to top).
@@ -120,11 +124,15 @@ namespace Autodesk.Revit.DB
         public FamilyInstance(FamilySymbol symbol, Curve curve, Level baseLevel, Level topLevel)
             : this(symbol, curve, baseLevel, topLevel, beamWhenPossible: false) { }
 
+        /// <summary>An isolated footing at a point in plan (its Z is ignored), its top at the level.</summary>
+        public FamilyInstance(FamilySymbol symbol, XYZ point, Level level)
+            : this(symbol, point, level, level, -FamilySymbol.NominalLength) { }
+
         /// <summary>A vertical column at a point in plan (its Z is ignored), from the base level plus its offset to the top level plus its offset.</summary>
         public FamilyInstance(FamilySymbol symbol, XYZ point, Level baseLevel, Level topLevel, double baseOffset = 0, double topOffset = 0)
         {
             this.symbol = symbol ?? throw new ArgumentNullException(nameof(symbol));
-            if (!symbol.IsColumn) throw new ArgumentException("A family instance at a point is a column: its type must be a column type.");
+            if (!symbol.IsColumn && !symbol.IsFooting) throw new ArgumentException("A family instance at a point is a column or a footing: its type must be a column or foundation type.");
             isColumn = true;
             basePoint = new XYZ(point.X, point.Y, 0);
             topPoint = basePoint;
@@ -207,7 +215,7 @@ namespace Autodesk.Revit.DB
 
         internal bool IsSlanted => isColumn && !basePoint.IsAlmostEqualTo(topPoint, Tolerances.Vertex);
 
-        internal override BuiltInCategory BuiltInCategoryOf => symbol.IsColumn ? BuiltInCategory.OST_StructuralColumns : BuiltInCategory.OST_StructuralFraming;
+        internal override BuiltInCategory BuiltInCategoryOf => symbol.BuiltInCategoryOf;
 
         public override ElementId GetTypeId() => symbol.Id;
 

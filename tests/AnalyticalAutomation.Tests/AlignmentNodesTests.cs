@@ -114,6 +114,18 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void ComputeGeometricalDataMeasuresAnIsolatedFootingFromItsType()
+        {
+            var model = new Model();
+            var type = model.Document.AddElement(new FamilySymbol(BuiltInCategory.OST_StructuralFoundation, Model.Ft(1.5), Model.Ft(1.5)) { Name = "F1500" });
+            var footing = model.Document.AddElement(new FamilyInstance(type, Model.At(0, 0, 0), model.Ground));
+
+            var geomData = Nodes.ComputeGeometricalData(new List<Element> { footing.ToDSType(true) });
+
+            Assert.Equal(Model.Ft(1.5), ElementGeometricalData.GetThickness(footing, geomData.ToDictionary(d => d.Id)), 9);
+        }
+
+        [Fact]
         public void AlignInPlanBringsTheColumnOffItsGridsAndAShortPurlinOntoTheClusterPlanes()
         {
             var model = new Model();

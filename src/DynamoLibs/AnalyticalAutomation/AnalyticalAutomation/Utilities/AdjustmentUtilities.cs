@@ -91,7 +91,7 @@ namespace AnalyticalAutomation.Utilities
                     break;
                 case InflateType.BottomOnly:
                     min = new XYZ(min.X + options.Epsilon, min.Y + options.Epsilon, min.Z - options.DefaultTolerance);
-                    max = new XYZ(max.X - options.Epsilon, max.Y - options.Epsilon, max.Z - options.Epsilon);
+                    max = new XYZ(max.X - options.Epsilon, max.Y - options.Epsilon, boundingBox.Min.Z - options.Epsilon);
                     break;
                 case InflateType.AllSides:
                     min = new XYZ(min.X - options.DefaultTolerance, min.Y - options.DefaultTolerance, min.Z - options.DefaultTolerance);
@@ -148,7 +148,7 @@ namespace AnalyticalAutomation.Utilities
                     if (widthParameterF != null)
                         width = widthParameterF.AsDouble();
                     break;
-                case BuiltInCategory.OST_StructuralFoundation:
+                case BuiltInCategory.OST_StructuralFoundation when element is Floor:
                     var roofType = (element as Floor)?.FloorType;
                     var roofWth = roofType.get_Parameter(BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM);
                     if (roofWth != null)
