@@ -303,7 +303,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                             double maxMoveDist = Math.Pow(tolerance * nodeComparedWith.NodeTolerance, 2);
                             
                             if (nodeComparedWith.DistanceSquared(secondaryNode) > maxMoveDist) { break; }
-                            if (!PhysicalElementsAreConnected(nodeComparedWith, secondaryNode)) { break; }
+                            if (!PhysicalElementsAreConnected(nodeComparedWith, secondaryNode)) { continue; }
 
                             if (preserveElementsHorizontality && secondaryNode.HandlesHorizontalElements())
                             {

@@ -241,6 +241,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     }
                 }
             }
+            var sharedPlaneFound = false;
             foreach (var sloped in beamsWithSupportsConnectionsOnSecondEnd)
             {
                 foreach (var itPlane in inclinedRoofPlanes[sloped.Item1])
@@ -256,10 +257,11 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     if (b1)
                     {
                         planeIdx = itPlane.Item1;
+                        sharedPlaneFound = true;
                         break;
                     }
                 }
-                if (planeIdx != -1)
+                if (sharedPlaneFound)
                     break;
             }
             // Return if not able to find any plane

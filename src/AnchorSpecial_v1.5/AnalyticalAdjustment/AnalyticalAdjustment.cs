@@ -263,7 +263,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             Dictionary<Element, Geometry> elementsS = (from x in elements
                                                        where x.Key!= null && x.Key.InternalElement != null && x.Key.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns
-                                        select x).ToDictionary(x => x.Key, y=>y.Value).OrderBy(x=>x.Value.BoundingBox.MinPoint.Z).
+                                        select x).ToDictionary(x => x.Key, y=>y.Value).OrderBy(x=>x.Value.BoundingBox?.MinPoint.Z).
                                         ToDictionary(y=>y.Key, z=>z.Value);
 
 
