@@ -58,6 +58,21 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void APlaneAlongTheDiagonalOfASquareLayoutGivesItsLineThroughTheBoxCorners()
+        {
+            TestDocument.Create(UnitTypeId.Meters);
+            var diagonal = DS.Plane.ByOriginNormal(DS.Point.ByCoordinates(0, 0), DS.Vector.ByCoordinates(1, -1, 0));
+
+            var lines = KMeansClustering.ComputeLinesInElementsBoundaries(
+                new List<DS.Geometry> { DS.Line.ByStartPointEndPoint(DS.Point.ByCoordinates(0, 0), DS.Point.ByCoordinates(10, 10)) }, new List<DS.Plane> { diagonal });
+
+            var line = Assert.Single(lines);
+            double corner = -0.1 * Math.Sqrt(200);
+            Assert.True(line.StartPoint.IsAlmostEqualTo(DS.Point.ByCoordinates(corner, corner)), $"start {line.StartPoint}");
+            Assert.True(line.EndPoint.IsAlmostEqualTo(DS.Point.ByCoordinates(10 - corner, 10 - corner)), $"end {line.EndPoint}");
+        }
+
+        [Fact]
         public void EmptyInputGivesEmptyOutputs()
         {
             TestDocument.Create(UnitTypeId.Meters);

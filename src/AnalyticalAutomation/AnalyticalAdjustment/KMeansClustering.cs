@@ -169,13 +169,13 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                     if (intersectionResult != null && intersectionResult.GetOverlaps().Count > 0)
                     {
-                        var pnts = intersectionResult.GetOverlaps().Where(x => x.Type == CurveOverlapPointType.Intersection).Select(y => y.Point).ToList();
+                        var pnts = intersectionResult.GetOverlaps().Where(x => x.Type == CurveOverlapPointType.Intersection).Select(y => y.Point)
+                            .Where(p => !intersectionPoints.Any(q => q != null && q.IsAlmostEqualTo(p))).ToList();
                         if (pnts.Count > 0)
                         {
                             intersectionPoints[intersectCount] = pnts[0];
+                            intersectCount++;
                         }
-
-                        intersectCount++;
                     }
                 }
 
