@@ -5,8 +5,11 @@ using AnalyticalAutomation.AnalyticalAdjustment;
 using AnalyticalAutomation.InPlanAlignment;
 using AnalyticalAutomation.Utilities;
 using Autodesk.Revit.DB;
+using Example;
+using Revit.Elements;
 using Xunit;
 using DS = Autodesk.DesignScript.Geometry;
+using Nodes = AnalyticalAutomation.AnalyticalAdjustment.AnalyticalAdjustment;
 
 namespace AnalyticalAutomation.Tests
 {
@@ -55,6 +58,30 @@ namespace AnalyticalAutomation.Tests
             Assert.Equal(6.0, line.StartPoint.X, 6);
             Assert.Equal(6.0, line.EndPoint.X, 6);
             Assert.True(Math.Min(line.StartPoint.Y, line.EndPoint.Y) < 0 && Math.Max(line.StartPoint.Y, line.EndPoint.Y) > 10);
+        }
+
+        /// <summary>
+        /// The y of the plane that ComputeClustersLocations gives each of 6 m beams along x at the given y (m), added to the example's
+        /// model and prepared by ComputeDataForClustering: their 300 mm width makes the clusters' distance 0.3 m and their tolerance 0.165 m.
+        /// </summary>
+        private static List<double> PlanesOfBeamsAt(params double[] ys)
+        {
+            var model = new Model();
+            var beams = ys.Select(y => model.Document.AddElement(new FamilyInstance(model.BeamType, Line.CreateBound(Model.At(0, y, 3), Model.At(6, y, 3)), model.Roof))).ToList();
+            var located = Nodes.GetElementsGeometry(beams.Select(b => b.ToDSType(true)).ToList(), new List<Revit.Elements.Category> { Revit.Elements.Category.ByName("Structural Framing") });
+            var elements = (List<Revit.Elements.Element>)located["structuralElements"];
+            var data = AnalyticalInPlanAlignment.ComputeDataForClustering(elements, (List<DS.Geometry>)located["geometry"], Nodes.ComputeGeometricalData(elements));
+            var result = KMeansClustering.ComputeClustersLocations((List<DataPoint>)data["DataPoints"], (List<DirDataPoint>)data["DirDataPoints"], 1, 1);
+            var planes = ((IEnumerable<DS.Plane>)result["Reference Planes"]).ToList();
+            var ids = ((IEnumerable<List<long>>)result["Ids"]).ToList();
+            return beams.Select(b => planes[ids.FindIndex(list => list.Contains(b.Id.Value))].Origin.Y).ToList();
+        }
+
+        [Fact]
+        public void ClustersNearerThanTheClusterDistanceMergeWithoutLosingAny()
+        {
+            // The cluster at 1.965 m may merge with the one at 2.04 m and with the one at 2.26 m: it merges with the first, the other stays.
+            Assert.Equal(new[] { 2.0025, 2.0025, 2.0025, 2.26 }, PlanesOfBeamsAt(1.96, 1.97, 2.04, 2.26).Select(y => Math.Round(y, 4)));
         }
 
         [Fact]

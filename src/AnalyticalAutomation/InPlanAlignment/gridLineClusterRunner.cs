@@ -625,6 +625,8 @@ namespace AnalyticalAutomation.InPlanAlignment
                         ccc.ClusterId = result.Count() + 1;
                         result.Add(ccc);
                     }
+
+                    result.AddRange(f.Value.Skip(1).Select(jdx => new ClusterCentre(clusters[jdx])));
                 }
 
                 foreach (var dataPt in vctSubsetDataPts)
