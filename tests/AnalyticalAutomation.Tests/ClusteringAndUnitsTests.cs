@@ -82,6 +82,9 @@ namespace AnalyticalAutomation.Tests
         {
             // The cluster at 1.965 m may merge with the one at 2.04 m and with the one at 2.26 m: it merges with the first, the other stays.
             Assert.Equal(new[] { 2.0025, 2.0025, 2.0025, 2.26 }, PlanesOfBeamsAt(1.96, 1.97, 2.04, 2.26).Select(y => Math.Round(y, 4)));
+
+            // Merging 2.74 m and 2.785 m gives 2.7625 m, 0.2775 m from 3.04 m: those two merge too, every beam staying within 0.165 m.
+            Assert.Equal(2.90125, Assert.Single(PlanesOfBeamsAt(2.74, 2.78, 2.79, 3.04).Distinct()), 6);
         }
 
         [Fact]

@@ -635,7 +635,7 @@ namespace AnalyticalAutomation.InPlanAlignment
                     dataPt.NearestClusterIndex = tmp.Item1;
                 }
 
-                VerifyClusters(result, ref vctSubsetDataPts, ref allPointsWithinTolerance);
+                result = VerifyClusters(result, ref vctSubsetDataPts, ref allPointsWithinTolerance);
             }
 
             foreach (var tmp in vctSubsetDataPts)
