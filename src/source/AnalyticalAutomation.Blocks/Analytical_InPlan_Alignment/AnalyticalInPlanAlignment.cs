@@ -257,7 +257,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                 List<ElementId> joinedElementsIds = AdjustmentUtilities.FindJoinedElements(strucElem.InternalElement, elementsBBoxMap, inflateOptions);
 
-                if (joinedElementsIds.Count == 0)
+                if (joinedElementsIds.Count == 0 || wallCurve == null)
                     continue;
 
                 // Compute the local maximum inplan distance
@@ -274,6 +274,9 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     double maxThickness = Math.Max(thickness, widthForJoinedElem);
 
                     Curve projectedWallCurve = GetProjectedWallLocationCurve(joinedElem, projectionPlane);
+                    if (projectedWallCurve == null)
+                        continue;
+
                     double distanceBetweenWalls = wallCurve.DistanceTo(projectedWallCurve);
 
                     if (MathComparisonUtils.IsGreaterThan(maxThickness, distanceBetweenWalls) && MathComparisonUtils.IsGreaterThan(distanceBetweenWalls, BigestDistanceBetweenWalls))
