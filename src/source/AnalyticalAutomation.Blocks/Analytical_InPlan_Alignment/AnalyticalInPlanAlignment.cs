@@ -139,14 +139,13 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                                             dataPoint.Id = elem.Id;
                                             dataPoints.Add(dataPoint);
                                             dirDataPoints.Add(dirDataPoint);
+                                            totalWidth += ElementGeometricalData.GetThickness(elem.InternalElement, geomDataDict);
                                         }
 
                                         normalizedLocationCurve.Dispose();
                                     }
                                 }
                             }
-
-                            totalWidth += ElementGeometricalData.GetThickness(elem.InternalElement, geomDataDict);
                         }
                     }
                 }
@@ -198,7 +197,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     throw new OperationCanceledException();
                 if (elem != null && !elem.IsCurved && elem.Curve != null)
                 {
-                    Line c = elem.Curve.ToProtoType() as Line;
+                    using Line c = elem.Curve.ToProtoType() as Line;
                     if (c == null)
                         continue;
 
@@ -252,8 +251,8 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     throw new OperationCanceledException();
 
                 global::Revit.Elements.Element strucElem = pair.Key;
-                Plane projectionPlane = Plane.ByOriginNormal(results[pair.Key].BoundingBox.MaxPoint, Vector.ZAxis()); // We must project down in case of slant
-                Curve wallCurve = GetProjectedWallLocationCurve(strucElem, projectionPlane);
+                using Plane projectionPlane = Plane.ByOriginNormal(results[pair.Key].BoundingBox.MaxPoint, Vector.ZAxis()); // We must project down in case of slant
+                using Curve wallCurve = GetProjectedWallLocationCurve(strucElem, projectionPlane);
 
                 List<ElementId> joinedElementsIds = AdjustmentUtilities.FindJoinedElements(strucElem.InternalElement, elementsBBoxMap, inflateOptions);
 
@@ -273,7 +272,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     double widthForJoinedElem = ElementGeometricalData.GetThickness(joinedElem.InternalElement, geomDataDict);
                     double maxThickness = Math.Max(thickness, widthForJoinedElem);
 
-                    Curve projectedWallCurve = GetProjectedWallLocationCurve(joinedElem, projectionPlane);
+                    using Curve projectedWallCurve = GetProjectedWallLocationCurve(joinedElem, projectionPlane);
                     if (projectedWallCurve == null)
                         continue;
 
