@@ -233,7 +233,8 @@ namespace AnalyticalAutomation.InPlanAlignment
 
             for (int i = 0; i < vctClusters.Count(); i++)
             {
-                vctClusters[i].Variance = objective_sum[i] / denominators_sum_2[i];
+                if (denominators_sum_2[i] != 0)
+                    vctClusters[i].Variance = objective_sum[i] / denominators_sum_2[i];
             }
 
             return objValue;
@@ -307,7 +308,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 
                     if (useRandomAsignement)
                     {
-                        int randomIndex = (int)(random.NextDouble() * (vctSelect.Count - 1));
+                        int randomIndex = (int)(random.NextDouble() * vctSelect.Count);
                         selectedIndex = vctSelect[randomIndex];
                     }
                     else
@@ -507,7 +508,8 @@ namespace AnalyticalAutomation.InPlanAlignment
 
                     if (Utils.IsLessThan(angle, AngleDeviation))
                     {
-                        found.Add(Utils.ComputeLineCoefficients(dataPt.StartPoint, dataPt.StartPoint.Add(lineDirVector)));
+                        using var endPoint = dataPt.StartPoint.Add(lineDirVector);
+                        found.Add(Utils.ComputeLineCoefficients(dataPt.StartPoint, endPoint));
                     }
                 }
 
