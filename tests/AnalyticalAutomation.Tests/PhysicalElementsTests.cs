@@ -108,6 +108,21 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void AReplacementThatCannotBeMadeKeepsTheElementAndItsAssociation()
+        {
+            var model = new Model();
+            var analytical = Analytical(model);
+            // With the levels deleted the analytical elements have none, so no beam or floor can be made for them.
+            model.Document.Delete(new List<ElementId> { model.Ground.Id, model.Roof.Id });
+
+            Assert.Equal(Resources.AnalyticalMemberPropertiesNotFullyGenerated, RevitElement.ByAnalyticalMember(analytical[6]));
+            Assert.IsType<string>(RevitElement.ByAnalyticalPanel(analytical[9]));
+
+            Assert.Equal(analytical[6].InternalElement.Id, AssociatedWith(model.Document, model.Beams["A"].ToDSType(true)));
+            Assert.Equal(analytical[9].InternalElement.Id, AssociatedWith(model.Document, model.Floor.ToDSType(true)));
+        }
+
+        [Fact]
         public void WithoutUpdateGeometryOnlyTheParametersFollow()
         {
             var model = new Model();

@@ -96,13 +96,13 @@ namespace AnalyticalAutomation.RevitElements
                         return ERROR(Properties.Resources.AnalyticalMemberOfStructuralFramingWithInvalidGeometry, analyticalMember.Id);
                     }
 
-                    TryToDeleteRevitElement(existingAnalyticalCounterpart.InternalElement.Id, out string exceptionMessage);
-                    if (exceptionMessage != null) { return ERROR(exceptionMessage); }
-
-                    analyticalMemberDyn.RemoveAssociation();
-
                     resultElement = TryCreateStructuralFraming(analyticalMemberDyn, structuralFramingTypeDyn, out string errorMessage);
                     if (errorMessage != null) { return ERROR(errorMessage); }
+
+                    TryToDeleteRevitElement(existingAnalyticalCounterpart.InternalElement.Id, out string exceptionMessage);
+                    if (exceptionMessage != null) { TryToDeleteRevitElement(resultElement.InternalElement.Id, out _); return ERROR(exceptionMessage); }
+
+                    analyticalMemberDyn.RemoveAssociation();
                 }
                 else
                 {
@@ -111,13 +111,13 @@ namespace AnalyticalAutomation.RevitElements
                         return ERROR(Properties.Resources.AnalyticalMemberOfStructuralColumnWithInvalidGeometry, analyticalMember.Id);
                     }
 
-                    TryToDeleteRevitElement(existingAnalyticalCounterpart.InternalElement.Id, out string exceptionMessage);
-                    if (exceptionMessage != null) { return ERROR(exceptionMessage); }
-
-                    analyticalMemberDyn.RemoveAssociation();
-
                     resultElement = TryCreateStructuralColumn(analyticalMemberDyn, structuralFramingTypeDyn, out string errorMessage);
                     if (errorMessage != null) { return ERROR(errorMessage); }
+
+                    TryToDeleteRevitElement(existingAnalyticalCounterpart.InternalElement.Id, out string exceptionMessage);
+                    if (exceptionMessage != null) { TryToDeleteRevitElement(resultElement.InternalElement.Id, out _); return ERROR(exceptionMessage); }
+
+                    analyticalMemberDyn.RemoveAssociation();
                 }
 
                 analyticalMemberDyn.AssociateElementWithNoElementTypeCheck(resultElement);

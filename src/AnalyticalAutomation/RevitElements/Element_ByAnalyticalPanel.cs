@@ -109,14 +109,13 @@ namespace AnalyticalAutomation.RevitElements
                     return ERROR(Properties.Resources.AnalyticalPanelOfFloorWithInvalidGeometry, analyticalPanel.Id);
                 }
 
-                TryToDeleteRevitElement(existingAnalyticalCounterpart.InternalElement.Id, out string exceptionMessage);
-                if (exceptionMessage != null) { return ERROR(exceptionMessage); }
-
-                analyticalPanel.RemoveAssociation();
-
                 resultElement = TryCreatePlanarElement(analyticalPanelDyn, categoryMatchResult, matchingType, includeOpenings, out var errorMessage);
                 if (errorMessage != null) { return ERROR(errorMessage); }
 
+                TryToDeleteRevitElement(existingAnalyticalCounterpart.InternalElement.Id, out string exceptionMessage);
+                if (exceptionMessage != null) { TryToDeleteRevitElement(resultElement.InternalElement.Id, out _); return ERROR(exceptionMessage); }
+
+                analyticalPanel.RemoveAssociation();
 
                 analyticalPanelDyn.AssociateElementWithNoElementTypeCheck(resultElement);
 
