@@ -82,6 +82,18 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void EditingAnAssociationWithANullInTheListKeepsTheExistingOne()
+        {
+            var model = new Model();
+            var analytical = CreateAll(model, out var physical);
+
+            AnalyticalElements.AnalyticalElement.AssociateElements(physical[8], new List<AnalyticalElements.AnalyticalElement> { analytical[8], null }, true);
+
+            var manager = AnalyticalToPhysicalAssociationManager.GetAnalyticalToPhysicalAssociationManager(model.Document);
+            Assert.Equal(analytical[8].InternalElement.Id, manager.GetAssociatedElementId(physical[8].InternalElement.Id));
+        }
+
+        [Fact]
         public void MembersAndPanelsAreEditedThroughTheirNodes()
         {
             var model = new Model();

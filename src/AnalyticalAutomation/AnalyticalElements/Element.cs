@@ -151,7 +151,7 @@ namespace AnalyticalAutomation.AnalyticalElements
         throw new ArgumentException(Properties.Resources.R102);
       }
 
-      if (element == default || analyticalElements == default)
+      if (element == default || analyticalElements == default || analyticalElements.Contains(default))
       {
         return default;
       }
