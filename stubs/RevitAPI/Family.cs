@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): beam and column types (box sections) and their instances.
+// Stand-in for the Revit API (Autodesk.Revit.DB): beam, column and in-place wall types (box sections) and their instances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +6,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// A beam or column type with a rectangular section of a width (b) and a depth (h), in feet, and a structural material.
+    /// A beam or column type (or an in-place wall's, placed like a beam) with a rectangular section of a width (b) and a depth (h), in feet, and a structural material.
     /// Its geometry is that box, one foot long: a beam's along X (section in Y, Z), a column's along Z (section in X, Y).
     /// Parameters: STRUCTURAL_MATERIAL_PARAM (material id).
     /// </summary>
@@ -17,12 +17,12 @@ namespace Autodesk.Revit.DB
 
         private readonly BuiltInCategory category;
 
-        /// <summary>A type of the structural framing (beams) or structural columns category.</summary>
+        /// <summary>A type of the structural framing (beams), structural columns or walls category.</summary>
         public FamilySymbol(BuiltInCategory category, double sectionWidth, double sectionDepth)
         {
-            if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns)
+            if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns && category != BuiltInCategory.OST_Walls)
             {
-                throw new ArgumentException("A family type is of the structural framing or structural columns category.");
+                throw new ArgumentException("A family type is of the structural framing, structural columns or walls category.");
             }
             if (sectionWidth <= 0 || sectionDepth <= 0) throw new ArgumentException("The section's width and depth must be positive.");
             this.category = category;
@@ -84,7 +84,7 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// A beam or a column: its type's box section swept along its axis, centred on it.
-    /// A beam follows its location curve (a line or an arc) and has a reference level.
+    /// A beam (or an instance of an in-place wall's type) follows its location curve (a line or an arc) and has a reference level.
     /// A column runs from its base level plus base offset to its top level plus top offset: vertical at a point
     /// (LocationPoint) or slanted (LocationCurve, from bottom to top).
     /// Rotation turns the section around the axis (radians); for a vertical column it is the rotation in plan.
@@ -207,7 +207,7 @@ namespace Autodesk.Revit.DB
 
         internal bool IsSlanted => isColumn && !basePoint.IsAlmostEqualTo(topPoint, Tolerances.Vertex);
 
-        internal override BuiltInCategory BuiltInCategoryOf => symbol.IsColumn ? BuiltInCategory.OST_StructuralColumns : BuiltInCategory.OST_StructuralFraming;
+        internal override BuiltInCategory BuiltInCategoryOf => symbol.BuiltInCategoryOf;
 
         public override ElementId GetTypeId() => symbol.Id;
 

@@ -82,6 +82,21 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void AnInPlaceWallGetsAnAssociatedPanelOnItsSurface()
+        {
+            var model = new Model();
+            var type = model.Document.AddElement(new FamilySymbol(BuiltInCategory.OST_Walls, 1, 1) { Family = new Family { IsInPlace = true } });
+            var inPlace = model.Document.AddElement(new FamilyInstance(type, Line.CreateBound(Model.At(0, 2, 0), Model.At(6, 2, 0)), model.Ground)).ToDSType(true);
+            var surface = DS.Surface.ByPerimeterPoints(new[] { DS.Point.ByCoordinates(0, 2, 0), DS.Point.ByCoordinates(6, 2, 0), DS.Point.ByCoordinates(6, 2, 3), DS.Point.ByCoordinates(0, 2, 3) });
+
+            var panel = (AnalyticalPanel)AnalyticalElements.AnalyticalElement.CreateAnalyticalElements(
+                new List<Revit.Elements.Element> { inPlace }, new List<DS.Geometry> { surface }).Single();
+
+            Assert.Equal(AnalyticalStructuralRole.StructuralRoleWall, panel.StructuralRole);
+            Assert.True(AnalyticalElements.AnalyticalElement.HasAssociation(inPlace));
+        }
+
+        [Fact]
         public void EditingAnAssociationWithANullInTheListKeepsTheExistingOne()
         {
             var model = new Model();

@@ -444,14 +444,14 @@ namespace AnalyticalAutomation.AnalyticalElements
             {
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Walls:
                     var wallType = RevitShared.Document.GetElement(element.UniqueId) as Autodesk.Revit.DB.Wall;
-                    width = wallType.Width;
+                    width = wallType != null ? wallType.Width : 0;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Floors:
                     var floorParam = element.InternalElement.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
                     width = floorParam != null ? floorParam.AsDouble() : 0;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_StructuralFoundation:
-                    var floorTypeParam = (element.InternalElement as Autodesk.Revit.DB.Floor).FloorType.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.STRUCTURAL_FLOOR_CORE_THICKNESS);
+                    var floorTypeParam = (element.InternalElement as Autodesk.Revit.DB.Floor)?.FloorType.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.STRUCTURAL_FLOOR_CORE_THICKNESS);
                     width = floorTypeParam != null ? floorTypeParam.AsDouble() : 0;
                     break;
                 default:
