@@ -43,8 +43,9 @@ namespace AnalyticalAutomation.Geometry
             double angleInDegrees = 0;
             if (needsRotationCorrection)
             {
-                var surfaceTangentAtUParameter = surface.TangentAtUParameter(0.5, 0.5);
-                var surfaceTangentAtVParameter = surface.TangentAtVParameter(0.5, 0.5);
+                // the line of steepest slope (downhill when the normal points up) and the horizontal line across it, whatever the surface's U and V
+                var surfaceTangentAtUParameter = surfaceNormalAtParameter.Scale(surfaceNormalAtParameter.Z).Subtract(Autodesk.DesignScript.Geometry.Vector.ZAxis()).Scale(surfaceNormalAtParameter.Z).Normalized();
+                var surfaceTangentAtVParameter = surfaceNormalAtParameter.Cross(surfaceTangentAtUParameter);
                 var surfacePointAtParameter = surface.PointAtParameter(0.5, 0.5);
                 
                 // rotate the surface to a vertical position around the base level
