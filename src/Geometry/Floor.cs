@@ -181,7 +181,7 @@ namespace AnalyticalAutomation.Geometry
 		private static SlantingOption DetermineSlanting(Autodesk.DesignScript.Geometry.Surface surfaceDyn)
 		{
 			Vector normalVectorOfCentralPoint = surfaceDyn.NormalAtParameter(0.5, 0.5);
-			if (normalVectorOfCentralPoint.Z.AlmostEquals(0, RevitShared.Tolerance))
+			if (normalVectorOfCentralPoint.X.AlmostEquals(0, RevitShared.Tolerance) && normalVectorOfCentralPoint.Y.AlmostEquals(0, RevitShared.Tolerance))
 				return SlantingOption.NotSlanted;
 			else if (normalVectorOfCentralPoint.X.AlmostEquals(0, RevitShared.Tolerance) || normalVectorOfCentralPoint.Y.AlmostEquals(0, RevitShared.Tolerance))
 				return SlantingOption.SlantedOnOneMainAxis;
