@@ -212,19 +212,23 @@ namespace AnalyticalAutomation.AnalyticalElements
                             if (polyCurve != null)
                             {
                                 var oSurface = polyCurve.Patch();
+                                polyCurve.Dispose();
                                 if (oSurface != null)
                                 {
+                                    var patch = oSurface;
                                     oSurface = oSurface.PullGeometryOntoPlane(plane);
+                                    patch.Dispose();
                                     result.Add(oSurface);
                                 }
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-
+                        RevitShared.WriteError(e.Message);
                     }
                 }
+                plane.Dispose();
             }
 
             return result;

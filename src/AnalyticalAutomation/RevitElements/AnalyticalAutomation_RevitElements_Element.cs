@@ -133,7 +133,7 @@ namespace AnalyticalAutomation.RevitElements
             {
                 try
                 {
-                    _ = element.GetActualLocation(out ActualLocationHelpers.LocationError error, out string message);
+                    _ = element.GetActualLocation(out ActualLocationHelpers.LocationError error, out exceptionMessage);
                 }
                 catch (Exception ex)
                 {
