@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): beam, column, isolated footing and generic model types (box sections) and their instances.
+// Stand-in for the Revit API (Autodesk.Revit.DB): beam, column, isolated footing, generic model and in-place wall types (box sections) and their instances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,9 +6,9 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// A beam, column, isolated footing or generic model type with a rectangular section of a width (b) and a depth (h), in feet, and a
-    /// structural material. Its geometry is that box, one foot long: a beam's or generic model's along X (section in Y, Z), a column's or
-    /// footing's along Z (section in X, Y).
+    /// A beam, column, isolated footing, generic model or in-place wall type with a rectangular section of a width (b) and a depth (h), in
+    /// feet, and a structural material. Its geometry is that box, one foot long: a beam's, generic model's or in-place wall's along X
+    /// (section in Y, Z), a column's or footing's along Z (section in X, Y).
     /// Parameters: STRUCTURAL_MATERIAL_PARAM (material id).
     /// </summary>
     public class FamilySymbol : ElementType
@@ -18,13 +18,13 @@ namespace Autodesk.Revit.DB
 
         private readonly BuiltInCategory category;
 
-        /// <summary>A type of the structural framing (beams), structural columns, structural foundation (isolated footings) or generic models category.</summary>
+        /// <summary>A type of the structural framing (beams), structural columns, structural foundation (isolated footings), generic models or walls category.</summary>
         public FamilySymbol(BuiltInCategory category, double sectionWidth, double sectionDepth)
         {
             if (category != BuiltInCategory.OST_StructuralFraming && category != BuiltInCategory.OST_StructuralColumns &&
-                category != BuiltInCategory.OST_StructuralFoundation && category != BuiltInCategory.OST_GenericModel)
+                category != BuiltInCategory.OST_StructuralFoundation && category != BuiltInCategory.OST_GenericModel && category != BuiltInCategory.OST_Walls)
             {
-                throw new ArgumentException("A family type is of the structural framing, structural columns, structural foundation or generic models category.");
+                throw new ArgumentException("A family type is of the structural framing, structural columns, structural foundation, generic models or walls category.");
             }
             if (sectionWidth <= 0 || sectionDepth <= 0) throw new ArgumentException("The section's width and depth must be positive.");
             this.category = category;
@@ -90,8 +90,8 @@ namespace Autodesk.Revit.DB
     /// A beam, a column, an isolated footing or a hosted instance: its type's box section swept along its axis, centred on it, nested in a
     /// GeometryInstance of its geometry.
     /// A footing is placed as a vertical column one foot (the type's nominal length) high, its top at its level.
-    /// A beam follows its location curve (a line or an arc) and has a reference level; a hosted instance (a floor-based fixture, say)
-    /// runs one foot along X from its point.
+    /// A beam (or an instance of an in-place wall's type) follows its location curve (a line or an arc) and has a reference level; a hosted
+    /// instance (a floor-based fixture, say) runs one foot along X from its point.
     /// A column runs from its base level plus base offset to its top level plus top offset: vertical at a point
     /// (LocationPoint) or slanted (LocationCurve, from bottom to top).
     /// Rotation turns the section around the axis (radians); for a vertical column it is the rotation in plan.
