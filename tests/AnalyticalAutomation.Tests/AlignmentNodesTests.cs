@@ -114,15 +114,18 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
-        public void ComputeGeometricalDataMeasuresAnIsolatedFootingFromItsType()
+        public void ComputeGeometricalDataMeasuresAnIsolatedFootingAndAnInPlaceWallFromTheirTypes()
         {
             var model = new Model();
             var type = model.Document.AddElement(new FamilySymbol(BuiltInCategory.OST_StructuralFoundation, Model.Ft(1.5), Model.Ft(1.5)) { Name = "F1500" });
             var footing = model.Document.AddElement(new FamilyInstance(type, Model.At(0, 0, 0), model.Ground));
+            var wallType = model.Document.AddElement(new FamilySymbol(BuiltInCategory.OST_Walls, Model.Ft(0.2), Model.Ft(3)) { Family = new Family { IsInPlace = true } });
+            var inPlace = model.Document.AddElement(new FamilyInstance(wallType, Line.CreateBound(Model.At(0, 2, 1.5), Model.At(6, 2, 1.5)), model.Ground));
 
-            var geomData = Nodes.ComputeGeometricalData(new List<Element> { footing.ToDSType(true) });
+            var geomData = Nodes.ComputeGeometricalData(new List<Element> { footing.ToDSType(true), inPlace.ToDSType(true) }).ToDictionary(d => d.Id);
 
-            Assert.Equal(Model.Ft(1.5), ElementGeometricalData.GetThickness(footing, geomData.ToDictionary(d => d.Id)), 9);
+            Assert.Equal(Model.Ft(1.5), ElementGeometricalData.GetThickness(footing, geomData), 9);
+            Assert.Equal(Model.Ft(3), ElementGeometricalData.GetThickness(inPlace, geomData), 9);
         }
 
         [Fact]

@@ -136,7 +136,7 @@ namespace AnalyticalAutomation.Utilities
             var category = element.Category.BuiltInCategory;
             switch (category)
             {
-                case BuiltInCategory.OST_Walls:
+                case BuiltInCategory.OST_Walls when element is Wall:
                     var wallType = (element as Wall).WallType;
                     var widthParameterW = wallType.get_Parameter(BuiltInParameter.WALL_ATTR_WIDTH_PARAM);
                     if (widthParameterW != null)
