@@ -155,6 +155,25 @@ namespace AnalyticalAutomation.Tests
         }
 
         [Fact]
+        public void ComputeDataForClusteringPassesOverAWallWithoutALocationCurve()
+        {
+            var model = new Model();
+            // A wall imported as a direct shape, standing on the model's wall.
+            var imported = DirectShape.CreateElement(model.Document, new ElementId(BuiltInCategory.OST_Walls));
+            imported.SetShape(new List<GeometryObject> { GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(Model.Polygon(
+                Model.At(0.2, 4.9, 3), Model.At(5.8, 4.9, 3), Model.At(5.8, 5.1, 3), Model.At(0.2, 5.1, 3))) }, XYZ.BasisZ, Model.Ft(1), null) });
+            var elements = new List<Element> { model.Wall.ToDSType(true), imported.ToDSType(true) };
+            var geometry = new List<DS.Geometry> { AnalyticalAutomation.RevitElements.Element.GetActualLocation(elements[0], out _, out _),
+                DS.Surface.ByPerimeterPoints(new[] { DS.Point.ByCoordinates(0.2, 5, 3), DS.Point.ByCoordinates(5.8, 5, 3), DS.Point.ByCoordinates(5.8, 5, 4), DS.Point.ByCoordinates(0.2, 5, 4) }) };
+
+            var data = AnalyticalInPlanAlignment.ComputeDataForClustering(elements, geometry, Nodes.ComputeGeometricalData(elements));
+
+            var dataPoints = (List<DataPoint>)data["DataPoints"];
+            Assert.Contains(dataPoints, d => d.Id == model.Wall.Id.Value);
+            Assert.DoesNotContain(dataPoints, d => d.Id == imported.Id.Value);
+        }
+
+        [Fact]
         public void ComputeAlignedGeometryPutsAColumnOnTheAxisOfTheColumnBelowUnlessAlreadyAligned()
         {
             var model = new Model();
