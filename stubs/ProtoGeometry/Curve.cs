@@ -46,7 +46,7 @@ namespace Autodesk.DesignScript.Geometry
             Vector normal = plane != null ? plane.Normal : surface.N;
             if (Math.Abs(direction.Normalized().Dot(normal)) < 1e-12) return new Geometry[0];
             var map = Affine.Projection(origin, normal, direction);
-            Geometry image = CollapsesUnder(map) ? (Geometry)map.Apply(StartPoint) : Map(map);
+            Geometry image = CollapsesUnder(map) ? map.Apply(StartPoint) : Map(map);
             return surface != null ? Kernel.Intersect(image, surface) : new[] { image };
         }
 

@@ -492,7 +492,7 @@ namespace Autodesk.DesignScript.Geometry
             var k = Conic.Of(c);
             if (Math.Sqrt(Math.Pow(k.A.Dot(n), 2) + Math.Pow(k.B.Dot(n), 2)) <= Eps)
                 return Math.Abs(Vector.ByTwoPoints(o, k.C).Dot(n)) <= Eps ? new Geometry[] { c } : new Geometry[0];
-            return Dedup(k.ParamsAtHeight(n, o.AsVector().Dot(n)).Select(t => (Geometry)c.PointAtParameter(t)));
+            return Dedup(k.ParamsAtHeight(n, o.AsVector().Dot(n)).Select(t => c.PointAtParameter(t)));
         }
 
         /// <summary>Two simple curves: their common points, or the common stretch of two collinear lines.</summary>

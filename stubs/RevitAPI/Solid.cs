@@ -97,8 +97,7 @@ namespace Autodesk.Revit.DB
                 for (int i = 1; i + 1 < loop.Count; i++)
                 {
                     var a = loop[0]; var b = loop[i]; var c = loop[i + 1];
-                    double v = a.DotProduct(b.CrossProduct(c)) / 6;
-                    volume += v;
+                    volume += a.DotProduct(b.CrossProduct(c)) / 6;
                 }
             }
             return volume;
