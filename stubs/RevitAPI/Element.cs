@@ -153,19 +153,19 @@ namespace Autodesk.Revit.DB
     /// <summary>A location along a curve; setting the curve moves the element.</summary>
     public class LocationCurve : Location
     {
-        private readonly Func<Curve> get;
-        private readonly Action<Curve> set;
+        private readonly Func<Curve> getCurve;
+        private readonly Action<Curve> setCurve;
 
-        internal LocationCurve(Func<Curve> get, Action<Curve> set)
+        internal LocationCurve(Func<Curve> getCurve, Action<Curve> setCurve)
         {
-            this.get = get;
-            this.set = set;
+            this.getCurve = getCurve;
+            this.setCurve = setCurve;
         }
 
         public Curve Curve
         {
-            get => get();
-            set => set(value ?? throw new ArgumentNullException(nameof(value)));
+            get => getCurve();
+            set => setCurve(value ?? throw new ArgumentNullException(nameof(value)));
         }
     }
 
