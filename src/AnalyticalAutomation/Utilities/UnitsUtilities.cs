@@ -17,8 +17,8 @@ namespace AnalyticalAutomation.Utilities
             Units docUnits = doc.GetUnits();
             ForgeTypeId lengthSpecTypeId = SpecTypeId.Length;
 
-            ForgeTypeId formatOptions = docUnits.GetFormatOptions(lengthSpecTypeId).GetUnitTypeId();
-            return UnitConverter.ConvertRevitInternalUnitTypeIdToSupportedUnitTypeId(formatOptions).TypeId;
+            ForgeTypeId projectLengthUnit = docUnits.GetFormatOptions(lengthSpecTypeId).GetUnitTypeId();
+            return UnitConverter.ConvertRevitInternalUnitTypeIdToSupportedUnitTypeId(projectLengthUnit).TypeId;
         }
 
         [NodeCategory("Create")]
@@ -28,10 +28,10 @@ namespace AnalyticalAutomation.Utilities
             Units docUnits = doc.GetUnits();
             ForgeTypeId lengthSpecTypeId = SpecTypeId.Length;
 
-            ForgeTypeId internalUnit = docUnits.GetFormatOptions(lengthSpecTypeId).GetUnitTypeId();
+            ForgeTypeId projectLengthUnit = docUnits.GetFormatOptions(lengthSpecTypeId).GetUnitTypeId();
             ForgeTypeId sourceUnit = new ForgeTypeId(unitTypeId);
 
-            double convertedValue = UnitUtils.Convert(value, sourceUnit, internalUnit);
+            double convertedValue = UnitUtils.Convert(value, sourceUnit, projectLengthUnit);
 
             return convertedValue;
         }
