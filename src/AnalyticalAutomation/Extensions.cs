@@ -371,7 +371,7 @@ namespace AnalyticalAutomation
                 if (materialId == Autodesk.Revit.DB.ElementId.InvalidElementId)
                 {
                     materialId = GetMaterialIdFromParameters(element.Document.GetElement(
-                        (element as Autodesk.Revit.DB.FamilyInstance).GetTypeId()).GetOrderedParameters());
+                        element.GetTypeId()).GetOrderedParameters());
                 }
             }
 
