@@ -186,7 +186,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 			if (p == null || plane == null)
 				return 0;
 
-			using (Autodesk.DesignScript.Geometry.Point diff = p.Subtract(plane.Origin.AsVector()) as Autodesk.DesignScript.Geometry.Point)
+			using (Autodesk.DesignScript.Geometry.Point diff = p.Subtract(plane.Origin.AsVector()))
 				return plane.Normal.Dot(diff.AsVector());
 		}
 
@@ -198,7 +198,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 
 			double signedDist = plane.SignedDistanceTo(p);
 			Vector displacementVec = plane.Normal.Scale(signedDist);
-			return p.Subtract(displacementVec) as Autodesk.DesignScript.Geometry.Point;
+			return p.Subtract(displacementVec);
 		}
 
 		// Function to calculate the distance between
