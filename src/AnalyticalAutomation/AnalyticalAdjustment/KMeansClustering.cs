@@ -90,8 +90,8 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                         var vectorFromLine = InPlanAlignment.Utils.GetVectorFromLine(cluster.ClusterLocation.LineCoefficients).Cross(Vector.ZAxis());
 
-                        double x = InPlanAlignment.Utils.AlmostEqual(b, 0, 0.001) ? -c / a : 0;
-                        double y = InPlanAlignment.Utils.AlmostEqual(b, 0, 0.001) ? 0 : -c / b;
+                        double x = InPlanAlignment.Utils.AlmostEqual(b, 0, InPlanAlignment.Utils.DoublePrecision) ? -c / a : 0;
+                        double y = InPlanAlignment.Utils.AlmostEqual(b, 0, InPlanAlignment.Utils.DoublePrecision) ? 0 : -c / b;
                         var plane = Plane.ByOriginNormal(Point.ByCoordinates(x, y, 0), vectorFromLine);
 
                         if (clusterDistribution.DataPointDistribution.ContainsKey(j))
