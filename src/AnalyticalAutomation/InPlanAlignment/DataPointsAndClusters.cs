@@ -110,9 +110,7 @@ namespace AnalyticalAutomation.InPlanAlignment
             Coefficients = l;
             var (line1, line2, constant) = l;
 
-            var xAxis = line2;
-            var yAxis = line1;
-            var angle = Math.Atan2(-yAxis, xAxis);
+            var angle = Math.Atan2(-line1, line2);
             m_transformU = UV.ByCoordinates(Math.Cos(angle), Math.Sin(angle));
             m_transformV = UV.ByCoordinates(-Math.Sin(angle), Math.Cos(angle));
         }

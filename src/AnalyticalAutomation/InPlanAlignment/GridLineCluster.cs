@@ -137,10 +137,7 @@ namespace AnalyticalAutomation.InPlanAlignment
                 for (int i = 0; i < vctDataPts.Count(); i++)
                 {
                     DataPoint? dataPt = vctDataPts.ElementAt(i);
-                    var (a, b, c) = dataPt.Lines.First();
-                    double dpt_num_a = a;
-                    double dpt_num_b = b;
-                    double dpt_num_c = c;
+                    var (dpt_num_a, dpt_num_b, dpt_num_c) = dataPt.Lines.First();
 
                     double weight = dataPt.Weight;
 
@@ -165,8 +162,6 @@ namespace AnalyticalAutomation.InPlanAlignment
 
                 foreach (var dataPt in vctDataPts)
                 {
-                    var currentIndex = dataPt.NearestClusterIndex;
-
                     var result = FindNearestCluster(dataPt, vctClusters);
 
                     if (dataPt.NearestClusterIndex != result.Item1)
@@ -261,7 +256,6 @@ namespace AnalyticalAutomation.InPlanAlignment
         private List<ClusterCentre> ComputeHighPriorityClusters(Tuple<double, double, double> dir, List<DataPoint> dataPoints)
         {
             List<ClusterCentre> vctClusters = new();
-            var (a, b, c) = dir;
             for (int i = 0; i < dataPoints.Count; i++)
             {
                 ClusterCentre clusterCentre = new(new LineSegment(dataPoints[i].Lines.First()))
@@ -275,8 +269,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 
         public void InitiateRegionalClusters(Tuple<double, double, double> dir, int nNumClusters, List<DataPoint> vctDataPts, List<ClusterCentre> vctClusters, bool useRandomAsignement = false)
         {
-            var vBounds = ComputeVBounds(dir, vctDataPts);
-            var (vLower, vUpper) = vBounds;
+            var (vLower, vUpper) = ComputeVBounds(dir, vctDataPts);
 
             double dVBase = vLower;
             var deltaV = (vUpper - dVBase) / nNumClusters;
@@ -302,18 +295,16 @@ namespace AnalyticalAutomation.InPlanAlignment
                 var vctRegionDataPts = vctRegionalDataPts[idx];
                 if (vctRegionDataPts.Any())
                 {
-                    List<int> vctSelect = vctRegionDataPts;
-
                     int selectedIndex;
 
                     if (useRandomAsignement)
                     {
-                        int randomIndex = (int)(random.NextDouble() * vctSelect.Count);
-                        selectedIndex = vctSelect[randomIndex];
+                        int randomIndex = (int)(random.NextDouble() * vctRegionDataPts.Count);
+                        selectedIndex = vctRegionDataPts[randomIndex];
                     }
                     else
                     {
-                        selectedIndex = vctSelect[0];
+                        selectedIndex = vctRegionDataPts[0];
                     }
 
                     var pDataMax = vctDataPts[selectedIndex];
@@ -500,8 +491,6 @@ namespace AnalyticalAutomation.InPlanAlignment
 
                 foreach (var line in dataPt.Lines)
                 {
-                    var (a, b, c) = line;
-
                     using var tmpVector = Utils.GetVectorFromLine(line);
 
                     var angle = Utils.GetAproximateAngle(lineDirVector.AngleWithVector(tmpVector));

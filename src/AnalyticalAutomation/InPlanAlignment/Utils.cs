@@ -112,8 +112,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 			else if (AlmostEqual(Math.Abs(angle), 0, deviation) || AlmostEqual(Math.Abs(angle), Math.PI, deviation))
 				return tupYDir;
 			
-			Coefficients line = null;
-			line = new Coefficients(-Math.Tan(angle), 1, 0);
+			Coefficients line = new Coefficients(-Math.Tan(angle), 1, 0);
 			line = NormalizeLineCoefficients(line);
 
 			return line;
