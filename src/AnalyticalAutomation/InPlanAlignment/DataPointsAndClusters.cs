@@ -108,9 +108,9 @@ namespace AnalyticalAutomation.InPlanAlignment
         public LineSegment(Tuple<double, double, double> l)
         {
             Coefficients = l;
-            var (line1, line2, constant) = l;
+            var (a, b, c) = l;
 
-            var angle = Math.Atan2(-line1, line2);
+            var angle = Math.Atan2(-a, b);
             m_transformU = UV.ByCoordinates(Math.Cos(angle), Math.Sin(angle));
             m_transformV = UV.ByCoordinates(-Math.Sin(angle), Math.Cos(angle));
         }

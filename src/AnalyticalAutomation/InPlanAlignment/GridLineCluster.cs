@@ -174,7 +174,7 @@ namespace AnalyticalAutomation.InPlanAlignment
                 nCount += 1;
             }
 
-            List<ClusterCentre> repeatingClusters = new();
+            List<ClusterCentre> distinctClusters = new();
             HashSet<Tuple<int, int, int>> found = new();
 
             foreach (var cluster in vctClusters)
@@ -185,13 +185,13 @@ namespace AnalyticalAutomation.InPlanAlignment
                 {
                     found.Add(new(x, y, z));
 
-                    cluster.ClusterId = repeatingClusters.Count();
+                    cluster.ClusterId = distinctClusters.Count();
 
-                    repeatingClusters.Add(cluster);
+                    distinctClusters.Add(cluster);
                 }
             }
 
-            vctClusters = repeatingClusters;
+            vctClusters = distinctClusters;
 
             foreach (var dataPt in vctDataPts)
             {
@@ -209,13 +209,13 @@ namespace AnalyticalAutomation.InPlanAlignment
             {
                 DataPoint dataPt = vctDataPts[i];
 
-                var (dpt_num_a, dpt_num_b, dpt_num_c) = vctClusters[dataPt.NearestClusterIndex].ClusterLocation.LineCoefficients;
+                var (a, b, c) = vctClusters[dataPt.NearestClusterIndex].ClusterLocation.LineCoefficients;
 
-                var den = Math.Abs(dpt_num_a * dataPt.StartPoint.X + dpt_num_b * dataPt.StartPoint.Y + dpt_num_c) / (Math.Sqrt(Math.Pow(dpt_num_a, 2) + Math.Pow(dpt_num_b, 2)));
+                var distance = Math.Abs(a * dataPt.StartPoint.X + b * dataPt.StartPoint.Y + c) / (Math.Sqrt(Math.Pow(a, 2) + Math.Pow(b, 2)));
 
                 var weight = dataPt.Weight;
 
-                var colVal = Math.Pow(den, 2) * dataPt.Weight;
+                var colVal = Math.Pow(distance, 2) * dataPt.Weight;
 
                 objValue += colVal;
                 denominator += weight;
@@ -307,9 +307,9 @@ namespace AnalyticalAutomation.InPlanAlignment
                         selectedIndex = vctRegionDataPts[0];
                     }
 
-                    var pDataMax = vctDataPts[selectedIndex];
+                    var selectedDataPt = vctDataPts[selectedIndex];
 
-                    ClusterCentre pCentre = new(new LineSegment(new Tuple<double, double, double>(a, b, -a * pDataMax.StartPoint.X - b * pDataMax.StartPoint.Y)));
+                    ClusterCentre pCentre = new(new LineSegment(new Tuple<double, double, double>(a, b, -a * selectedDataPt.StartPoint.X - b * selectedDataPt.StartPoint.Y)));
 
                     pCentre.ClusterId = vctClusters.Count + idx;
                     vctClusters.Add(pCentre);
@@ -609,12 +609,12 @@ namespace AnalyticalAutomation.InPlanAlignment
             {
                 foreach (var f in found)
                 {
-                    var ccc = MergeClusters(clusters[f.Key], clusters[f.Value.First()]);
+                    var mergedCluster = MergeClusters(clusters[f.Key], clusters[f.Value.First()]);
 
-                    if (ccc != null)
+                    if (mergedCluster != null)
                     {
-                        ccc.ClusterId = result.Count() + 1;
-                        result.Add(ccc);
+                        mergedCluster.ClusterId = result.Count() + 1;
+                        result.Add(mergedCluster);
                     }
 
                     result.AddRange(f.Value.Skip(1).Select(jdx => new ClusterCentre(clusters[jdx])));
