@@ -137,10 +137,7 @@ namespace AnalyticalAutomation.InPlanAlignment
                 for (int i = 0; i < vctDataPts.Count(); i++)
                 {
                     DataPoint? dataPt = vctDataPts.ElementAt(i);
-                    var (a, b, c) = dataPt.Lines.First();
-                    double dpt_num_a = a;
-                    double dpt_num_b = b;
-                    double dpt_num_c = c;
+                    var (dpt_num_a, dpt_num_b, dpt_num_c) = dataPt.Lines.First();
 
                     double weight = dataPt.Weight;
 
@@ -165,8 +162,6 @@ namespace AnalyticalAutomation.InPlanAlignment
 
                 foreach (var dataPt in vctDataPts)
                 {
-                    var currentIndex = dataPt.NearestClusterIndex;
-
                     var result = FindNearestCluster(dataPt, vctClusters);
 
                     if (dataPt.NearestClusterIndex != result.Item1)
@@ -179,7 +174,7 @@ namespace AnalyticalAutomation.InPlanAlignment
                 nCount += 1;
             }
 
-            List<ClusterCentre> repeatingClusters = new();
+            List<ClusterCentre> distinctClusters = new();
             HashSet<Tuple<int, int, int>> found = new();
 
             foreach (var cluster in vctClusters)
@@ -190,13 +185,13 @@ namespace AnalyticalAutomation.InPlanAlignment
                 {
                     found.Add(new(x, y, z));
 
-                    cluster.ClusterId = repeatingClusters.Count();
+                    cluster.ClusterId = distinctClusters.Count();
 
-                    repeatingClusters.Add(cluster);
+                    distinctClusters.Add(cluster);
                 }
             }
 
-            vctClusters = repeatingClusters;
+            vctClusters = distinctClusters;
 
             foreach (var dataPt in vctDataPts)
             {
@@ -214,13 +209,13 @@ namespace AnalyticalAutomation.InPlanAlignment
             {
                 DataPoint dataPt = vctDataPts[i];
 
-                var (dpt_num_a, dpt_num_b, dpt_num_c) = vctClusters[dataPt.NearestClusterIndex].ClusterLocation.LineCoefficients;
+                var (a, b, c) = vctClusters[dataPt.NearestClusterIndex].ClusterLocation.LineCoefficients;
 
-                var den = Math.Abs(dpt_num_a * dataPt.StartPoint.X + dpt_num_b * dataPt.StartPoint.Y + dpt_num_c) / (Math.Sqrt(Math.Pow(dpt_num_a, 2) + Math.Pow(dpt_num_b, 2)));
+                var distance = Math.Abs(a * dataPt.StartPoint.X + b * dataPt.StartPoint.Y + c) / (Math.Sqrt(Math.Pow(a, 2) + Math.Pow(b, 2)));
 
                 var weight = dataPt.Weight;
 
-                var colVal = Math.Pow(den, 2) * dataPt.Weight;
+                var colVal = Math.Pow(distance, 2) * dataPt.Weight;
 
                 objValue += colVal;
                 denominator += weight;
@@ -261,7 +256,6 @@ namespace AnalyticalAutomation.InPlanAlignment
         private List<ClusterCentre> ComputeHighPriorityClusters(Tuple<double, double, double> dir, List<DataPoint> dataPoints)
         {
             List<ClusterCentre> vctClusters = new();
-            var (a, b, c) = dir;
             for (int i = 0; i < dataPoints.Count; i++)
             {
                 ClusterCentre clusterCentre = new(new LineSegment(dataPoints[i].Lines.First()))
@@ -275,8 +269,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 
         public void InitiateRegionalClusters(Tuple<double, double, double> dir, int nNumClusters, List<DataPoint> vctDataPts, List<ClusterCentre> vctClusters, bool useRandomAsignement = false)
         {
-            var vBounds = ComputeVBounds(dir, vctDataPts);
-            var (vLower, vUpper) = vBounds;
+            var (vLower, vUpper) = ComputeVBounds(dir, vctDataPts);
 
             double dVBase = vLower;
             var deltaV = (vUpper - dVBase) / nNumClusters;
@@ -302,23 +295,21 @@ namespace AnalyticalAutomation.InPlanAlignment
                 var vctRegionDataPts = vctRegionalDataPts[idx];
                 if (vctRegionDataPts.Any())
                 {
-                    List<int> vctSelect = vctRegionDataPts;
-
                     int selectedIndex;
 
                     if (useRandomAsignement)
                     {
-                        int randomIndex = (int)(random.NextDouble() * vctSelect.Count);
-                        selectedIndex = vctSelect[randomIndex];
+                        int randomIndex = (int)(random.NextDouble() * vctRegionDataPts.Count);
+                        selectedIndex = vctRegionDataPts[randomIndex];
                     }
                     else
                     {
-                        selectedIndex = vctSelect[0];
+                        selectedIndex = vctRegionDataPts[0];
                     }
 
-                    var pDataMax = vctDataPts[selectedIndex];
+                    var selectedDataPt = vctDataPts[selectedIndex];
 
-                    ClusterCentre pCentre = new(new LineSegment(new Tuple<double, double, double>(a, b, -a * pDataMax.StartPoint.X - b * pDataMax.StartPoint.Y)));
+                    ClusterCentre pCentre = new(new LineSegment(new Tuple<double, double, double>(a, b, -a * selectedDataPt.StartPoint.X - b * selectedDataPt.StartPoint.Y)));
 
                     pCentre.ClusterId = vctClusters.Count + idx;
                     vctClusters.Add(pCentre);
@@ -500,8 +491,6 @@ namespace AnalyticalAutomation.InPlanAlignment
 
                 foreach (var line in dataPt.Lines)
                 {
-                    var (a, b, c) = line;
-
                     using var tmpVector = Utils.GetVectorFromLine(line);
 
                     var angle = Utils.GetAproximateAngle(lineDirVector.AngleWithVector(tmpVector));
@@ -620,12 +609,12 @@ namespace AnalyticalAutomation.InPlanAlignment
             {
                 foreach (var f in found)
                 {
-                    var ccc = MergeClusters(clusters[f.Key], clusters[f.Value.First()]);
+                    var mergedCluster = MergeClusters(clusters[f.Key], clusters[f.Value.First()]);
 
-                    if (ccc != null)
+                    if (mergedCluster != null)
                     {
-                        ccc.ClusterId = result.Count() + 1;
-                        result.Add(ccc);
+                        mergedCluster.ClusterId = result.Count() + 1;
+                        result.Add(mergedCluster);
                     }
 
                     result.AddRange(f.Value.Skip(1).Select(jdx => new ClusterCentre(clusters[jdx])));

@@ -112,8 +112,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 			else if (AlmostEqual(Math.Abs(angle), 0, deviation) || AlmostEqual(Math.Abs(angle), Math.PI, deviation))
 				return tupYDir;
 			
-			Coefficients line = null;
-			line = new Coefficients(-Math.Tan(angle), 1, 0);
+			Coefficients line = new Coefficients(-Math.Tan(angle), 1, 0);
 			line = NormalizeLineCoefficients(line);
 
 			return line;
@@ -186,7 +185,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 			if (p == null || plane == null)
 				return 0;
 
-			using (Autodesk.DesignScript.Geometry.Point diff = p.Subtract(plane.Origin.AsVector()) as Autodesk.DesignScript.Geometry.Point)
+			using (Autodesk.DesignScript.Geometry.Point diff = p.Subtract(plane.Origin.AsVector()))
 				return plane.Normal.Dot(diff.AsVector());
 		}
 
@@ -198,7 +197,7 @@ namespace AnalyticalAutomation.InPlanAlignment
 
 			double signedDist = plane.SignedDistanceTo(p);
 			Vector displacementVec = plane.Normal.Scale(signedDist);
-			return p.Subtract(displacementVec) as Autodesk.DesignScript.Geometry.Point;
+			return p.Subtract(displacementVec);
 		}
 
 		// Function to calculate the distance between
