@@ -302,7 +302,7 @@ namespace AnalyticalAutomation.AnalyticalElements
                 }
             }
 
-            var result = (AnalyticalPanel)null;
+            AnalyticalPanel result = null;
 
             var analyticalPanel = GetTracedAnalyticalElementIfExists(element) as Autodesk.Revit.DB.Structure.AnalyticalPanel;
             if (analyticalPanel == null)
@@ -442,7 +442,7 @@ namespace AnalyticalAutomation.AnalyticalElements
 
         private void setThickness(Revit.Elements.Element element)
         {
-            var width = (double)0;
+            double width = 0;
 
             switch (element.InternalElement.Category.BuiltInCategory)
             {

@@ -217,8 +217,7 @@ namespace AnalyticalAutomation.RevitElements
             var curveDyn = analyticalMemberDyn.Curve.StartPoint.Z < analyticalMemberDyn.Curve.EndPoint.Z ?
                 analyticalMemberDyn.Curve : analyticalMemberDyn.Curve.Reverse();
 
-            var elementDyn = TryCreateStructuralLinearElement(analyticalMemberDyn, structuralFramingType, curveDyn, Revit.Elements.StructuralFraming.ColumnByCurve);
-            return elementDyn;
+            return TryCreateStructuralLinearElement(analyticalMemberDyn, structuralFramingType, curveDyn, Revit.Elements.StructuralFraming.ColumnByCurve);
         }
 
         private static Revit.Elements.StructuralFraming TryCreateStructuralLinearElement(AnalyticalElements.AnalyticalMember analyticalMemberDyn, Revit.Elements.FamilyType structuralFramingTypeDyn, Autodesk.DesignScript.Geometry.Curve curveDyn, CreationMethod creationMethod)

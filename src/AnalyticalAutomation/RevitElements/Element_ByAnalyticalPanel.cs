@@ -221,7 +221,7 @@ namespace AnalyticalAutomation.RevitElements
                 foreach (var rectangleOpening in rectangleOpenings)
                 {
                     analyticalPanelRvt.Document.Create.NewOpening(
-                        (wallElement as Revit.Elements.Element).InternalElement as Autodesk.Revit.DB.Wall,
+                        wallElement.InternalElement as Autodesk.Revit.DB.Wall,
                         rectangleOpening.Item1, rectangleOpening.Item2);
                 }
             }
@@ -243,7 +243,7 @@ namespace AnalyticalAutomation.RevitElements
                 var curveDyn = GetOpenings(analyticalPanelDyn);
                 foreach (CurveArray item in curveDyn)
                 {
-                    analyticalPanelRvt.Document.Create.NewOpening((floorElement as Revit.Elements.Element).InternalElement, item, true);
+                    analyticalPanelRvt.Document.Create.NewOpening(floorElement.InternalElement, item, true);
                 }
             }
 
