@@ -179,7 +179,7 @@ namespace AnalyticalAutomation.Geometry
             try
             {
                 AnalyticalPanel analPanel = AnalyticalPanel.Create(RevitShared.Document, analyticalPanelSurface.ToCurveLoop());
-                if(!!!AnalyticalOpening.IsCurveLoopValidForAnalyticalOpening(curveLoopSurface, RevitShared.Document, analPanel.Id))
+                if(!AnalyticalOpening.IsCurveLoopValidForAnalyticalOpening(curveLoopSurface, RevitShared.Document, analPanel.Id))
                 {
                     allChecksPassed = false;
                 }
