@@ -300,8 +300,8 @@ namespace AnalyticalAutomation.AnalyticalElements
     private void cleanNonGeometricalParameters()
     {
       InternalAnalyticalMember.StructuralRole = AnalyticalStructuralRole.StructuralRoleUnset;
-      InternalAnalyticalMember.SectionTypeId = new ElementId(ElementId.InvalidElementId.Value);
-      InternalAnalyticalMember.MaterialId = new ElementId(ElementId.InvalidElementId.Value);
+      InternalAnalyticalMember.SectionTypeId = ElementId.InvalidElementId;
+      InternalAnalyticalMember.MaterialId = ElementId.InvalidElementId;
     }
 
     /// <summary>

@@ -414,7 +414,7 @@ namespace AnalyticalAutomation.AnalyticalElements
         {
             InternalAnalyticalPanel.StructuralRole = AnalyticalStructuralRole.StructuralRoleUnset;
 
-            InternalAnalyticalPanel.MaterialId = new Autodesk.Revit.DB.ElementId(-1);
+            InternalAnalyticalPanel.MaterialId = Autodesk.Revit.DB.ElementId.InvalidElementId;
         }
 
         private void setStructuralRole(Revit.Elements.Element element)
