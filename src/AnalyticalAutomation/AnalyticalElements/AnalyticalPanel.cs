@@ -447,8 +447,8 @@ namespace AnalyticalAutomation.AnalyticalElements
             switch (element.InternalElement.Category.BuiltInCategory)
             {
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Walls:
-                    var wallType = RevitShared.Document.GetElement(element.UniqueId) as Autodesk.Revit.DB.Wall;
-                    width = wallType != null ? wallType.Width : 0;
+                    var wall = RevitShared.Document.GetElement(element.UniqueId) as Autodesk.Revit.DB.Wall;
+                    width = wall != null ? wall.Width : 0;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Floors:
                     var floorParam = element.InternalElement.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);

@@ -157,7 +157,7 @@ namespace AnalyticalAutomation.Geometry
 				// Divide each vertex
 				var xyzsList = new List<XYZ>();
 				xyzsList.AddRange(xyzList);
-				foreach (var interiorPolyCurve in innerPolyCurvesList.SelectMany(innerPolyCurvesList => innerPolyCurvesList))
+				foreach (var interiorPolyCurve in innerPolyCurvesList.SelectMany(innerPolyCurves => innerPolyCurves))
 					xyzsList.AddRange(interiorPolyCurve.GetAllPointAsRvt());
 
 				var slabShapeVertices = slabShapeEditor.SlabShapeVertices.Cast<SlabShapeVertex>().ToList();

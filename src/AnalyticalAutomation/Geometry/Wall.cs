@@ -44,12 +44,12 @@ namespace AnalyticalAutomation.Geometry
             if (needsRotationCorrection)
             {
                 // the line of steepest slope (downhill when the normal points up) and the horizontal line across it, whatever the surface's U and V
-                var surfaceTangentAtUParameter = surfaceNormalAtParameter.Scale(surfaceNormalAtParameter.Z).Subtract(Autodesk.DesignScript.Geometry.Vector.ZAxis()).Scale(surfaceNormalAtParameter.Z).Normalized();
-                var surfaceTangentAtVParameter = surfaceNormalAtParameter.Cross(surfaceTangentAtUParameter);
+                var slopeDirection = surfaceNormalAtParameter.Scale(surfaceNormalAtParameter.Z).Subtract(Autodesk.DesignScript.Geometry.Vector.ZAxis()).Scale(surfaceNormalAtParameter.Z).Normalized();
+                var horizontalDirection = surfaceNormalAtParameter.Cross(slopeDirection);
                 var surfacePointAtParameter = surface.PointAtParameter(0.5, 0.5);
                 
                 // rotate the surface to a vertical position around the base level
-                angleInDegrees = surfaceTangentAtUParameter.AngleWithVector(Autodesk.DesignScript.Geometry.Vector.ZAxis());
+                angleInDegrees = slopeDirection.AngleWithVector(Autodesk.DesignScript.Geometry.Vector.ZAxis());
                 bool negativeSign = angleInDegrees > 90;
                 if (angleInDegrees > 90)
                 {
@@ -64,10 +64,10 @@ namespace AnalyticalAutomation.Geometry
                     translationVectorMagnitude = -translationVectorMagnitude;
                 }
 
-                var translatedPoint = surfacePointAtParameter.Translate(surfaceTangentAtUParameter,
+                var translatedPoint = surfacePointAtParameter.Translate(slopeDirection,
                     translationVectorMagnitude) as Autodesk.DesignScript.Geometry.Point;
 
-                surface = surface.Rotate(translatedPoint, surfaceTangentAtVParameter, angleInDegrees) as Autodesk.DesignScript.Geometry.Surface;
+                surface = surface.Rotate(translatedPoint, horizontalDirection, angleInDegrees) as Autodesk.DesignScript.Geometry.Surface;
             }
 
             // get the curve loop profile using PerimeterCurves

@@ -84,14 +84,14 @@ namespace AnalyticalAutomation.RevitElements
                 return ERROR(Properties.Resources.AnalyticalPanelAssociatedToAnotherType_NoUpdate, analyticalPanel.Id);
             }
 
-            HostObjAttributes existingElementWallType;
+            HostObjAttributes existingElementType;
             if (existingAnalyticalCounterpart is Revit.Elements.Wall)
             {
-                existingElementWallType = (existingAnalyticalCounterpart.InternalElement as Autodesk.Revit.DB.Wall).WallType;
+                existingElementType = (existingAnalyticalCounterpart.InternalElement as Autodesk.Revit.DB.Wall).WallType;
             }
             else
             {
-                existingElementWallType = (existingAnalyticalCounterpart.InternalElement as Autodesk.Revit.DB.Floor).FloorType;
+                existingElementType = (existingAnalyticalCounterpart.InternalElement as Autodesk.Revit.DB.Floor).FloorType;
             }
 
             Revit.Elements.Element resultElement;
@@ -123,11 +123,11 @@ namespace AnalyticalAutomation.RevitElements
                 {
                     if (resultElement is Revit.Elements.Wall)
                     {
-                        (resultElement.InternalElement as Autodesk.Revit.DB.Wall).WallType = existingElementWallType as Autodesk.Revit.DB.WallType;
+                        (resultElement.InternalElement as Autodesk.Revit.DB.Wall).WallType = existingElementType as Autodesk.Revit.DB.WallType;
                     }
                     else
                     {
-                        (resultElement.InternalElement as Autodesk.Revit.DB.Floor).FloorType = existingElementWallType as Autodesk.Revit.DB.FloorType;
+                        (resultElement.InternalElement as Autodesk.Revit.DB.Floor).FloorType = existingElementType as Autodesk.Revit.DB.FloorType;
                     }
                 }
             }
@@ -240,8 +240,8 @@ namespace AnalyticalAutomation.RevitElements
 
             if (floorElement != null && includeOpenings)
             {
-                var curveDyn = GetOpenings(analyticalPanelDyn);
-                foreach (CurveArray item in curveDyn)
+                var openings = GetOpenings(analyticalPanelDyn);
+                foreach (CurveArray item in openings)
                 {
                     analyticalPanelRvt.Document.Create.NewOpening(floorElement.InternalElement, item, true);
                 }
