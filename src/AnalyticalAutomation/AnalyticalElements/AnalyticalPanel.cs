@@ -302,7 +302,7 @@ namespace AnalyticalAutomation.AnalyticalElements
                 }
             }
 
-            var result = (AnalyticalPanel)null;
+            AnalyticalPanel result = null;
 
             var analyticalPanel = GetTracedAnalyticalElementIfExists(element) as Autodesk.Revit.DB.Structure.AnalyticalPanel;
             if (analyticalPanel == null)
@@ -414,7 +414,7 @@ namespace AnalyticalAutomation.AnalyticalElements
         {
             InternalAnalyticalPanel.StructuralRole = AnalyticalStructuralRole.StructuralRoleUnset;
 
-            InternalAnalyticalPanel.MaterialId = new Autodesk.Revit.DB.ElementId(-1);
+            InternalAnalyticalPanel.MaterialId = Autodesk.Revit.DB.ElementId.InvalidElementId;
         }
 
         private void setStructuralRole(Revit.Elements.Element element)
@@ -442,13 +442,13 @@ namespace AnalyticalAutomation.AnalyticalElements
 
         private void setThickness(Revit.Elements.Element element)
         {
-            var width = (double)0;
+            double width = 0;
 
             switch (element.InternalElement.Category.BuiltInCategory)
             {
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Walls:
-                    var wallType = RevitShared.Document.GetElement(element.UniqueId) as Autodesk.Revit.DB.Wall;
-                    width = wallType != null ? wallType.Width : 0;
+                    var wall = RevitShared.Document.GetElement(element.UniqueId) as Autodesk.Revit.DB.Wall;
+                    width = wall != null ? wall.Width : 0;
                     break;
                 case Autodesk.Revit.DB.BuiltInCategory.OST_Floors:
                     var floorParam = element.InternalElement.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
