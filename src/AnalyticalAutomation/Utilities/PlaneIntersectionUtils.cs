@@ -34,14 +34,14 @@ namespace AnalyticalAutomation.Utilities
         public Line Line { get; set; }
     }
 
-    internal class PlanesInt
+    internal class PlaneIntersectionPoint
     {
-        public PlanesInt()
+        public PlaneIntersectionPoint()
         {
 
         }
 
-        public PlanesInt(int id1, int id2, Point point, double distance)
+        public PlaneIntersectionPoint(int id1, int id2, Point point, double distance)
         {
             Id1 = id1;
             Id2 = id2;
@@ -105,7 +105,7 @@ namespace AnalyticalAutomation.Utilities
                 return null;
             }
 
-            ConcurrentBag<PlanesInt> planeIntersections = new ConcurrentBag<PlanesInt>();
+            ConcurrentBag<PlaneIntersectionPoint> planeIntersections = new ConcurrentBag<PlaneIntersectionPoint>();
             // we discard the z-direction of the intersection line (if any)                
             using (Plane projPlane = Plane.ByOriginNormal(refPoint, Vector.ZAxis()))
             {
@@ -135,7 +135,7 @@ namespace AnalyticalAutomation.Utilities
                             double distance = refPoint.DistanceTo(intersectionOnPlane);
                             if (distance.IsLessThanOrAlmostEqual(tolerance))
                             {
-                                planeIntersections.Add(new PlanesInt(pair.Key, planeIntersection.Id, intersectionOnPlane, distance));
+                                planeIntersections.Add(new PlaneIntersectionPoint(pair.Key, planeIntersection.Id, intersectionOnPlane, distance));
                             }
                             else
                             {
