@@ -69,7 +69,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             var origin = DSPoint.ByCoordinates(0, 0, 0);
             var zAxis = DSVector.ZAxis();
-            var vect = Plane.ByOriginNormal(origin, zAxis);
+            var horizontalPlane = Plane.ByOriginNormal(origin, zAxis);
             origin.Dispose();
             zAxis.Dispose();
             var structuralElementsIndex = AdjustmentUtilities.GetElementsIndexMap(structuralElements);
@@ -90,7 +90,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             if (sortedBeams.Count == 0)
             {
-                vect.Dispose();
+                horizontalPlane.Dispose();
                 Document.Application.PurgeReleasedAPIObjects();
                 RevitShared.TracingEnd(timerStart);
                 return new Dictionary<string, object> {
@@ -191,7 +191,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     if (curve2Line.IsHorizontal())
                     {
                         currentRoofPlane = GetRoofPlane(curve1Line, curve2Line);
-                        if (currentRoofPlane == null || currentRoofPlane.GetAngleBetweenPlane(vect) > 35
+                        if (currentRoofPlane == null || currentRoofPlane.GetAngleBetweenPlane(horizontalPlane) > 35
                             || !IsBeamPartOfRoofPlane(purlinOrHorizBracingTrimExtendData.Id.Value, curve2Line, currentRoofPlane, geometricalDataMap))
                             continue;
                     }
@@ -423,7 +423,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             purlins = beamsToBeConnected.Keys.Select(key => key.Item1).Where(x => !horizontalBracings.Contains(x)).ToHashSet();
 
-            vect.Dispose();
+            horizontalPlane.Dispose();
             Document.Application.PurgeReleasedAPIObjects();
             RevitShared.TracingEnd(timerStart);
 

@@ -52,10 +52,10 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             }
             Dictionary<Element, ProtoElements.Geometry> elemGeometry = structuralElements.AsDictionary(geometry);
             Dictionary<long, ElementGeometricalData> geomDataDict = AdjustmentUtilities.AsDictionary(geomData);
-            List<long> notAlignedElements1 = new List<long>();
-            List<long> notAlignedElements2 = new List<long>();
-            List<long> alignedElements = new List<long>();
-            List<long> notAlignedElements4 = new List<long>();
+            List<long> notAlignedColumns = new List<long>();
+            List<long> notAlignedWalls = new List<long>();
+            List<long> notAlignedFloors = new List<long>();
+            List<long> notAlignedBeams = new List<long>();
             RevitExtensionsBTsut.Extensions.UpdateStatusWindowMessage(Properties.Resources.R181);
             Func<Element, bool> predicateColumnsWalls = (Element elem) =>
             {
@@ -147,9 +147,9 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                         if (notAlignedForCurrentElem)
                         {
                             if (rvtCat == BuiltInCategory.OST_StructuralColumns)
-                                notAlignedElements1.Add(pair.Key.InternalElement.Id.Value);
+                                notAlignedColumns.Add(pair.Key.InternalElement.Id.Value);
                             else if (rvtCat == BuiltInCategory.OST_Walls)
-                                notAlignedElements2.Add(pair.Key.InternalElement.Id.Value);
+                                notAlignedWalls.Add(pair.Key.InternalElement.Id.Value);
                         }
                     }
                 }     
@@ -159,7 +159,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     {   
                         if (Double.IsInfinity(finalBottomElevation) || !MathComparisonUtils.IsAlmostEqual(finalBottomElevation, finalTopElevation))
                         {
-                            alignedElements.Add(pair.Key.InternalElement.Id.Value);
+                            notAlignedFloors.Add(pair.Key.InternalElement.Id.Value);
                         }
                         else
                         {
@@ -172,7 +172,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                         notAlignedForCurrentElem = true;
                     if (notAlignedForCurrentElem)
                     {
-                        alignedElements.Add(pair.Key.InternalElement.Id.Value);
+                        notAlignedFloors.Add(pair.Key.InternalElement.Id.Value);
                     }
                 }
                 else if (rvtCat == BuiltInCategory.OST_StructuralFraming)
@@ -223,26 +223,26 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                         if (notAlignedForCurrentElem)
                         {
-                            notAlignedElements4.Add(pair.Key.InternalElement.Id.Value);
+                            notAlignedBeams.Add(pair.Key.InternalElement.Id.Value);
                         }
                     }
                 }
             }
-            if (notAlignedElements1.Count > 0)
+            if (notAlignedColumns.Count > 0)
             {   
-                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R169, notAlignedElements1);
+                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R169, notAlignedColumns);
             }
-            if (notAlignedElements2.Count > 0)
+            if (notAlignedWalls.Count > 0)
             {   
-                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R172, notAlignedElements2);
+                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R172, notAlignedWalls);
             }
-            if (alignedElements.Count > 0)
+            if (notAlignedFloors.Count > 0)
             {   
-                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R171, alignedElements);
+                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R171, notAlignedFloors);
             }
-            if (notAlignedElements4.Count > 0)
+            if (notAlignedBeams.Count > 0)
             {
-                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R170, notAlignedElements4);
+                RevitShared.WriteInfoAlignmentToLevel(Properties.Resources.R170, notAlignedBeams);
             }
             RevitShared.Document.Application.PurgeReleasedAPIObjects();
             RevitShared.TracingEnd(transactionLogID);

@@ -232,23 +232,23 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                         List<TrimExtendData> allIntersectionsInTolerance = TrimExtendDataUtils.GetAllTrimExtendDataInTolerance(allIntersections, best, tol, geomDataDict);
 
                         List<TrimExtendData> potentialBestIntersections = new List<TrimExtendData>();
-                        List<IntersectionNode> cheduleaNodes = new List<IntersectionNode>();
+                        List<IntersectionNode> dependentIntersectionNodes = new List<IntersectionNode>();
                         foreach (var intersection in allIntersectionsInTolerance)
                         {
                             // the potential intersection is dependent - any of the rafters or main beams
                             // om the spot we are adjusting
                             if (visitedElements.ContainsKey(intersection.Id.Value) || rafters.Contains(intersection.Id.Value))
                             {
-                                cheduleaNodes.Add(new IntersectionNode(intersection.Id, intersection.End));
+                                dependentIntersectionNodes.Add(new IntersectionNode(intersection.Id, intersection.End));
                             }
                             else
                                 potentialBestIntersections.Add(intersection);
                         }
 
                         AdjustmentUtilities.GetIntersectionNodes(options, columnWallsBoundingBoxMap, geometry, structuralElementsIndex, mainBeamsIntersectionsGroup, potentialBestIntersections,
-                            ref cheduleaNodes, geomDataDict, addSecondaryBeams: true);
+                            ref dependentIntersectionNodes, geomDataDict, addSecondaryBeams: true);
 
-                        List<TrimExtendData> allPotentialBestIntersections = TrimExtendDataUtils.GetTrimExtendData(cheduleaNodes, structuralElementsIndex, results);
+                        List<TrimExtendData> allPotentialBestIntersections = TrimExtendDataUtils.GetTrimExtendData(dependentIntersectionNodes, structuralElementsIndex, results);
                         // add the intersection between the dependent rafters
                         allPotentialBestIntersections.Add(best);
 

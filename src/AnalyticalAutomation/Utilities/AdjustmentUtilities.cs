@@ -143,8 +143,8 @@ namespace AnalyticalAutomation.Utilities
                         width = widthParameterW.AsDouble();
                     break;
                 case BuiltInCategory.OST_Floors:
-                    var floorType = (element as Floor);
-                    var widthParameterF = floorType.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
+                    var floor = (element as Floor);
+                    var widthParameterF = floor.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
                     if (widthParameterF != null)
                         width = widthParameterF.AsDouble();
                     break;
@@ -445,25 +445,25 @@ namespace AnalyticalAutomation.Utilities
                 if (elemLevelOffset.ContainsKey(elemEnd))
                     continue;
 
-                var t = GetLevelForALignment(kvp.Value, levelsByNumberOfElements);
+                var t = GetLevelForAlignment(kvp.Value, levelsByNumberOfElements);
                 var level = t.Item1;
                 var offset = t.Item2;
                 if (level != null)
                 {
-                    var neEnd = new Tuple<long, int>(kvp.Key.Item1, kvp.Key.Item2 == 0? 1 : 0);
+                    var otherEnd = new Tuple<long, int>(kvp.Key.Item1, kvp.Key.Item2 == 0? 1 : 0);
 
-                    if (elemLevelOffset.ContainsKey(neEnd) || !offset.IsAlmostZero())
+                    if (elemLevelOffset.ContainsKey(otherEnd) || !offset.IsAlmostZero())
                         elemLevelOffset.Add(elemEnd, level.ProjectElevation.FromRevit());
                     else
                     {
-                        if (levelsInProximity.ContainsKey(neEnd))
+                        if (levelsInProximity.ContainsKey(otherEnd))
                         {
                             // the element ends can be next to/on either side of the base/vertical level
-                            var tnu = GetLevelForALignment(levelsInProximity[neEnd], levelsByNumberOfElements);
-                            if (!tnu.Item2.IsAlmostZero())
+                            var otherEndAlignment = GetLevelForAlignment(levelsInProximity[otherEnd], levelsByNumberOfElements);
+                            if (!otherEndAlignment.Item2.IsAlmostZero())
                             {
                                 elemLevelOffset.Add(elemEnd, level.ProjectElevation.FromRevit());
-                                elemLevelOffset.Add(neEnd, tnu.Item1.ProjectElevation.FromRevit());
+                                elemLevelOffset.Add(otherEnd, otherEndAlignment.Item1.ProjectElevation.FromRevit());
                             }
                         }
                     }
@@ -478,7 +478,7 @@ namespace AnalyticalAutomation.Utilities
             return elemLevelOffset;
         }
 
-        private static Tuple<Level, double> GetLevelForALignment(List<Tuple<Level, double>> levels, Dictionary<long, int> levelsByNumberOfElements)
+        private static Tuple<Level, double> GetLevelForAlignment(List<Tuple<Level, double>> levels, Dictionary<long, int> levelsByNumberOfElements)
         {
             Level levelForAlignment = null;
             double maxOffset = 0;

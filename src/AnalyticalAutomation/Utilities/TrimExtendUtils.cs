@@ -798,10 +798,10 @@ namespace AnalyticalAutomation.Utilities
 
             List<Dictionary<int, double>> planesDistances = new List<Dictionary<int, double>>();
             DynCurve locationCurve = null;
-            LocationCurve luggageCurve = elem.InternalElement.Location as LocationCurve;
-            if (luggageCurve != null)
+            LocationCurve elementLocation = elem.InternalElement.Location as LocationCurve;
+            if (elementLocation != null)
             {
-                Autodesk.Revit.DB.Curve curve = luggageCurve.Curve;
+                Autodesk.Revit.DB.Curve curve = elementLocation.Curve;
                 if (curve != null)
                 {
                     locationCurve = RevitToProtoCurve.ToProtoType(curve);
@@ -878,10 +878,10 @@ namespace AnalyticalAutomation.Utilities
                 if (newLine != null)
                 {
                     // Trim\extend line ends separately, because a common plane might not exist
-                    var point1 = PlaneIntersectionUtils.GetIntersections(planesMap, planesDistances[0].ToDictionary(x => x.Key, y => planesEq[y.Key]));
+                    var startIntersections = PlaneIntersectionUtils.GetIntersections(planesMap, planesDistances[0].ToDictionary(x => x.Key, y => planesEq[y.Key]));
                     using (Autodesk.DesignScript.Geometry.Point newLineStart = newLine.GetDefaultPoint(TrimExtendData.GetEndAlignedWithCurve(locationCurve, newLine, 0)))
                     using (Autodesk.DesignScript.Geometry.Point newLineEnd = newLine.EndPoint)
-                    using (Autodesk.DesignScript.Geometry.Point intersectionPoint = PlaneIntersectionUtils.FindClosestPlaneIntersectionsTo(point1, newLineStart, tolerance))
+                    using (Autodesk.DesignScript.Geometry.Point intersectionPoint = PlaneIntersectionUtils.FindClosestPlaneIntersectionsTo(startIntersections, newLineStart, tolerance))
                     {
                         if (intersectionPoint != null && !newLineEnd.IsAlmostEqualTo(intersectionPoint))
                         {
@@ -918,8 +918,8 @@ namespace AnalyticalAutomation.Utilities
                 {
                     for (int i = 0; i < iterations; i++)
                     {
-                        var point = PlaneIntersectionUtils.GetIntersections(planesMap, planesDistances[i].ToDictionary(x => x.Key, y => planesEq[y.Key]));
-                        using (Autodesk.DesignScript.Geometry.Point surfaceIntersectionPoint = PlaneIntersectionUtils.FindClosestPlaneIntersectionsTo(point,
+                        var intersections = PlaneIntersectionUtils.GetIntersections(planesMap, planesDistances[i].ToDictionary(x => x.Key, y => planesEq[y.Key]));
+                        using (Autodesk.DesignScript.Geometry.Point surfaceIntersectionPoint = PlaneIntersectionUtils.FindClosestPlaneIntersectionsTo(intersections,
                             alignedGeom.GetDefaultPoint(TrimExtendData.GetEndAlignedWithCurve(locationCurve, alignedGeom, i)), tolerance))
                         {
                             if (surfaceIntersectionPoint != null)
