@@ -80,7 +80,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
             // Get the structral framing elements only
             List<Revit.Elements.Element> beams = structuralElements.Where(
-                x => x != null && x.InternalElement != null && (BuiltInCategory)x.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming).ToList();
+                x => x != null && x.InternalElement != null && x.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming).ToList();
 
             // Gets get the bounding box according to a family category
             Dictionary<ElementId, BoundingBoxXYZ> mainFramingBboxMap =

@@ -74,7 +74,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
             zAxis.Dispose();
             var structuralElementsIndex = AdjustmentUtilities.GetElementsIndexMap(structuralElements);
 
-            var beams = structuralElements.Where(x => x != null && x.InternalElement != null && (BuiltInCategory)x.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming).ToList();
+            var beams = structuralElements.Where(x => x != null && x.InternalElement != null && x.InternalElement.Category.BuiltInCategory == BuiltInCategory.OST_StructuralFraming).ToList();
             var structuralFramingBBoxes = AdjustmentUtilities.GetElementsBoundingBoxMap(new List<BuiltInCategory>() { BuiltInCategory.OST_StructuralFraming });
 
             var sortedBeams = beams.Where(x =>

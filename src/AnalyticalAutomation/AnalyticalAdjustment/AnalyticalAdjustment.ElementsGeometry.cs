@@ -188,7 +188,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                             {
                                 beamIsAlreadyAligned = true;
                                 Plane bridgeAlignmentPlane = Plane.ByOriginNormal(Point.ByCoordinates(0, 0, finalTopElevation), Vector.ZAxis());
-                                elemGeometry[pair.Key] = (Geometry) ((Curve) elemGeometry[pair.Key]).PullGeometryOntoPlane(bridgeAlignmentPlane);
+                                elemGeometry[pair.Key] = elemGeometry[pair.Key].PullGeometryOntoPlane(bridgeAlignmentPlane);
                             }
                             else
                             {

@@ -31,7 +31,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
 
                                 double searchTolerance = tolerance * f2.Element.SurroundingTolerance;
 
-                                Geometry[] intersectionsXY = ((Geometry)f2.Curve.ExtendStart(searchTolerance).ExtendEnd(searchTolerance)).Intersect(f1.Curve);
+                                Geometry[] intersectionsXY = f2.Curve.ExtendStart(searchTolerance).ExtendEnd(searchTolerance).Intersect(f1.Curve);
                                 if (intersectionsXY.Length > 0)
                                 {
                                     Point ptIntersect = intersectionsXY.First() as Point;

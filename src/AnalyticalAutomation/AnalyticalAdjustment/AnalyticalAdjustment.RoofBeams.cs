@@ -269,7 +269,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                         {
                             if (!inclinedElementPlane.IsOn(inclinedElementCurve.StartPoint) || !inclinedElementPlane.IsOn(inclinedElementCurve.EndPoint))
                             { 
-                                projectOnto = (inclinedElementCurve.Project(((Autodesk.DesignScript.Geometry.Geometry)inclinedElementPlane), normal).First()) as Autodesk.DesignScript.Geometry.Curve;
+                                projectOnto = (inclinedElementCurve.Project(inclinedElementPlane, normal).First()) as Autodesk.DesignScript.Geometry.Curve;
                             }
                         }
                         else

@@ -223,13 +223,12 @@ namespace AnalyticalAutomation.Utilities
 
             var translated = (supportPoint.Translate(tangent, tangent.Length) as Point);
             var toEnd = Vector.ByTwoPoints(supportPoint, translated).Normalized();
-            var supportBeamDir = supportDirection;
-            if (MathComparisonUtils.IsLessThanOrAlmostEqual(toEnd.Length, 0.0) || toEnd.IsAlmostParallel(supportBeamDir))
+            if (MathComparisonUtils.IsLessThanOrAlmostEqual(toEnd.Length, 0.0) || toEnd.IsAlmostParallel(supportDirection))
             {
                 return connectedEnd;
             }
 
-            var planesect = Plane.ByOriginXAxisYAxis(supportPoint, toEnd, supportBeamDir);
+            var planesect = Plane.ByOriginXAxisYAxis(supportPoint, toEnd, supportDirection);
             using (Vector normal = tangent.Cross(Vector.ZAxis()))
             {
                 if (normal != null)

@@ -256,11 +256,10 @@ namespace AnalyticalAutomation.Utilities
                     continue;
                 }
 
-                ElementId otherId = elemId;
                 if (!dataList[i].IsReadOnly)
                 {
                     int otherIndex = -1;
-                    if (!structuralElementsIndex.TryGetValue(otherId.Value, out otherIndex))
+                    if (!structuralElementsIndex.TryGetValue(elemId.Value, out otherIndex))
                     {
                         otherIndex = -1;
                     }
