@@ -191,7 +191,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
                     if (curve2Line.IsHorizontal())
                     {
                         currentRoofPlane = GetRoofPlane(curve1Line, curve2Line);
-                        if (currentRoofPlane == null || currentRoofPlane.GetAngleBetweenPlane(horizontalPlane) > 35
+                        if (currentRoofPlane == null || currentRoofPlane.GetAngleBetweenPlane(horizontalPlane) > AdjustmentUtilities.MaxAngleRoofAndHorizontal
                             || !IsBeamPartOfRoofPlane(purlinOrHorizBracingTrimExtendData.Id.Value, curve2Line, currentRoofPlane, geometricalDataMap))
                             continue;
                     }

@@ -125,7 +125,7 @@ namespace AnalyticalAutomation.AnalyticalAdjustment
         {
             if (plane1 == null || plane2 == null)
                 return false;
-            if (plane1.GetAngleBetweenPlane(plane2) < 2.0)
+            if (plane1.GetAngleBetweenPlane(plane2) < AdjustmentUtilities.MaxAngleBetweenRoofPlanes)
                 return true;
             return false;
         }
