@@ -88,16 +88,16 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                     foreach (var el in joinedElements)
                     {
-                        var material = managerAnalytical.GetAssociatedElementIds(el);
-                        if (material.Count == 0)
+                        var joinedAnalyticalIds = managerAnalytical.GetAssociatedElementIds(el);
+                        if (joinedAnalyticalIds.Count == 0)
                             continue;
 
                         // check whether the associated physical also share common references with the 'current' host element
-                        if (connectedAnalyticals.Intersect(material).Any())
+                        if (connectedAnalyticals.Intersect(joinedAnalyticalIds).Any())
                             continue;
 
                         // we still need to test for not vertically aligned connected elements
-                        if (EvaluationUtilities.GeometriesAreVerticallyAligned(ale, RevitShared.Document.GetElement(material.First()) as Autodesk.Revit.DB.Structure.AnalyticalElement))
+                        if (EvaluationUtilities.GeometriesAreVerticallyAligned(ale, RevitShared.Document.GetElement(joinedAnalyticalIds.First()) as Autodesk.Revit.DB.Structure.AnalyticalElement))
                             continue;
 
                         // report the misaligned pair

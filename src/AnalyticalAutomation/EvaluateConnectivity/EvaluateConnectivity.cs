@@ -368,8 +368,8 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                 if (RevitShared.Document.GetElement(connectedInObj.Last()) is not AnalyticalElement analyticalElementConnToGeoBeam || analyticalElementConnToGeoBeam.StructuralRole != AnalyticalStructuralRole.StructuralRoleFloor)
                     continue;
 
-                bool connectedToWall = false;
-                bool connectedToFloor = false;
+                bool connectedToBeam = false;
+                bool connectedToColumnOrWall = false;
                 ICollection<ElementId> connectedToBeamIds = new List<ElementId>();
                 Element connectedElement = null;
 
@@ -381,18 +381,18 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                     if (connectedAnalyticalElement.StructuralRole == AnalyticalStructuralRole.StructuralRoleBeam)
                     {
-                        connectedToWall = true;
+                        connectedToBeam = true;
                         connectedToBeamIds.Add(connectedAnalyticalElement.Id);
                         connectedElement = RevitShared.Document.GetElement(assocManager.GetAssociatedElementIds(connectedAnalyticalElement.Id).FirstOrDefault());
                     }
                     if(connectedAnalyticalElement.StructuralRole == AnalyticalStructuralRole.StructuralRoleColumn || connectedAnalyticalElement.StructuralRole == AnalyticalStructuralRole.StructuralRoleWall)
                     {
-                        connectedToFloor = true;
+                        connectedToColumnOrWall = true;
                     }
                 }
 
                 // check if data is valid
-                if (!connectedToWall || connectedToBeamIds.Count != 1 || connectedElement == null || connectedToFloor)
+                if (!connectedToBeam || connectedToBeamIds.Count != 1 || connectedElement == null || connectedToColumnOrWall)
                     continue;
 
                 List<ElementId> closeProxAnalyticalElements = new List<ElementId>();
@@ -423,9 +423,9 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                 if(closeProxAnalyticalElements.Count > 0)
                 {
                     List<ElementId> groupIds = new List<ElementId>();
-                    foreach(ElementId colOrWallId in connectedToBeamIds)
+                    foreach(ElementId beamId in connectedToBeamIds)
                     {
-                        groupIds.AddRange(assocManager.GetAssociatedElementIds(colOrWallId));
+                        groupIds.AddRange(assocManager.GetAssociatedElementIds(beamId));
                     }
                     foreach(ElementId closeElementIds in closeProxAnalyticalElements)
                     {
