@@ -83,7 +83,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                 HashSet<ElementId> connectedInObj = new HashSet<ElementId>();
                 HashSet<ElementId> connectedGeo = new HashSet<ElementId>();
 
-                EvaluationUtilities.GetConnectedElements((analyticalNode.InternalElement) as ReferencePoint, connectedInObj, connectedGeo, assocManager);
+                EvaluationUtilities.GetConnectedElements(analyticalRefPt, connectedInObj, connectedGeo, assocManager);
 
                 // check if there is connection
                 if (connectedGeo == null || connectedGeo.Count == 0)
@@ -636,7 +636,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                         Plane planeBB = Plane.CreateByNormalAndOrigin(upNormal, bottomPt);
                         var length = DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt.Extensions.ProjectOnPlane(topPt, planeBB, planeBB.Normal).DistanceTo(topPt);
                         XYZ newStartPt = DynamoRevitExtensionsBTsut.RvtElementsSuppsDynRvt.Extensions.ProjectOnPlane(line.StartPoint.ToXyz(true), planeBB, planeBB.Normal);
-                        Transform tr = (physicalFamilyInstance as Instance).GetTotalTransform();
+                        Transform tr = physicalFamilyInstance.GetTotalTransform();
                         tr.Origin = newStartPt;
                         loop.Transform(tr);
 
@@ -663,7 +663,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                         try
                         {
-                            Curve revitCurv = (arc as Autodesk.DesignScript.Geometry.Curve).ToRevitType(true);
+                            Curve revitCurv = arc.ToRevitType(true);
                             Autodesk.Revit.DB.CurveLoop loopPath = Autodesk.Revit.DB.CurveLoop.Create(new List<Autodesk.Revit.DB.Curve>() { revitCurv });
 
                             soL = GeometryCreationUtilities.CreateSweptGeometry(loopPath, 0, 0, new List<CurveLoop>() { loop });
@@ -687,7 +687,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                         try
                         {
-                            Curve revitCurv = (eArc as Autodesk.DesignScript.Geometry.Curve).ToRevitType(true);
+                            Curve revitCurv = eArc.ToRevitType(true);
                             Autodesk.Revit.DB.CurveLoop loopPath = Autodesk.Revit.DB.CurveLoop.Create(new List<Autodesk.Revit.DB.Curve>() { revitCurv });
 
                             soL = GeometryCreationUtilities.CreateSweptGeometry(loopPath, 0, 0, new List<CurveLoop>() { loop });
@@ -725,8 +725,8 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                         strLog.Add(@$"The length of the analytical member associated with the physical counterpart with id :{protoElem.Id} is {analyticalLengthStr}");
 
                         // check direction is almost parallel
-                        var dir1 = (Revit.GeometryConversion.RevitToProtoCurve.ToProtoType(curveAn, true, null) as Autodesk.DesignScript.Geometry.Curve).GetDefaultNormal(0);
-                        var dir2 = (curvePhys as Autodesk.DesignScript.Geometry.Geometry).GetDefaultNormal(0);
+                        var dir1 = Revit.GeometryConversion.RevitToProtoCurve.ToProtoType(curveAn, true, null).GetDefaultNormal(0);
+                        var dir2 = curvePhys.GetDefaultNormal(0);
                         if (!dir1.IsAlmostParallel(dir2))
                         {
                             strLog.Add(@$"The orientation of the analytical member is not the same as its physical counterpart with id: {protoElem.Id}");
@@ -774,8 +774,8 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
                         strLog.Add(@$"The area of the analytical panel associated with the physical counterpart with id :{protoElem.Id} is {analyticalAreaStr}");
 
-                        var dir1 = (srf as Autodesk.DesignScript.Geometry.Geometry).GetDefaultNormal(0);
-                        var dir2 = (curvePhys as Autodesk.DesignScript.Geometry.Geometry).GetDefaultNormal(0);
+                        var dir1 = srf.GetDefaultNormal(0);
+                        var dir2 = curvePhys.GetDefaultNormal(0);
                         if (!dir1.IsAlmostParallel(dir2))
                         {
                             strLog.Add(@$"The orientation of the analytical panel is not the same as its physical counterpart with id: {protoElem.Id}");

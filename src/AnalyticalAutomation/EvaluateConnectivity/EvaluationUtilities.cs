@@ -51,7 +51,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
                 {
                     if (localConnector.Owner is AnalyticalElement)
                     {
-                        Element analyticalElem = localConnector.Owner as Element;
+                        Element analyticalElem = localConnector.Owner;
                         AnalyticalOpening analyticalOpening = analyticalElem as AnalyticalOpening;
                         if (analyticalOpening != null)
                         {
@@ -269,7 +269,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
             }
 
             Vector direction = Vector.XAxis();
-            if ((BuiltInCategory)symbol.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns)
+            if (symbol.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns)
             {
                 direction = Vector.ZAxis();
             }
@@ -294,7 +294,7 @@ namespace AnalyticalAutomation.EvaluateConnectivity
 
             minPoint = surface.BoundingBox.MinPoint.ToXyz(false);
             maxPoint = surface.BoundingBox.MaxPoint.ToXyz(false);
-            if ((BuiltInCategory)symbol.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns)
+            if (symbol.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns)
             {
                 minPoint = new XYZ(minPoint.X, minPoint.Y, 0);
                 maxPoint = new XYZ(maxPoint.X, maxPoint.Y, 0);
